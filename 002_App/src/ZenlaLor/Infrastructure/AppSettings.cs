@@ -1,0 +1,43 @@
+using System;
+
+namespace ZenlaLor.Infrastructure;
+
+/// <summary>Application settings.</summary>
+public sealed record AppSettings(
+    bool AutoScanUsb = true,
+    bool CacheEnabled = true,
+    int HeuristicLevel = 2,
+    string Language = "es",
+    bool Narrator = false,
+    string Voice = "",
+    bool DailyUpdate = true,
+    bool ScheduledScan = false,
+    int ScanHour = 12,
+    DateTimeOffset? LastScheduledScan = null,
+    DateTimeOffset? LastUpdate = null,
+    int Depth = 128,
+    string Character = "robot",
+    bool CharacterSound = true,
+    int CharacterVolume = 70,
+    bool UnhideUsb = true,
+    bool UpdateFromUsb = true,
+    bool CopyUpdateToUsb = false,
+    string ThreatAction = "Ask",
+    bool LimitUsbSize = false,
+    int MaxUsbSizeGb = 64,
+    bool StartupScan = false,
+    int StartupScanDelay = 5,
+    DateTimeOffset? LastStartupScan = null,
+    int UpdateHours = 1,
+    bool Alarm = true,
+    int AlarmVolume = 80,
+    bool ProxyManual = false,
+    string ProxyHost = "",
+    int ProxyPort = 0,
+    string ProxyUser = "",
+    string ProxyPassword = "",
+    string CharacterAnimations = "Normal",
+    string InstallId = "",
+    bool StartWithWindows = true,
+    string CharacterBefore = "",
+    int Revision = 0);

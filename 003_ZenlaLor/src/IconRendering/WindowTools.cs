@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+using AppData;
+using ZenlaLor.App.ViewModels;
+
+namespace IconRendering;
+
+internal static class WindowTools
+{
+    /// <summary>
+    /// Moves the window far off screen and keeps it from taking focus when shown.
+    /// </summary>
+    private static void MoveOffScreen(System.Windows.Window window)
+    {
+        window.WindowStartupLocation = WindowStartupLocation.Manual;
+        // -30000 on both axes keeps the window off every normal monitor layout, while it still
+        // gets shown and laid out for rendering.
+        window.Left = -30000d;
+        window.Top = -30000d;
+        window.ShowActivated = false;
+    }
+    /// <summary>
+    /// Renders the window's visual tree to a PNG file.
+    /// </summary>
+    private static Task CaptureAsync(System.Windows.Window window, string path)
+    {
+        // This overload passes a fixed 420 ms settle time after idle, so animations or late
+        // bindings can finish before the capture.
+        return CaptureAsync(window, path, 420);
+    }
+    /// <summary>
+    /// Same capture, after the dispatcher has gone idle and <paramref name="wait"/> milliseconds more.
+    /// </summary>
+    private static async Task CaptureAsync(System.Windows.Window window, string path, int wait = 0)
+    {
+        // Queuing an empty action at ContextIdle waits until pending layout and render work has
+        // run, so the capture doesn't see a half-built visual tree.
+        await ((DispatcherObject)window).Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ContextIdle);
+        if (wait > 0)
+        {
+            await Task.Delay(wait);
+        }
+        ((UIElement)window).UpdateLayout();
+        DpiScale dpi = VisualTreeHelper.GetDpi(window);
+        // Pixel size is the DIP size times the DPI scale, rounded up: a 300.5 DIP wide window at
+        // 150% gives ceil(450.75) = 451 pixels. The bitmap DPI is scaled to match, so the visual
+        // renders at its on-screen resolution.
+        RenderTargetBitmap bmp = new RenderTargetBitmap((int)Math.Ceiling(((FrameworkElement)window).ActualWidth * dpi.DpiScaleX), (int)Math.Ceiling(((FrameworkElement)window).ActualHeight * dpi.DpiScaleY), 96.0 * dpi.DpiScaleX, 96.0 * dpi.DpiScaleY, PixelFormats.Pbgra32);
+        bmp.Render(window);
+        PngBitmapEncoder encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(bmp));
+        using FileStream stream = File.Create(path);
+        encoder.Save(stream);
+    }
+    /// <summary>
+    /// Records timer ticks that arrive more than 250 ms apart, and when scans start and end.
+    /// </summary>
+    private sealed class FrameTimingLog
+    {
+        public long ticks;
+        public Stopwatch clock;
+        public double last;
+        public List<string> gaps;
+        public MainViewModel model;
+        public double longest;
+
+        internal void OnTimerTick(object sender, EventArgs e)
+        {
+            ticks++;
+            double now = clock.Elapsed.TotalMilliseconds;
+            // Only gaps over 250 ms are logged. The longest gap is still tracked for every tick,
+            // including short ones.
+            if (now - last > 250d)
+            {
+                gaps.Add(now.ToString(StringKeys.bw()) + StringKeys.bX() + (now - last).ToString(StringKeys.bw()) + StringKeys.bx() + model.Busy + StringKeys.bY() + model.ScanView);
+            }
+            // The first tick measures from the initial value of last, so its gap depends on what
+            // last was set to before the timer started.
+            longest = Math.Max(longest, now - last);
+            last = now;
+        }
+        internal void LogScanRequest(ZenlaLor.Core.ScanRequest request)
+        {
+            gaps.Add(clock.Elapsed.TotalMilliseconds.ToString(StringKeys.bw()) + StringKeys.by());
+        }
+        internal void LogScanSummary(ZenlaLor.Core.ScanSummary summary)
+        {
+            gaps.Add(clock.Elapsed.TotalMilliseconds.ToString(StringKeys.bw()) + StringKeys.bZ());
+        }
+        internal string BuildAnimationText(string text)
+        {
+            return string.Join(StringKeys.bz(), AlertController.StepsFor(text, model.AnimationLevel).Select(step => step.Clip));
+        }
+    }
+    private sealed class StressTestRunner
+    {
+        public bool sentAway;
+        public CharacterWindow stage;
+        public string corpus;
+        public HashSet<string> refreshed;
+
+        internal void ShowStatus()
+        {
+            sentAway = true;
+            stage.View.A(new AnimationStep[] { new AnimationStep(StringKeys.M(), 1) });
+        }
+        internal void WriteStressFiles()
+        {
+            // 160 files of 65536 bytes each makes 10,485,760 bytes (10 MiB) in total. Writing a
+            // name that already exists overwrites that file.
+            for (int j = 0; j < 160; j++)
+            {
+                File.WriteAllText(Path.Combine(corpus, StringKeys.CA() + j.ToString(StringKeys.Ca()) + StringKeys.CB()), new string('x', 65536));
+            }
+        }
+        internal void RecordPropertyChange(object sender, PropertyChangedEventArgs e)
+        {
+            // A null PropertyName means every property changed. Those events are skipped, because
+            // a HashSet of names can't represent them.
+            if (e.PropertyName != null)
+            {
+                refreshed.Add(e.PropertyName);
+            }
+        }
+    }
+    /// <summary>
+    /// Accepts TCP connections until stopped; for each one that sends data, writes the fixed answer back and closes it.
+    /// </summary>
+    private sealed class TcpResponder
+    {
+        public TcpListener asking;
+        public CancellationTokenSource askingStop;
+        public byte[] answer;
+
+        internal async Task RunResponder()
+        {
+            try
+            {
+                // The loop ends only when the token is cancelled or the listener faults. Those
+                // exceptions are swallowed, so the task completes normally.
+                while (true)
+                {
+                    TcpClient client = await asking.AcceptTcpClientAsync(askingStop.Token);
+                    try
+                    {
+                        NetworkStream stream = client.GetStream();
+                        // Only a single read of at most 8192 bytes is done. The request content is
+                        // never examined, and any arrival of data triggers the reply.
+                        byte[] head = new byte[8192];
+                        // A zero-byte read means the peer closed without sending anything. No
+                        // answer is written, and the finally block still disposes the client.
+                        if (await stream.ReadAsync(head, askingStop.Token) == 0)
+                        {
+                            continue;
+                        }
+                        await stream.WriteAsync(answer, askingStop.Token);
+                    }
+                    finally
+                    {
+                        ((IDisposable)client)?.Dispose();
+                    }
+                }
+            }
+            catch (Exception ex) when (ex is OperationCanceledException || ex is IOException || ex is SocketException || ex is ObjectDisposedException)
+            {
+            }
+        }
+    }
+}

@@ -1,0 +1,278 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Threading;
+using AppData;
+using IconRendering;
+using ZenlaLor.App.ViewModels;
+using ZenlaLor.Core;
+
+namespace ZenlaLor.App.Views;
+
+public partial class ToolWindow : ChromeWindow
+{
+    public static LocalizedStrings Strings => LocalizedStrings.Current;
+    /// <summary>
+    /// Starts on the scan page; NavigateTo overwrites this on every page switch except the licensed
+    /// redirect from the character page.
+    /// </summary>
+    public string Page { get; private set; } = StringKeys.S();
+    private readonly HashSet<Finding> selectedThreats = [];
+    private readonly ShellController shell;
+    private DispatcherTimer? carouselTimer;
+    private int characterIndex = -1;
+
+    public ToolWindow(ShellController i)
+    {
+        shell = i;
+        InitializeComponent();
+        DataContext = i.Model;
+        CenterWhenShown = true;
+        Closing += OnClosing;
+        i.Model.PropertyChanged += (_, j) =>
+        {
+            // A license change while the character page is showing leaves that page for settings,
+            // but not while a dialog owned by this window is still open.
+            if (Page == StringKeys.R() && IsVisible && OwnedWindows.Count == 0 && i.Model.IsProLicensed()) ContinueAsLicensed();
+        };
+        // Deferred through the dispatcher so the list has picked up the changed collection before
+        // selection is matched against its items.
+        i.Model.Threats.CollectionChanged += (_, _) => Dispatcher.BeginInvoke(SyncThreatSelection);
+        // A change event with a null property name reports that every property may have changed,
+        // so selection state is recomputed.
+        i.Model.PropertyChanged += (_, j) => { if (j.PropertyName is null) UpdateThreatSelectionState(); };
+        Loaded += (_, _) => SyncThreatSelection();
+        // Also run on Loaded, since the list may not hold its items yet while the constructor
+        // runs.
+        SyncThreatSelection();
+    }
+
+    private void SyncThreatSelection()
+    {
+        // Drops remembered findings that are no longer in the model before re-selecting the rest.
+        selectedThreats.IntersectWith(shell.Model.Threats);
+        foreach (Finding j in shell.Model.Threats)
+            if (threatList.Items.Contains(j) && selectedThreats.Add(j)) threatList.SelectedItems.Add(j);
+        UpdateThreatSelectionState();
+    }
+
+    private void UpdateThreatSelectionState()
+    {
+        int i = threatList.Items.Count;
+        int j = threatList.SelectedItems.Count;
+        // An empty list never shows select-all as checked, even though zero of zero are selected.
+        threatSelectAll.IsChecked = i > 0 && j == i;
+        threatCountText.Text = Strings.A(StringKeys.cW(), j);
+        saveReportButton.IsEnabled = quarantineButton.IsEnabled = j > 0;
+        threatStatusText.Text = Strings[i > 0 && j < i ? StringKeys.Bu() : StringKeys.BV()];
+    }
+
+    private IReadOnlyList<Finding> GetSelectedThreats()
+    {
+        List<Finding> i = [];
+        i.AddRange(threatList.SelectedItems.Cast<Finding>());
+        // Copied into a new list so later selection changes do not alter what the quarantine call
+        // receives.
+        return new ReadOnlyList<Finding>(i);
+    }
+
+    private void OnThreatSelectionChanged(object i, SelectionChangedEventArgs j) => UpdateThreatSelectionState();
+    private void OnThreatSelectAllClick(object i, RoutedEventArgs j)
+    {
+        if (threatSelectAll.IsChecked == true) threatList.SelectAll();
+        else threatList.UnselectAll();
+    }
+
+    private void OnQuarantineClick(object i, RoutedEventArgs j) => shell.QuarantineFindings(GetSelectedThreats());
+
+    public void NavigateTo(string i)
+    {
+        // A licensed user never reaches the character page; it goes straight to settings instead.
+        if (i == StringKeys.R() && shell.Model.IsProLicensed())
+        {
+            ContinueAsLicensed();
+            return;
+        }
+        Page = i;
+        scanPanel.Visibility = i == StringKeys.S() ? Visibility.Visible : Visibility.Collapsed;
+        quarantinePanel.Visibility = i == StringKeys.BL() ? Visibility.Visible : Visibility.Collapsed;
+        historyPanel.Visibility = i == StringKeys.Bl() ? Visibility.Visible : Visibility.Collapsed;
+        reportPanel.Visibility = i == StringKeys.BM() ? Visibility.Visible : Visibility.Collapsed;
+        carouselPanel.Visibility = i == StringKeys.R() ? Visibility.Visible : Visibility.Collapsed;
+        string j = i == StringKeys.BL() ? Strings[StringKeys.BL()]
+                   : i == StringKeys.Bl() ? Strings[StringKeys.FK()]
+                   : i == StringKeys.BM() ? Strings[StringKeys.Fk()]
+                   : i == StringKeys.R() ? StringKeys.FL()
+                   : Strings[StringKeys.ET()];
+        Title = StringKeys.aE() + j;
+        if (i == StringKeys.BL() && shell.Model.RefreshQuarantineCommand.CanExecute(null))
+            shell.Model.RefreshQuarantineCommand.Execute(null);
+        if (i == StringKeys.Bl())
+        {
+            shell.Model.CloseReport();
+            // Keeps an existing history selection and falls back to the first entry only when none
+            // is set.
+            shell.Model.SelectedHistory ??= shell.Model.History.FirstOrDefault();
+        }
+    }
+
+    public void ShowSummary(ScanSummary i)
+    {
+        NavigateTo(StringKeys.Bl());
+        // Navigating first closes any open report, so the summary opens on a clean history page.
+        shell.Model.OpenReport2(i);
+    }
+
+    private void OnOpenLastClick(object i, RoutedEventArgs j) => ShowSummary(shell.Model.LastSummary);
+    private void OnCloseReportClick(object i, RoutedEventArgs j) => shell.Model.CloseReport();
+
+    private void OnHistoryDoubleClick(object i, MouseButtonEventArgs j)
+    {
+        if (j.OriginalSource is DependencyObject k && ItemsControl.ContainerFromElement(historyList, k) is ListBoxItem) shell.Model.OpenReport2(null);
+    }
+
+    private void OnHistoryKeyDown(object i, KeyEventArgs j)
+    {
+        if (j.Key == Key.Enter && historyList.SelectedItem is not null)
+        {
+            shell.Model.OpenReport2(null);
+            j.Handled = true;
+        }
+    }
+
+    public bool ShowsScan => IsVisible && WindowState != WindowState.Minimized && Page == StringKeys.S();
+
+    private void OnClosing(object sender, CancelEventArgs i)
+    {
+        if (shell.Exiting) return;
+        // Closing only hides the window unless the shell is exiting, so the instance can be shown
+        // again later.
+        i.Cancel = true;
+        Hide();
+    }
+
+    private void OnCloseClick(object i, RoutedEventArgs j) => Hide();
+    protected override void CloseWindow()
+    {
+        // On the history page the close button first backs out of an open report and hides only
+        // when none is open.
+        if (Page == StringKeys.Bl() && shell.Model.ReportOpen) shell.Model.CloseReport();
+        else Hide();
+    }
+
+    private void OnMinimizeClick(object i, RoutedEventArgs j) => WindowState = WindowState.Minimized;
+    private void OnHistoryClick(object i, RoutedEventArgs j) => NavigateTo(StringKeys.Bl());
+    private void OnCharactersClick(object i, RoutedEventArgs j) => NavigateTo(StringKeys.R());
+
+    private void OnAddKeyClick(object i, RoutedEventArgs j)
+    {
+        shell.ShowAddKeyDialog(this);
+        // The dialog is modal, so the license can be checked as soon as it returns.
+        if (Page == StringKeys.R() && shell.Model.IsProLicensed()) ContinueAsLicensed();
+    }
+
+    private void ContinueAsLicensed()
+    {
+        if (Page == StringKeys.R())
+        {
+            // Hidden before switching pages so the character page is not seen while settings
+            // opens.
+            Hide();
+            NavigateTo(StringKeys.S());
+        }
+        shell.ShowSettings(StringKeys.r());
+    }
+
+    private void OnHelpClick(object i, RoutedEventArgs j) => ShellController.OpenUrl(StringKeys.Fb());
+    private void OnUpdateClick(object i, RoutedEventArgs j) => shell.UpdateAppAsync(this);
+    private void OnCancelUpdateClick(object i, RoutedEventArgs j) => shell.Model.CancelAppUpdate();
+
+    private void OnCarouselVisibleChanged(object i, DependencyPropertyChangedEventArgs j)
+    {
+        if (carouselPanel.IsVisible)
+        {
+            // Handlers are attached only on the first show, so showing the page again does not add
+            // them twice.
+            if (carouselTimer is null)
+            {
+                characterView.Finished += ShowNextCharacter;
+                carouselTimer = new() { Interval = TimeSpan.FromSeconds(12) };
+                carouselTimer.Tick += OnCarouselTick;
+            }
+            characterCountText.Text = Strings.A(StringKeys.Fl(), zk.Count);
+            ShowNextCharacter();
+        }
+        else
+        {
+            carouselTimer?.Stop();
+            // Timer and animation stop while the page is hidden.
+            characterView.B();
+        }
+    }
+
+    private void OnCarouselClick(object i, MouseButtonEventArgs j) => ShowNextCharacter();
+
+    private void ShowNextCharacter()
+    {
+        // ShowNextCharacter is called by the timer, a click and animation end; it does nothing
+        // when there are no characters or the page is hidden.
+        if (zk.Count == 0 || !carouselPanel.IsVisible) return;
+        // Tries each entry at most once, so entries without a pack are skipped without looping
+        // forever; with 3 entries and index 2 the next tried is 0.
+        for (int i = 0; i < zk.Count; i++)
+        {
+            characterIndex = (characterIndex + 1) % zk.Count;
+            CharacterPack? j = CharacterLookup.A(zk[characterIndex]);
+            if (j is not null)
+            {
+                characterView.Pack = j;
+                characterView.A(new AnimationStep(StringKeys.j(), 1), new AnimationStep(StringKeys.Bc(), 1));
+                break;
+            }
+        }
+        // If no entry has a pack, the name and dots still move to the last entry tried.
+        characterNameText.Text = Strings[zk[characterIndex].NameKey];
+        carouselDots.Children.Clear();
+        for (int k = 0; k < zk.Count; k++)
+        {
+            carouselDots.Children.Add(new System.Windows.Shapes.Rectangle
+            {
+                Width = k == characterIndex ? 16 : 6,
+                Height = 6,
+                RadiusX = 3,
+                RadiusY = 3,
+                Margin = new(2, 0, 2, 0),
+                Fill = (System.Windows.Media.Brush)FindResource(k == characterIndex ? StringKeys.Fm() : StringKeys.FM())
+            });
+        }
+        // Stop then Start restarts the 12-second interval, so a click or finished animation delays
+        // the next automatic switch.
+        carouselTimer?.Stop();
+        carouselTimer?.Start();
+    }
+
+    private void OnQuarantineSelectionChanged(object i, SelectionChangedEventArgs j)
+    {
+        shell.Model.SetQuarantineSelection(quarantineList.SelectedItems.Cast<QuarantineEntry>());
+        // Mirrors the threat list rule: select-all is checked only for a non-empty list with every
+        // item selected.
+        bool k = quarantineList.Items.Count > 0 && quarantineList.SelectedItems.Count == quarantineList.Items.Count;
+        quarantineSelectAll.IsChecked = k;
+    }
+
+    private void OnQuarantineSelectAllClick(object i, RoutedEventArgs j)
+    {
+        if (quarantineSelectAll.IsChecked == true) quarantineList.SelectAll();
+        else quarantineList.UnselectAll();
+    }
+
+    private void OnQuarantineAsyncClick(object i, RoutedEventArgs j) => shell.QuarantineFindingsAsync(this, GetSelectedThreats());
+    private void OnMoreClick(object i, RoutedEventArgs j) => menuPopup.IsOpen = true;
+    private void OnPopupCloseClick(object i, RoutedEventArgs j) => menuPopup.IsOpen = false;
+
+    private void OnCarouselTick(object? i, EventArgs j) => ShowNextCharacter();
+};
