@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using ZenlaLor.Core;
+using ZenlaLor.Scanning;
 
 namespace App.Security;
 
@@ -22,6 +23,15 @@ public sealed partial class ScanQueue : IAsyncDisposable
     private CancellationTokenSource? currentCancellation;
     private ScanRequest? currentRequest;
     private readonly Task dispatcher;
+    private readonly IScanEngine scanner;
+
+    public ScanQueue(IScanEngine scanner, Func<ScanRequest, bool> hasAvailableEngines)
+    {
+        this.scanner = scanner;
+        this.hasAvailableEngines = hasAvailableEngines;
+        channel = Channel.CreateUnbounded<ScanRequest>(new UnboundedChannelOptions { SingleReader = true });
+        dispatcher = Task.Run(RunAsync);
+    }
 
     public event Action<ScanRequest>? Started;
     public event Action<WorkerMessage>? Message;

@@ -47,7 +47,7 @@ public static class ScanReportFormatter
                     : LiteralStrings.t()))
                 .Append(LiteralStrings.Cu());
         }
-        html.Append(LiteralStrings.CV()).Append(HtmlEncodeValue(text.A(LiteralStrings.Cv(), new object[] { summary.OmittedDetails })))
+        html.Append(LiteralStrings.CV()).Append(HtmlEncodeValue(text.TranslateFormat(LiteralStrings.Cv(), new object[] { summary.OmittedDetails })))
             .Append(LiteralStrings.CW()).Append(HtmlEncodeValue(text[LiteralStrings.Cw()])).Append(LiteralStrings.CX());
         return html.ToString();
     }

@@ -11,7 +11,7 @@ public static class ScanStatusText
         if (summary.Cancelled) return text[LiteralStrings.Cx()];
         if (summary.Error != null) return text[LiteralStrings.CY()];
         // The detection count shows only when the scan finished without an error.
-        if (summary.Detected > 0) return text.A(LiteralStrings.Cy(), new object[] { summary.Detected });
+        if (summary.Detected > 0) return text.TranslateFormat(LiteralStrings.Cy(), new object[] { summary.Detected });
         return text[LiteralStrings.CZ()] + LiteralStrings.e() + text[LiteralStrings.Cz()];
     }
 }
