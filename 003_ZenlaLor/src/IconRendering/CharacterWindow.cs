@@ -5,7 +5,7 @@ using ZenlaLor.App.Views;
 namespace IconRendering;
 public sealed class CharacterWindow:Window
 {
- private readonly CharacterPack pack;private readonly ZenlaLor.App.Characters.CharacterView view=new();private Action?clicked,dismissed;
+ private readonly SpriteSheet pack;private readonly ZenlaLor.App.Characters.CharacterView view=new();private Action?clicked,dismissed;
  public ZenlaLor.App.Characters.CharacterView View=>view;
  public event Action?Clicked{add{clicked+=value;}remove{clicked-=value;}}
  public event Action?Dismissed{add{dismissed+=value;}remove{dismissed-=value;}}
@@ -13,7 +13,7 @@ public sealed class CharacterWindow:Window
  /// The window starts far off screen until PlaceNearTray moves it, and never takes focus or shows
  /// in the taskbar.
  /// </summary>
- public CharacterWindow(CharacterPack pack){this.pack=pack;Title=AppData.StringKeys.BE();WindowStyle=WindowStyle.None;AllowsTransparency=true;Background=System.Windows.Media.Brushes.Transparent;ResizeMode=ResizeMode.NoResize;ShowInTaskbar=false;Topmost=true;ShowActivated=false;Focusable=false;Cursor=System.Windows.Input.Cursors.Hand;WindowStartupLocation=WindowStartupLocation.Manual;Left=-30000;Top=-30000;Width=pack.Width;Height=pack.Height;View.Pack=pack;View.Width=pack.Width;View.Height=pack.Height;View.GroundMargin=pack.Height-pack.Ground;Content=View;SourceInitialized+=OnSourceInitialized;MouseLeftButtonUp+=OnLeftButtonUp;MouseRightButtonUp+=OnRightButtonUp;}
+ public CharacterWindow(SpriteSheet pack){this.pack=pack;Title=AppData.StringKeys.BE();WindowStyle=WindowStyle.None;AllowsTransparency=true;Background=System.Windows.Media.Brushes.Transparent;ResizeMode=ResizeMode.NoResize;ShowInTaskbar=false;Topmost=true;ShowActivated=false;Focusable=false;Cursor=System.Windows.Input.Cursors.Hand;WindowStartupLocation=WindowStartupLocation.Manual;Left=-30000;Top=-30000;Width=pack.Width;Height=pack.Height;View.Pack=pack;View.Width=pack.Width;View.Height=pack.Height;View.GroundMargin=pack.Height-pack.Ground;Content=View;SourceInitialized+=OnSourceInitialized;MouseLeftButtonUp+=OnLeftButtonUp;MouseRightButtonUp+=OnRightButtonUp;}
  public(int Left,int Top,int Right,int Bottom)PlaceNearTray(System.Windows.Forms.NotifyIcon?icon,ChromeWindow.POINT?click,IEnumerable<(int Left,int Top,int Right,int Bottom)>avoid)
  {
   // Sizes are scaled by the monitor DPI over 96, for example 144 DPI gives 1.5; if the DPI query

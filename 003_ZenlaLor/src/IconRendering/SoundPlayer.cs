@@ -14,7 +14,7 @@ internal sealed class SoundPlayer:IDisposable
  public int Opened{get;private set;}
  public int Ended{get;private set;}
  public SoundPlayer(string character)=>folder=Path.Combine(AppContext.BaseDirectory,AppData.StringKeys.U(),AppData.StringKeys.BD(),character);
- public int PreloadClips(CharacterPack pack)
+ public int PreloadClips(SpriteSheet pack)
  {
   var names=pack.Clips.Values.SelectMany(clip=>clip.Cues).Select(cue=>cue.Sound).Distinct().ToList();
   foreach(var name in names)GetPlayer(name);

@@ -65,7 +65,7 @@ public partial class App : Application
     // Shows the startup error and ends the application with exit code 1.
     private void ReportConflictAndExit()
     {
-        MessageBox.Show(LocalizedStrings.Current[StringKeys.m()], StringKeys.N(), MessageBoxButton.OK, MessageBoxImage.Error);
+        MessageBox.Show(Localizer.Current[StringKeys.m()], StringKeys.N(), MessageBoxButton.OK, MessageBoxImage.Error);
         Shutdown(1);
     }
 
@@ -75,7 +75,7 @@ public partial class App : Application
     {
         if (wait > TimeSpan.Zero) await Task.Delay(wait);
 
-        string? found = await BackgroundRunner.A<string>(() => FileScanner.A(AppContext.BaseDirectory,
+        string? found = await Task.Run<string>(() => IntegrityChecker.VerifyIntegrityFiltered(AppContext.BaseDirectory,
             entry => !entry.Critical && files(entry.Path), default));
         // Only critical entries are excluded, so any other accepted file, whatever it is, ends the
         // application.
@@ -296,6 +296,6 @@ public partial class App : Application
     {
         // The check runs without being awaited; its result acts only through
         // ReportConflictAndExit.
-        _ = CheckInstallFolderAsync(TimeSpan.Zero, path => FileScanner.b(path) == id);
+        _ = CheckInstallFolderAsync(TimeSpan.Zero, path => IntegrityChecker.ExtractPackageId(path) == id);
     }
 }

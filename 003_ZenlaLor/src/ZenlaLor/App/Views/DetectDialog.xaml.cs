@@ -21,15 +21,15 @@ public partial class DetectDialog : ChromeWindow {
         _finding = finding;
         InitializeComponent();
         DataContext = owner;
-        var s = LocalizedStrings.Current;
+        var s = Localizer.Current;
         DriveText.Text = Path.GetPathRoot(finding.Path) ?? "";
         FileButton.Content = Path.GetFileName(finding.Path);
         FileButton.ToolTip = finding.Path;
         DetailText.Text = finding.Detail;
         DetailText.ToolTip = finding.Detail;
         // A single finding gets no progress text.
-        RangeText.Text = count > 1 ? s.Fmt("COMMON:Progress", index, count) : "";
-        ForAllCheck.Content = s.Fmt("UI:ApplyForAll", count - index + 1);
+        RangeText.Text = count > 1 ? s.TranslateFormat("COMMON:Progress", index, count) : "";
+        ForAllCheck.Content = s.TranslateFormat("UI:ApplyForAll", count - index + 1);
         // Hidden on the last finding, where nothing remains to apply a choice to.
         ForAllCheck.Visibility = count - index > 0 ? Visibility.Visible : Visibility.Collapsed;
         PositionBottomRight(12);
