@@ -93,7 +93,7 @@ public sealed class ShellController
             }
         // ConfigureAwait(true) keeps the continuation on the UI thread, which RefreshTray and the
         // windows require. The same applies to every await in this class.
-        await _model.InitializeAsync(!_smoke).ConfigureAwait(true);
+        await _model.StartAsync(!_smoke).ConfigureAwait(true);
         RefreshTray();
         }
 
@@ -243,7 +243,7 @@ public sealed class ShellController
 
     public async Task CheckLicenseAsync(Window owner)
         {
-        LocalizedStrings strings = _model.Strings;
+        Localizer strings = _model.Strings;
         if (!MessageDialog.Show(owner, strings[StringKeys.bj()], strings[StringKeys.bK()],
                 strings[StringKeys.bk()], strings[StringKeys.BY()], StringKeys.X()))
             return;
@@ -474,9 +474,22 @@ public sealed class ShellController
         RefreshTray();
         }
 
+    /// <summary>Isolates the findings in turn; the first failure shows the model's notice and
+    /// stops the rest.</summary>
+    public async Task QuarantineFindingsAsync(Window owner, IReadOnlyList<Finding> findings)
+        {
+        foreach (Finding finding in findings)
+            if (!await _model.QuarantineThreatAsync(finding).ConfigureAwait(true))
+                {
+                ShowNoticeDialog(owner);
+                break;
+                }
+        RefreshTray();
+        }
+
     private void ShowNoticeDialog(Window owner)
         {
-        LocalizedStrings strings = _model.Strings;
+        Localizer strings = _model.Strings;
         MessageDialog.Show(owner, strings[StringKeys.v()], _model.Notice,
             StringKeys.W(), strings[StringKeys.w()], StringKeys.X());
         }
@@ -525,7 +538,7 @@ public sealed class ShellController
         try
             {
             await File.WriteAllTextAsync(dialog.FileName,
-                    dialog.FilterIndex == 2 ? O.A(summary, _model.Strings) : O.A(summary))
+                    dialog.FilterIndex == 2 ? ScanReportFormatter.ToHtml(summary, _model.Strings) : ScanReportFormatter.ToJson(summary))
                 .ConfigureAwait(true);
             _model.Notice = _model.Strings[StringKeys.BU()];
             }
@@ -541,12 +554,12 @@ public sealed class ShellController
         string? path = null;
         Window owner = ActiveOwner;
         // Updates need a Pro licence. Without one, the user is sent to the licence page instead.
-        if (operation == "Update" && !_model.IsProLicensed())
+        if (operation == StringKeys.ab() && !_model.IsProLicensed())
             {
             Navigate(StringKeys.R());
             return;
             }
-        if (operation == "Import")
+        if (operation == StringKeys.aC())
             {
             Microsoft.Win32.OpenFileDialog dialog = new()
                                                     {
@@ -576,7 +589,7 @@ public sealed class ShellController
         // A cancelled operation is not treated as a failure and shows no dialog.
         bool failed = !await _model.RunServiceOperationAsync(operation, null, path).ConfigureAwait(true)
             && !_model.ServiceCancelled;
-        if (failed && (operation == "Import" || operation == StringKeys.bQ() || operation == "Update"))
+        if (failed && (operation == StringKeys.aC() || operation == StringKeys.bQ() || operation == StringKeys.ab()))
             {
             // When a proxy login is needed, the user is offered the proxy settings instead of a
             // plain notice.
@@ -603,7 +616,7 @@ public sealed class ShellController
             RefreshTray();
             // The check may outlast shutdown. No dialogs are shown after that, or in smoke mode.
             if (Exiting || Smoke) return;
-            LocalizedStrings strings = _model.Strings;
+            Localizer strings = _model.Strings;
             switch (result)
                 {
                 case MainViewModel.UpdateFileResult.NeedsPro:
@@ -693,7 +706,7 @@ public sealed class ShellController
     private async Task QuarantineActionAsync(string action)
         {
         Window owner = ActiveOwner;
-        LocalizedStrings strings = _model.Strings;
+        Localizer strings = _model.Strings;
         if (action == StringKeys.bC())
             {
             Finding? finding = _model.SelectedFinding;
@@ -721,8 +734,8 @@ public sealed class ShellController
         if (action == StringKeys.bc())
             {
             string question = entries.Count == 1
-                ? strings.A(StringKeys.bd(), new object[] { firstName })
-                : strings.A(StringKeys.bD(), new object[] { entries.Count });
+                ? strings.TranslateFormat(StringKeys.bd(), new object[] { firstName })
+                : strings.TranslateFormat(StringKeys.bD(), new object[] { entries.Count });
             if (!MessageDialog.Show(owner, strings[StringKeys.bE()], question,
                     strings[StringKeys.be()], strings[StringKeys.BY()], StringKeys.X()))
                 return;
@@ -734,8 +747,8 @@ public sealed class ShellController
             }
         if (action != StringKeys.bf()) return;
         string prompt = entries.Count == 1
-            ? strings.A(StringKeys.bg(), new object[] { firstName })
-            : strings.A(StringKeys.bG(), new object[] { entries.Count });
+            ? strings.TranslateFormat(StringKeys.bg(), new object[] { firstName })
+            : strings.TranslateFormat(StringKeys.bG(), new object[] { entries.Count });
         if (!MessageDialog.Show(owner, strings[StringKeys.bH()], prompt,
                 strings[StringKeys.bh()], strings[StringKeys.BY()], StringKeys.By()))
             return;
@@ -755,7 +768,7 @@ public sealed class ShellController
                 {
                 Microsoft.Win32.SaveFileDialog dialog = new()
                                                         {
-                                                            Title = strings.A(StringKeys.bI(), new object[] { Path.GetFileName(original) }),
+                                                            Title = strings.TranslateFormat(StringKeys.bI(), new object[] { Path.GetFileName(original) }),
                                                             FileName = Path.GetFileName(original),
                                                             OverwritePrompt = false,
                                                             InitialDirectory = ExistingFolderOf(original),
@@ -766,13 +779,13 @@ public sealed class ShellController
             }
         // If every target dialog was cancelled, nothing is restored.
         if (targets.Count == 0) return;
-        (int restored, string? failure) = await _model.DeleteQuarantineAsync(targets).ConfigureAwait(true);
+        (int restored, string? failure) = await _model.RestoreQuarantineAsync(targets).ConfigureAwait(true);
         if (failure != null)
             MessageDialog.Show(owner, strings[StringKeys.bF()], failure,
                 StringKeys.W(), strings[StringKeys.w()], StringKeys.X());
         else if (restored > 0)
             MessageDialog.Show(owner,
-                restored == 1 ? strings[StringKeys.bJ()] : strings.A(StringKeys.bi(), new object[] { restored }),
+                restored == 1 ? strings[StringKeys.bJ()] : strings.TranslateFormat(StringKeys.bi(), new object[] { restored }),
                 StringKeys.W(), StringKeys.W(), strings[StringKeys.w()], StringKeys.Bz());
         }
 
@@ -817,7 +830,7 @@ public sealed class ShellController
         if (_notifyIcon == null || _trayIcons == null) return;
         string shield = _model.ShieldState;
         bool spin = _model.ServiceBusy
-            && _model.ServiceOperation is "Update" or "Import";
+            && (_model.ServiceOperation == StringKeys.ab() || _model.ServiceOperation == StringKeys.aC());
         System.Drawing.Icon[] frames = shield == StringKeys.ac()
             ? _trayIcons.Scan
             : spin ? _trayIcons.Update : Array.Empty<System.Drawing.Icon>();
@@ -859,7 +872,7 @@ public sealed class ShellController
 
     public async Task ConfirmExitAsync()
         {
-        LocalizedStrings strings = _model.Strings;
+        Localizer strings = _model.Strings;
         if (!MessageDialog.Show(null, strings[StringKeys.BQ()], strings[StringKeys.Bq()],
                 strings[StringKeys.BR()], strings[StringKeys.Br()], StringKeys.X()))
             return;

@@ -48,7 +48,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     private Finding? selectedFinding;
     private QuarantineEntry? selectedQuarantine;
     private ScanSummary? selectedHistory;
-    private readonly ObservableCollection<VoiceOption> voices = [];
+    private readonly ObservableCollection<LocalizedItem> voices = [];
     private readonly ObservableCollection<UsbVolume> volumes = [];
     private readonly ObservableCollection<Finding> findings = [];
     private readonly ObservableCollection<QuarantineEntry> quarantine = [];
@@ -116,12 +116,14 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     private int updateAttempts;
     private readonly bool watchesVolumes;
     private bool startupScanDone;
+    private UpdateInfo? newRelease;
+    private string? browsedCharacter;
 
-    public LocalizedStrings Strings => LocalizedStrings.Current;
+    public Localizer Strings => Localizer.Current;
 
-    public IReadOnlyList<LanguageOption> Languages => LocalizedStrings.Languages;
+    public IReadOnlyList<LanguageOption> Languages => Localizer.Languages;
 
-    public ObservableCollection<VoiceOption> Voices => voices;
+    public ObservableCollection<LocalizedItem> Voices => voices;
 
     public ObservableCollection<UsbVolume> Volumes => volumes;
 
@@ -513,8 +515,8 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     public string NewVersionText => newRelease is not { } release
         ? StringKeys.W()
         : !AppUpdating
-            ? Strings.A(StringKeys.FX(), new object[] { release.Version.ToString(3) })
-            : Strings.A(StringKeys.Fx(), new object[] { release.Version.ToString(3),
+            ? Strings.TranslateFormat(StringKeys.FX(), new object[] { release.Version.ToString(3) })
+            : Strings.TranslateFormat(StringKeys.Fx(), new object[] { release.Version.ToString(3),
                 AppUpdatePercent.ToString(StringKeys.es(), Strings.Culture) });
 
     public string NewVersionUrl => newRelease?.Url ?? string.Empty;
@@ -522,6 +524,107 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     public bool AppUpdating => appUpdateCancel != null;
 
     public string NewVersionButton => Strings[CanUpdateApp ? StringKeys.dn() : StringKeys.dm()];
+
+    public long AppUpdatePercent => appUpdatePercent;
+
+    /// <summary>
+    /// The app updates itself only when the release names its installer with the hash and size to
+    /// check it against; otherwise the release's page is opened instead.
+    /// </summary>
+    public bool CanUpdateApp => newRelease is { File: not null, Sha256: not null, Size: > 0 };
+
+    /// <summary>
+    /// Looks for a newer release at most every 12 hours, after removing staged installers that are
+    /// not newer than this version; the first release found is shown as the notice. A failed look is
+    /// tried again at the next check time.
+    /// </summary>
+    public async Task RefreshUpdatesAsync()
+    {
+        nextAppCheck = DateTimeOffset.Now.AddHours(12);
+        var current = typeof(MainViewModel).Assembly.GetName().Version!;
+        try
+        {
+            await Task.Run(() => UpdateManager.CleanOldInstallers(store.Root, current));
+            var (available, release) = await UpdateClient.CheckForUpdateAsync(Client(), current, stopping.Token);
+            newRelease = available ? release : null;
+        }
+        catch (Exception)
+        {
+            return;
+        }
+
+        NotifyApp();
+        if (newRelease != null && !appUpdateNotified)
+        {
+            appUpdateNotified = true;
+            Notice = NewVersionText;
+        }
+    }
+
+    /// <summary>
+    /// Fetches the signed manifest, stages the release's installer in the data root with
+    /// UpdateManager and returns a verified copy of it to run. Null when there is nothing to
+    /// install, when the user cancelled (AppUpdateCancelled) or when it failed (the notice says
+    /// why).
+    /// </summary>
+    public async Task<string?> CheckForUpdateAsync()
+    {
+        if (AppUpdating)
+        {
+            return null;
+        }
+
+        using var cancel = CancellationTokenSource.CreateLinkedTokenSource(stopping.Token);
+        appUpdateCancel = cancel;
+        AppUpdateCancelled = false;
+        appUpdatePercent = 0;
+        NotifyApp();
+        try
+        {
+            var current = typeof(MainViewModel).Assembly.GetName().Version!;
+            var (available, release, signed) = await UpdateClient.FetchManifestAsync(Client(), current, cancel.Token);
+            newRelease = available ? release : null;
+            if (newRelease is not { } notice || !CanUpdateApp)
+            {
+                return null;
+            }
+
+            var installer = Path.Combine(UpdateManager.GetNoticePath(store.Root), UpdateFiles.GetVersionFolder(notice.Version));
+            var staging = UpdateManager.DownloadAndVerifyAsync(store.Root, Client(), notice, signed, cancel.Token);
+            // UpdateManager reports no progress, so the percentage is read from the partial
+            // download beside the installer.
+            while (await Task.WhenAny(staging, Task.Delay(250)) != staging)
+            {
+                var part = new FileInfo(installer + global::Localization.LiteralStrings.x());
+                if (part.Exists)
+                {
+                    appUpdatePercent = Math.Min(100, part.Length * 100 / notice.Size);
+                    NotifyApp();
+                }
+            }
+
+            await staging;
+            return await Task.Run(() => UpdateManager.CopyVerifiedInstaller(new UpdateManager.UpdateCandidate(notice, installer),
+                Path.Combine(UpdateFiles.Folder, UpdateFiles.GetVersionFolder(notice.Version))));
+        }
+        catch (Exception ex)
+        {
+            // Only the user's own cancel counts as cancelled; shutdown and errors leave a notice.
+            AppUpdateCancelled = ex is OperationCanceledException && cancel.IsCancellationRequested
+                && !stopping.IsCancellationRequested;
+            if (!AppUpdateCancelled)
+            {
+                Notice = ex.Message;
+            }
+
+            return null;
+        }
+        finally
+        {
+            appUpdateCancel = null;
+            NotifyApp();
+        }
+    }
 
     public bool AppUpdateCancelled
     {
@@ -612,7 +715,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             var otherLanguageNotice = Notice == BaseNotice;
             var retargetPath = CurrentPath == Strings[StringKeys.fD()];
             SaveSettings(settings with { Language = value });
-            Strings.A(value);
+            Strings.SetLanguage(value);
             Localize();
             RefreshChoices();
             if (wasHeard != null)
@@ -668,8 +771,8 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     /// </summary>
     public string LicenseExpiresText => product is { LicenseExpires: > 0 }
         ? !IsProLicensed()
-            ? Strings.A(product.LicenseExpires)
-            : Strings.A(product.LicenseExpires) + StringKeys.fE() + Strings.A(StringKeys.fe(), new object[]
+            ? Strings.FormatUnixTime(product.LicenseExpires)
+            : Strings.FormatUnixTime(product.LicenseExpires) + StringKeys.fE() + Strings.TranslateFormat(StringKeys.fe(), new object[]
             {
                 Math.Max(0, (int)Math.Ceiling((product.LicenseExpires - DateTimeOffset.UtcNow.ToUnixTimeSeconds()) / 86400d))
             })
@@ -677,15 +780,15 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
     public int BaseAgeDays => product == null
         ? 0
-        : AgeCalculator.A(product.Engine.Issued, DateTimeOffset.UtcNow);
+        : TimeConversions.DaysSince(product.Engine.Issued, DateTimeOffset.UtcNow);
 
     private string BaseDay => product == null
         ? StringKeys.W()
-        : AgeCalculator.A(product.Engine.Issued).ToString(StringKeys.fF(), Strings.Culture);
+        : TimeConversions.ToLocalDate(product.Engine.Issued).ToString(StringKeys.fF(), Strings.Culture);
 
     public bool BaseOutdated => BaseAgeDays > RemindAfterDays;
 
-    private string BaseNotice => Strings.A(StringKeys.Cf(), new object[] { BaseAgeDays });
+    private string BaseNotice => Strings.TranslateFormat(StringKeys.Cf(), new object[] { BaseAgeDays });
 
     public string ShieldState => engineDown
         ? StringKeys.v()
@@ -777,6 +880,28 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
     public bool NarratorMuted => ActiveCharacter.Pack != null;
 
+    /// <summary>
+    /// The chosen character; an entry that needs Pro reads as the first free one while the licence
+    /// is not Pro.
+    /// </summary>
+    public ProductEntry ActiveCharacter
+    {
+        get => ProductCatalog.FindAvailable(settings.Character, IsProLicensed());
+        set => SaveSettings(settings with { Character = value.Id });
+    }
+
+    /// <summary>The entry the panel shows: the active one until the user steps through the catalog.</summary>
+    public ProductEntry BrowsedCharacter => ProductCatalog.FindById(browsedCharacter ?? ActiveCharacter.Id);
+
+    public void A(int offset)
+    {
+        browsedCharacter = ProductCatalog.FindOffset(BrowsedCharacter.Id, offset).Id;
+        OnPropertyChanged(null);
+    }
+
+    /// <summary>Whether the entry can be chosen: a free one always, the others with a Pro licence.</summary>
+    public bool A(ProductEntry entry) => !entry.RequiresPro || IsProLicensed();
+
     public bool CharacterLocked => BrowsedCharacter.RequiresPro && !IsProLicensed();
 
     public string CharacterName => Strings[BrowsedCharacter.NameKey];
@@ -802,7 +927,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         : BaseAgeDays switch
         {
             1 => Strings[StringKeys.fJ()],
-            > 0 and var days => Strings.A(StringKeys.fi(), new object[] { days }),
+            > 0 and var days => Strings.TranslateFormat(StringKeys.fi(), new object[] { days }),
             _ => Strings[StringKeys.fj()],
         };
 
@@ -812,11 +937,11 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
     public int QuarantineCount => Quarantine.Count;
 
-    public string QuarantineFooter => Strings.A(StringKeys.fL(), new object[] { Quarantine.Count });
+    public string QuarantineFooter => Strings.TranslateFormat(StringKeys.fL(), new object[] { Quarantine.Count });
 
     public string HistoryFooter => Strings[StringKeys.fl()] + StringKeys.dI() + History.Count.ToString();
 
-    public string VersionText => Strings.A(StringKeys.fM(), new object[] { typeof(MainViewModel).Assembly.GetName().Version?.ToString(3) ?? StringKeys.W() });
+    public string VersionText => Strings.TranslateFormat(StringKeys.fM(), new object[] { typeof(MainViewModel).Assembly.GetName().Version?.ToString(3) ?? StringKeys.W() });
 
     public ScanRequest? CurrentRequest
     {
@@ -934,7 +1059,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
                     var parts = new List<string>();
                     if (counts.Quarantined > 0)
                     {
-                        parts.Add(Strings.A(StringKeys.fo(), new object[] { counts.Quarantined }));
+                        parts.Add(Strings.TranslateFormat(StringKeys.fo(), new object[] { counts.Quarantined }));
                     }
 
                     if (counts.Resolved > 0)
@@ -949,7 +1074,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
                 }
             }
 
-            return Strings.A(StringKeys.Fp(), new object[] { (LastSummary?.Examined ?? 0L).ToString(StringKeys.FQ(), Strings.Culture) });
+            return Strings.TranslateFormat(StringKeys.Fp(), new object[] { (LastSummary?.Examined ?? 0L).ToString(StringKeys.FQ(), Strings.Culture) });
         }
     }
 
@@ -970,7 +1095,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             }
         }
 
-        return Strings.A(key, new object[] { n });
+        return Strings.TranslateFormat(key, new object[] { n });
     }
 
     public string ExaminedText => Examined.ToString(StringKeys.FQ(), Strings.Culture);
@@ -991,6 +1116,9 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         ApplySummary(summary);
     }
 
+    /// <summary>The count key of found threats, as the scan title uses it.</summary>
+    public static string FindingsBase => StringKeys.BX();
+
     public static bool IsThreatKind(Finding finding) => finding.Kind == StringKeys.ap() || finding.Kind == StringKeys.aq();
 
     public event Action<ScanRequest>? ScanStarted
@@ -1006,12 +1134,12 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     }
 
     public string LicenseText => IsProLicensed()
-        ? Strings.A(StringKeys.fS(), new object[] { Strings.A(product!.LicenseExpires) })
+        ? Strings.TranslateFormat(StringKeys.fS(), new object[] { Strings.FormatUnixTime(product!.LicenseExpires) })
         : Strings[StringKeys.fr()];
 
     public string BaseText => product == null
         ? Strings[StringKeys.ff()]
-        : Strings.A(StringKeys.fs(), new object[] { BaseDay });
+        : Strings.TranslateFormat(StringKeys.fs(), new object[] { BaseDay });
 
     public string Status
     {
@@ -1108,11 +1236,11 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     }
 
     public string QueueText => queue.Count > 0
-        ? Strings.A(StringKeys.fy(), new object[] { queue.Count })
+        ? Strings.TranslateFormat(StringKeys.fy(), new object[] { queue.Count })
         : Strings[StringKeys.fY()];
 
     public string UsbText => Volumes.Count != 0
-        ? Strings.A(StringKeys.fZ(), new object[] { Volumes.Count })
+        ? Strings.TranslateFormat(StringKeys.fZ(), new object[] { Volumes.Count })
         : Strings[StringKeys.fz()];
 
     public string DataPath => store.Root;
@@ -1142,7 +1270,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
                 }
 
                 var executable = Environment.ProcessPath;
-                StartupRegistration.A(executable, value);
+                AutorunRegistry.SetUserAutorun(executable, value);
                 SetProperty(ref startupValue, value, StringKeys.GA());
             }
             catch (Exception ex)
@@ -1223,13 +1351,13 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             try
             {
                 var executable = Environment.ProcessPath;
-                startupPolicyExists = StartupRegistration.A(executable);
-                startupValue = StartupRegistration.a(executable);
+                startupPolicyExists = AutorunRegistry.IsMachineAutorunEnabled(executable);
+                startupValue = AutorunRegistry.IsUserAutorunEnabled(executable);
                 // When a startup policy exists, the setting is stored in the settings instead. A
                 // per-user registration would start the app a second time, so it is removed here.
                 if (startupPolicyExists && startupValue)
                 {
-                    StartupRegistration.A(executable, false);
+                    AutorunRegistry.SetUserAutorun(executable, false);
                     startupValue = false;
                 }
 
@@ -1247,7 +1375,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             // shown, which matches the trimming in ApplySummary.
             var (loaded, saved) = await Task.Run(() => (store.A(), store.a()));
             settings = loaded;
-            Strings.A(settings.Language);
+            Strings.SetLanguage(settings.Language);
             OnPropertyChanged(null);
             RefreshChoices();
             foreach (var summary in saved.Take(20))
@@ -1320,8 +1448,8 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
                 HeuristicLevel = settings.HeuristicLevel,
                 Depth = settings.Depth
             };
-            var accepted = queue.a(request);
-            Notice = accepted ? Strings.A(StringKeys.Gd(), new object[] { request.Path }) : Strings[StringKeys.em()];
+            var accepted = queue.TryEnqueue(request);
+            Notice = accepted ? Strings.TranslateFormat(StringKeys.Gd(), new object[] { request.Path }) : Strings[StringKeys.em()];
             OnPropertyChanged(StringKeys.GE());
             OnCommandStates();
             return accepted;
@@ -1340,10 +1468,10 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         Examined = s.Examined;
         Detected = s.Detected;
         Skipped = s.Skipped;
-        Detail = Strings.A(StringKeys.Ge(), new object[] { s.Seconds, s.Origin, s.CacheHits, s.Observations });
+        Detail = Strings.TranslateFormat(StringKeys.Ge(), new object[] { s.Seconds, s.Origin, s.CacheHits, s.Observations });
         CurrentPath = s.Path;
         Notice = s.Error is { } error ? TranslateServiceError(error)
-            : s.OmittedDetails > 0 ? Strings.A(StringKeys.GF(), new object[] { s.OmittedDetails })
+            : s.OmittedDetails > 0 ? Strings.TranslateFormat(StringKeys.GF(), new object[] { s.OmittedDetails })
             : Strings[StringKeys.fC()];
         Findings.Clear();
         foreach (var item in s.Findings)
@@ -1378,7 +1506,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         OnCommandStates();
         OnPropertyChanged(StringKeys.GE());
         NotifyUpdate();
-        Speak(ReportBuilder.A(s, Strings));
+        Speak(ScanStatusText.Describe(s, Strings));
         // The identity is read before ScanCompleted handlers run, because they may start another
         // scan and change CurrentRequest.
         var identity = CurrentRequest?.VolumeIdentity;
@@ -1543,7 +1671,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         });
         if (changedLanguage)
         {
-            Strings.A(saved.Settings.Language);
+            Strings.SetLanguage(saved.Settings.Language);
             Localize();
             RefreshChoices();
         }
@@ -1581,7 +1709,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     private void Localize()
     {
         // The character key is taken only from a Pro licence, and only a valid base64 key of
-        // exactly 32 bytes is kept. Any other value clears CharacterPack.ProKey.
+        // exactly 32 bytes is kept. Any other value clears SpriteSheet.ProKey.
         byte[]? key = null;
         if (IsProLicensed())
         {
@@ -1600,9 +1728,9 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
         // The shared key is replaced only when it is missing or differs, so an unchanged key is
         // never reassigned.
-        if (key == null || CharacterPack.ProKey == null || !key.AsSpan().SequenceEqual(CharacterPack.ProKey))
+        if (key == null || SpriteSheet.ProKey == null || !key.AsSpan().SequenceEqual(SpriteSheet.ProKey))
         {
-            CharacterPack.ProKey = key is { Length: 32 } ? key : null;
+            SpriteSheet.ProKey = key is { Length: 32 } ? key : null;
         }
 
         // Pre-fills the email from the licence account once and never overwrites text the user has
@@ -1890,7 +2018,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
                 ? Strings[StringKeys.GV()]
                 : started.ToString(StringKeys.fF(), Strings.Culture);
         var subtitle = day + StringKeys.CH() + started.ToString(StringKeys.GW()) + StringKeys.fE()
-            + Strings.A(StringKeys.Fp(), new object[] { summary.Examined.ToString(StringKeys.FQ(), Strings.Culture) });
+            + Strings.TranslateFormat(StringKeys.Fp(), new object[] { summary.Examined.ToString(StringKeys.FQ(), Strings.Culture) });
 
         string result;
         string tone;
@@ -2034,7 +2162,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     public int SelectedQuarantineCount => selectedQuarantines.Count;
 
     public string QuarantineSelectionText => selectedQuarantines.Count > 0
-        ? Strings.A(StringKeys.cW(), new object[] { selectedQuarantines.Count })
+        ? Strings.TranslateFormat(StringKeys.cW(), new object[] { selectedQuarantines.Count })
         : QuarantineFooter;
 
     public void SetQuarantineSelection(IEnumerable<QuarantineEntry> items)
@@ -2200,7 +2328,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             return false;
         }
 
-        Notice = Strings.A(StringKeys.gc(), new object[]
+        Notice = Strings.TranslateFormat(StringKeys.gc(), new object[]
         {
             string.IsNullOrWhiteSpace(volume.Label) ? volume.Root : volume.Root + StringKeys.dI() + volume.Label
         });
@@ -2232,7 +2360,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
                 var unhidden = await Task.Run(() => FileSystemHelper.A(root, keep, stopping.Token, 200000, true));
                 if (unhidden > 0)
                 {
-                    messages.Add(Strings.A(StringKeys.gV(), new object[] { unhidden }));
+                    messages.Add(Strings.TranslateFormat(StringKeys.gV(), new object[] { unhidden }));
                 }
             }
 
@@ -2642,7 +2770,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
         public int Value { get; }
 
-        public string Name => LocalizedStrings.Current[nameKey];
+        public string Name => Localizer.Current[nameKey];
 
         internal void RaiseLabelChanged()
         {

@@ -15,7 +15,7 @@ namespace ZenlaLor.App.Views;
 
 public partial class ToolWindow : ChromeWindow
 {
-    public static LocalizedStrings Strings => LocalizedStrings.Current;
+    public static Localizer Strings => Localizer.Current;
     /// <summary>
     /// Starts on the scan page; NavigateTo overwrites this on every page switch except the licensed
     /// redirect from the character page.
@@ -25,6 +25,8 @@ public partial class ToolWindow : ChromeWindow
     private readonly ShellController shell;
     private DispatcherTimer? carouselTimer;
     private int characterIndex = -1;
+    /// <summary>The characters a Pro licence unlocks, which the character page shows in turn.</summary>
+    private readonly IReadOnlyList<ProductEntry> zk = ProductCatalog.All.Where(entry => entry.RequiresPro).ToList();
 
     public ToolWindow(ShellController i)
     {
@@ -66,7 +68,7 @@ public partial class ToolWindow : ChromeWindow
         int j = threatList.SelectedItems.Count;
         // An empty list never shows select-all as checked, even though zero of zero are selected.
         threatSelectAll.IsChecked = i > 0 && j == i;
-        threatCountText.Text = Strings.A(StringKeys.cW(), j);
+        threatCountText.Text = Strings.TranslateFormat(StringKeys.cW(), j);
         saveReportButton.IsEnabled = quarantineButton.IsEnabled = j > 0;
         threatStatusText.Text = Strings[i > 0 && j < i ? StringKeys.Bu() : StringKeys.BV()];
     }
@@ -77,7 +79,7 @@ public partial class ToolWindow : ChromeWindow
         i.AddRange(threatList.SelectedItems.Cast<Finding>());
         // Copied into a new list so later selection changes do not alter what the quarantine call
         // receives.
-        return new ReadOnlyList<Finding>(i);
+        return new System.Collections.ObjectModel.ReadOnlyCollection<Finding>(i);
     }
 
     private void OnThreatSelectionChanged(object i, SelectionChangedEventArgs j) => UpdateThreatSelectionState();
@@ -203,7 +205,7 @@ public partial class ToolWindow : ChromeWindow
                 carouselTimer = new() { Interval = TimeSpan.FromSeconds(12) };
                 carouselTimer.Tick += OnCarouselTick;
             }
-            characterCountText.Text = Strings.A(StringKeys.Fl(), zk.Count);
+            characterCountText.Text = Strings.TranslateFormat(StringKeys.Fl(), zk.Count);
             ShowNextCharacter();
         }
         else
@@ -226,7 +228,7 @@ public partial class ToolWindow : ChromeWindow
         for (int i = 0; i < zk.Count; i++)
         {
             characterIndex = (characterIndex + 1) % zk.Count;
-            CharacterPack? j = CharacterLookup.A(zk[characterIndex]);
+            SpriteSheet? j = CharacterLookup.A(zk[characterIndex]);
             if (j is not null)
             {
                 characterView.Pack = j;

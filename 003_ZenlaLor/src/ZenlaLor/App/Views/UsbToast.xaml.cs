@@ -95,7 +95,7 @@ public partial class UsbToast : ChromeWindow
         ProgressBar.Visibility = Visibility.Hidden;
         _scanId = summary.Id;
 
-        LocalizedStrings loc = LocalizedStrings.Current;
+        Localizer loc = Localizer.Current;
         // Only threat kinds count here; other findings alone still yield the clean or failed
         // branch.
         int count = summary.Findings.Count(MainViewModel.IsThreatKind);
@@ -118,7 +118,7 @@ public partial class UsbToast : ChromeWindow
             ShowResult(Strings.Clean, Strings.Ok, loc[Strings.ClipboardReady]);
         }
 
-        DetailText.Text = loc.Format(Strings.ItemsExaminedFormat, summary.Examined.ToString("N0", loc.Culture));
+        DetailText.Text = loc.TranslateFormat(Strings.ItemsExaminedFormat, summary.Examined.ToString(AppData.StringKeys.FQ(), loc.Culture));
         // The hide timer starts only for a visible, clean, finished result; threats and failures
         // stay on screen.
         if (IsVisible && count == 0 && !failed)
@@ -193,8 +193,8 @@ public partial class UsbToast : ChromeWindow
 
     private void UpdateCount()
     {
-        LocalizedStrings loc = LocalizedStrings.Current;
-        DetailText.Text = loc[Strings.FilesPrefix] + Strings.CountSeparator + _shell.Model.Examined.ToString("N0", loc.Culture);
+        Localizer loc = Localizer.Current;
+        DetailText.Text = loc[Strings.FilesPrefix] + Strings.CountSeparator + _shell.Model.Examined.ToString(AppData.StringKeys.FQ(), loc.Culture);
     }
 
     private void OnCloseClick(object sender, RoutedEventArgs e)
