@@ -53,6 +53,15 @@ public sealed partial class AlertController
  /// </summary>
  public void RunFarewell(){if(OnStage)return;farewell=true;EnterStage(TimeSpan.FromSeconds(40),new AnimationStep[]{new(AppData.StringKeys.j(),1),new(AppData.StringKeys.K(),1),new(AppData.StringKeys.k(),2),new(AppData.StringKeys.L(),1),new(AppData.StringKeys.l(),1),idleStep});}
  public void PlayEnterSteps(){if(!OnStage)EnterStage(TimeSpan.FromSeconds(20),StepsFor(AppData.StringKeys.Bb(),Level));}
+ /// <summary>
+ /// Chooses the character the panel shows, when it can be chosen, and brings it on stage with its
+ /// entrance.
+ /// </summary>
+ public void D(){var model=shell.Model;if(!model.A(model.BrowsedCharacter))return;model.ActiveCharacter=model.BrowsedCharacter;ResetStage();PlayEnterSteps();}
+ /// <summary>
+ /// The characters are chosen in the panel, which opens beside the tray.
+ /// </summary>
+ public void OpenSettings()=>shell.ShowPanel(LastTrayClick);
  public void FinishAlert()
  {
   AlertActive=false;if(!OnStage||resting)return;
@@ -78,6 +87,19 @@ public sealed partial class AlertController
  /// are.
  /// </summary>
  public void ResetStage(){timer.Stop();stage?.Close();stage=null;sounds?.Dispose();sounds=null;OnStage=false;AlertActive=false;}
+ /// <summary>
+ /// Plays the steps on stage; a new stage shows the active character beside the tray and opens with
+ /// the intro. Refused when the steps are empty, the user is busy with a full-screen or presentation
+ /// app, or the active entry has no character.
+ /// </summary>
+ private bool EnterStage(TimeSpan timeout,AnimationStep[] steps)
+ {
+  var entry=shell.Model.ActiveCharacter;if(OnStage&&activeKey==entry.Id){PlaySteps(timeout,steps);return true;}
+  if(steps.Length==0||CharacterWindow.IsUserBusy()||CharacterLookup.A(entry) is not { } pack)return false;
+  // A different character on stage is replaced; a dismissal counts until the next stage.
+  ResetStage();var players=new SoundPlayer(entry.Id);players.PreloadClips(pack);stage=new CharacterWindow(pack);sounds=players;ApplyVolume();stage.View.CueReached+=cue=>players.PlayScaled(cue.Sound,cue.Volume);stage.Clicked+=HandleClick;stage.Dismissed+=ReturnToIdle;activeKey=entry.Id;OnStage=true;dismissed=false;
+  ExtendTrayUpdate();UpdatePlacement();stage.Show();timer.Start();PlaySteps(timeout,[introStep,..steps]);return true;
+ }
  private void PlaySteps(TimeSpan timeout,params AnimationStep[] steps)
  {
   if(stage is null||!OnStage)return;

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,6 +19,111 @@ namespace IconRendering;
 
 internal static class WindowTools
 {
+    /// <summary>
+    /// The smoke flow: every window is shown off screen and captured into <paramref name="folder"/>,
+    /// the character's sequences and stage are recorded, a stress corpus is scanned while the gaps
+    /// between dispatcher ticks are timed, an engine update runs through a local responder posing as
+    /// the proxy, and the log is written beside the captures before the app shuts down.
+    /// </summary>
+    internal static async Task StartMainFlow(ShellController shell, string folder)
+    {
+        MainViewModel model = shell.Model;
+        Directory.CreateDirectory(folder);
+        FrameTimingLog timing = new() { clock = Stopwatch.StartNew(), gaps = new List<string>(), model = model };
+        StressTestRunner stress = new() { corpus = Path.Combine(folder, "corpus"), refreshed = new HashSet<string>() };
+        DispatcherTimer ticker = new(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(50) };
+        ticker.Tick += timing.OnTimerTick;
+        model.ScanStarted += timing.LogScanRequest;
+        model.ScanCompleted += timing.LogScanSummary;
+        model.PropertyChanged += stress.RecordPropertyChange;
+        ticker.Start();
+        int shot = 0;
+        async Task Capture(System.Windows.Window window, string name)
+        {
+            MoveOffScreen(window);
+            window.Show();
+            await CaptureAsync(window, Path.Combine(folder, $"{++shot:00}-{name}.png"));
+            window.Hide();
+        }
+        try
+        {
+            // Waits up to a minute for the engine, as a scan handed over at start does.
+            for (int attempt = 0; attempt < 240 && !model.Ready; attempt++)
+            {
+                await Task.Delay(250);
+            }
+            await Capture(shell.Panel, "panel");
+            foreach (string page in new[] { StringKeys.S(), StringKeys.BL(), StringKeys.Bl(), StringKeys.BM(), StringKeys.R() })
+            {
+                shell.Tool.NavigateTo(page);
+                await Capture(shell.Tool, "tool");
+            }
+            shell.SettingsView.LoadSettings();
+            await Capture(shell.SettingsView, "settings");
+            await Capture(new ZenlaLor.App.Views.AboutWindow(shell), "about");
+            foreach (string key in new[] { StringKeys.az(), StringKeys.BA(), StringKeys.Ba(), StringKeys.BB(), StringKeys.Bb() })
+            {
+                timing.gaps.Add(key + ": " + timing.BuildAnimationText(key));
+            }
+            if (CharacterLookup.A(model.ActiveCharacter) is { } pack)
+            {
+                stress.stage = new CharacterWindow(pack);
+                MoveOffScreen(stress.stage);
+                stress.stage.Show();
+                stress.ShowStatus();
+                await CaptureAsync(stress.stage, Path.Combine(folder, $"{++shot:00}-character.png"), 1000);
+                stress.stage.Close();
+            }
+
+            // The corpus is scanned as a folder the user picked, and the scan page captured after.
+            Directory.CreateDirectory(stress.corpus);
+            stress.WriteStressFiles();
+            TaskCompletionSource done = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            Action<ZenlaLor.Core.ScanSummary> finished = _ => done.TrySetResult();
+            model.ScanCompleted += finished;
+            if (model.TryStartScan(new ZenlaLor.Core.ScanRequest(stress.corpus, StringKeys.y(), null, StringKeys.Z(), null, 2, true, 128, false)))
+            {
+                await Task.WhenAny(done.Task, Task.Delay(TimeSpan.FromMinutes(5)));
+            }
+            model.ScanCompleted -= finished;
+            shell.Tool.NavigateTo(StringKeys.S());
+            await Capture(shell.Tool, "scan");
+
+            // The responder asks every request for a proxy login; the settings are put back after.
+            TcpResponder responder = new()
+            {
+                asking = new TcpListener(IPAddress.Loopback, 0),
+                askingStop = new CancellationTokenSource(),
+                answer = "HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray(),
+            };
+            responder.asking.Start();
+            Task serving = responder.RunResponder();
+            MainViewModel.SettingsSnapshot saved = model.CaptureSettings();
+            model.ProxyHost = IPAddress.Loopback.ToString();
+            model.ProxyPort = ((IPEndPoint)responder.asking.LocalEndpoint).Port.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            model.ProxyManual = true;
+            bool updated = await model.RunServiceOperationAsync(StringKeys.ab());
+            timing.gaps.Add("update through the proxy: " + updated + ", login needed: " + model.ProxyLoginNeeded + ", " + model.Notice);
+            model.ApplySettings(saved);
+            responder.askingStop.Cancel();
+            responder.asking.Stop();
+            await serving;
+        }
+        finally
+        {
+            ticker.Stop();
+            model.ScanStarted -= timing.LogScanRequest;
+            model.ScanCompleted -= timing.LogScanSummary;
+            model.PropertyChanged -= stress.RecordPropertyChange;
+        }
+        File.WriteAllLines(Path.Combine(folder, "smoke.txt"),
+        [
+            "ticks " + timing.ticks + ", longest gap " + timing.longest.ToString(StringKeys.bw()) + " ms, character sent away " + stress.sentAway,
+            .. timing.gaps,
+            "refreshed: " + string.Join(", ", stress.refreshed.Order()),
+        ]);
+        await shell.ShutdownAsync();
+    }
     /// <summary>
     /// Moves the window far off screen and keeps it from taking focus when shown.
     /// </summary>
