@@ -35,6 +35,57 @@ public class EngineTests
         done.TryTake(out ScanSummary? summary, TimeSpan.FromSeconds(30)) ? summary : throw new TimeoutException();
 
     [Fact]
+    public async Task FolderScanFindsKnownBadFilesOnlyAndServesTheSecondScanFromTheCache()
+    {
+        using var root = new TempFolder();
+        using var target = new TempFolder();
+        Install(root.Path);
+        File.WriteAllBytes(target.File("bad.exe"), Bad);
+        File.WriteAllText(target.File("clean.txt"), "clean");
+        File.WriteAllBytes(target.File("bad.jpg"), Bad);
+        Directory.CreateDirectory(target.File("sub/deeper"));
+        File.WriteAllText(target.File("sub/worm.txt"), "a WORM-MARK here");
+        File.WriteAllBytes(target.File("sub/deeper/bad.exe"), Bad);
+        await using var queue = new ScanQueue(new ServiceClient(), _ => true);
+        var done = Completions(queue);
+        List<WorkerMessage> messages = [];
+        queue.Message += message => { lock (messages) messages.Add(message); };
+        var request = new ScanRequest(target.Path, DataRoot: root.Path, Depth: 1);
+
+        Assert.True(queue.TryEnqueue(request));
+        ScanSummary first = Next(done);
+        Assert.True(queue.TryEnqueue(request));
+        ScanSummary second = Next(done);
+
+        Assert.Equal(new EngineInfo(7, 1, 1, 100, 200), first.Engine);
+        Assert.Equal((3L, 2L, 0L, 0L, 0L, 3L), (first.Examined, first.Detected, first.Skipped, first.Observations, first.CacheHits, first.CacheMisses));
+        Assert.Equal([("Test.Bad", target.File("bad.exe")), ("Test.Worm", target.File("sub/worm.txt"))],
+            first.Findings.Select(finding => (finding.Detail, finding.Path)).Order());
+        Assert.All(first.Findings, finding => Assert.Equal(StringKeys.ap(), finding.Kind));
+        Assert.Equal((3L, 2L, 3L, 0L), (second.Examined, second.Detected, second.CacheHits, second.CacheMisses));
+        lock (messages) Assert.Equal(4, messages.Count(message => message.Finding is not null));
+    }
+
+    [Fact]
+    public async Task CancellingTheRunningScanEndsInACancelledSummary()
+    {
+        using var root = new TempFolder();
+        using var target = new TempFolder();
+        Install(root.Path);
+        for (int index = 0; index < 5; index++) File.WriteAllText(target.File(index + ".txt"), "x");
+        await using var queue = new ScanQueue(new ServiceClient(), _ => true);
+        var done = Completions(queue);
+        queue.Message += message => { if (message.Progress is not null) queue.CancelCurrent(); };
+
+        Assert.True(queue.TryEnqueue(new ScanRequest(target.Path, DataRoot: root.Path)));
+        ScanSummary summary = Next(done);
+
+        Assert.True(summary.Cancelled);
+        Assert.Null(summary.Error);
+        Assert.Equal(1, summary.Examined);
+    }
+
+    [Fact]
     public void QuarantineIsolatesListsRestoresAndDeletes()
     {
         using var root = new TempFolder();
@@ -79,6 +130,39 @@ public class EngineTests
         Assert.Equal(settings, loaded.A());
         Assert.Equal(["new", "old"], loaded.a().Select(summary => summary.Id));
         Assert.Equal(finding, loaded.a().First().Findings.Single());
+    }
+
+    [Fact]
+    public async Task DuplicatesAreRefusedWhileQueuedOrRunningAndAFileThatCannotBeReadIsSkipped()
+    {
+        using var root = new TempFolder();
+        using var empty = new TempFolder();
+        using var target = new TempFolder();
+        Install(root.Path);
+        string gone = target.File("gone.exe");
+        File.WriteAllBytes(gone, Bad);
+        File.WriteAllBytes(empty.File("bad.exe"), Bad);
+        using var running = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        await using var queue = new ScanQueue(new ServiceClient(), _ => true);
+        var done = Completions(queue);
+        // The file vanishes between the walk and the read.
+        queue.Message += message => { if (message.Progress?.Current == gone) { running.Set(); release.Wait(); File.Delete(gone); } };
+        var request = new ScanRequest(target.Path, DataRoot: root.Path);
+        var unknown = new ScanRequest(empty.File("bad.exe"), DataRoot: empty.Path);
+
+        Assert.True(queue.TryEnqueue(request));
+        Assert.True(running.Wait(TimeSpan.FromSeconds(30)));
+        Assert.False(queue.TryEnqueue(request));
+        Assert.True(queue.TryEnqueue(unknown));
+        Assert.False(queue.TryEnqueue(unknown));
+        release.Set();
+        ScanSummary skipped = Next(done), withoutDatabase = Next(done);
+
+        Assert.Equal((0L, 1L, 0L), (skipped.Examined, skipped.Skipped, skipped.Detected));
+        Assert.Null(skipped.Error);
+        // With no database installed the engine reports zeros and still examines the file.
+        Assert.Equal((new EngineInfo(0, 0, 0, 0, 0), 1L, 0L), (withoutDatabase.Engine, withoutDatabase.Examined, withoutDatabase.Detected));
     }
 
     [Fact]
