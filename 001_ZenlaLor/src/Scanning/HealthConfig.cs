@@ -4,4 +4,4 @@ namespace ZenlaLor.Scanning;
 /// literals.
 /// </summary>
 public static class ScanOutcomes { public const string Quarantined = "Quarantined"; public const string Ignored = "Ignored"; }
-public static class FailureCodes { public const string Clock = "clock-wrong"; public const string Proxy = "proxy-login"; public const string Damaged = "engine-damaged"; }
+public static class FailureCodes { public static string Clock => AppData.StringKeys.HB(); public static string Proxy => AppData.StringKeys.Ha(); public const string Damaged = "engine-damaged"; }

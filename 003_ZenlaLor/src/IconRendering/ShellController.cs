@@ -817,7 +817,7 @@ public sealed class ShellController
         if (_notifyIcon == null || _trayIcons == null) return;
         string shield = _model.ShieldState;
         bool spin = _model.ServiceBusy
-            && _model.ServiceOperation is "Update" or "Import";
+            && (_model.ServiceOperation == StringKeys.ab() || _model.ServiceOperation == StringKeys.aC());
         System.Drawing.Icon[] frames = shield == StringKeys.ac()
             ? _trayIcons.Scan
             : spin ? _trayIcons.Update : Array.Empty<System.Drawing.Icon>();
