@@ -11,6 +11,8 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using App.Localization;
+using AppData;
+using ZenlaLor.Scanning;
 
 namespace App.Storage;
 
@@ -321,6 +323,90 @@ internal sealed class LicenseClient
         else if (procuraSelectionFallback && code == StringTable.StringAt91())
             product.QueryJson(StringTable.StringAt100(), StringTable.StringAt15(), StringTable.StringAt15());
         throw new LicenseRejectedException(code, diagnostic);
+    }
+
+    private string CredentialPath => Path.Combine(dataFolder, StringTable.StringAt24());
+
+    private string LicencePath => Path.Combine(dataFolder, StringTable.StringAt23());
+
+    /// <summary>The activation endpoint's fields: the service operation names the action.</summary>
+    private Dictionary<string, string> Fields(string action, Credentials credentials) => new Dictionary<string, string>
+    {
+        [StringTable.StringAt81()] = action,
+        [StringTable.StringAt82()] = NormalizeKey(credentials.Code),
+        [StringTable.StringAt83()] = credentials.Email,
+        [StringTable.StringAt84()] = product.Product.Device,
+        [StringTable.StringAt85()] = AppVersion
+    };
+
+    /// <summary>
+    /// Runs a server call and turns its failures into the codes the view model reads: a refusal
+    /// becomes the rejection prefix and the server's reason, a proxy asking for a login and a
+    /// certificate refused for the clock their failure codes.
+    /// </summary>
+    private async Task<T> Checked<T>(Func<Task<T>> call)
+    {
+        try { return await call(); }
+        catch (LicenseRejectedException rejected) { throw new InvalidOperationException(StringKeys.ep() + rejected.Message, rejected); }
+        catch (HttpRequestException error) when (error.StatusCode == HttpStatusCode.ProxyAuthenticationRequired) { throw new InvalidOperationException(FailureCodes.Proxy, error); }
+        catch (HttpRequestException error) when (LicenseTimeRejectedOffline(error)) { throw new InvalidOperationException(FailureCodes.Clock, error); }
+    }
+
+    private Credentials RequireCredentials() => ReadCredentials(CredentialPath) ?? throw new InvalidOperationException(StringKeys.ep());
+
+    private void DeleteLicence()
+    {
+        DeleteProtectedFile(LicencePath);
+        DeleteProtectedFile(CredentialPath);
+        DeleteStaleLicenseFiles(dataFolder);
+    }
+
+    /// <summary>
+    /// Activates the key for the email. The server's licence and the credentials are stored only
+    /// after it answers OK, so a refused key leaves the product as it was.
+    /// </summary>
+    public async Task ActivateAsync(string operation, string code, string email, CancellationToken token)
+    {
+        Credentials credentials = new Credentials(code, email);
+        byte[] licence = await Checked(() => DownloadAsync(Fields(operation, credentials), 65536, token));
+        if (JsonSerializer.Deserialize<Licence>(licence, EngineDatabase.Json) is null) throw new InvalidDataException();
+        ProtectedFile.WriteAtomic(LicencePath, ProtectedFile.Protect(licence));
+        ProtectedFile.WriteAtomic(CredentialPath, ProtectedFile.Protect(JsonSerializer.SerializeToUtf8Bytes(credentials)));
+        await SyncSignatureAsync(credentials, token);
+    }
+
+    /// <summary>The licensed engine package; the installed package's size stands for the progress total.</summary>
+    public Task<byte[]> DownloadEngineAsync(CancellationToken token)
+    {
+        Credentials credentials = RequireCredentials();
+        long expected = File.Exists(product.PackagePath) ? new FileInfo(product.PackagePath).Length : 0;
+        return Checked(() => DownloadAsync(Fields(StringKeys.ab(), credentials), ZenlaLor.Infrastructure.UpdatePackageLoader.MaxPackageBytes, token, expected));
+    }
+
+    /// <summary>Asks the server about the stored licence; a refused one is removed.</summary>
+    public async Task CheckAsync(CancellationToken token)
+    {
+        if (ReadCredentials(CredentialPath) is not { } credentials) return;
+        if (!await Checked(() => VerifyLicenseAsync(credentials, token))) DeleteLicence();
+    }
+
+    /// <summary>Frees this device's seat on the server, then removes the licence here.</summary>
+    public async Task ReleaseAsync(CancellationToken token)
+    {
+        if (ReadCredentials(CredentialPath) is { } credentials)
+            await Checked(() => DownloadAsync(Fields(StringKeys.bn(), credentials), 65536, token));
+        DeleteLicence();
+    }
+
+    /// <summary>
+    /// The hourly notice check: a licence the server rejects is removed; one it does not know
+    /// for this version is registered again. An unreachable server changes nothing.
+    /// </summary>
+    public async Task CheckNoticeAsync(CancellationToken token)
+    {
+        string state = await VerifyVersionAsync(CredentialPath, token);
+        if (state == StringTable.StringAt105()) DeleteLicence();
+        else if (state == StringTable.StringAt101() && ReadCredentials(CredentialPath) is { } credentials) await SyncSignatureAsync(credentials, token);
     }
 
     private sealed record Credentials(string Code, string Email);

@@ -59,10 +59,10 @@ public sealed partial class NativeEngine
         var engine = Database is { } db
             ? new EngineInfo(db.Sequence, (uint)db.Hashes.Count, (uint)db.Patterns.Count, db.Issued, db.Expires)
             : new EngineInfo(0, 0, 0, 0, 0);
-        Product = new ProductStatus(engine, false, 0, Device,
+        Product = WithLicence(new ProductStatus(engine, false, 0, Device,
             package is null ? string.Empty : Convert.ToHexString(SHA256.HashData(package)),
             package is not null && Database is null ? FailureCodes.Damaged : null,
-            Extensions: Database?.Extensions);
+            Extensions: Database?.Extensions));
     }
 
     /// <summary>This machine as the licence server knows it.</summary>
