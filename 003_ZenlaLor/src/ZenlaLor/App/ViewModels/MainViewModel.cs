@@ -2736,6 +2736,43 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Follows the drive watcher until shutdown: the attached drives become Volumes, and new ones
+    /// go through FlushPendingVolumes to the scan queue. While a service operation runs they are
+    /// held back; its end flushes them.
+    /// </summary>
+    private async Task WatchVolumes()
+    {
+        try
+        {
+            await foreach (var (attached, added) in scheduler.Changes.ReadAllAsync(stopping.Token))
+            {
+                Dispatch(() =>
+                {
+                    Volumes.Clear();
+                    foreach (var volume in attached)
+                    {
+                        Volumes.Add(volume);
+                    }
+
+                    foreach (var volume in added)
+                    {
+                        pendingAttachments[volume.Root] = volume;
+                    }
+
+                    OnPropertyChanged(nameof(UsbText));
+                    if (!ServiceBusy)
+                    {
+                        FlushPendingVolumes();
+                    }
+                });
+            }
+        }
+        catch (OperationCanceledException)
+        {
+        }
+    }
+
     public void RefreshScanScheduler()
     {
         scheduler.a();
