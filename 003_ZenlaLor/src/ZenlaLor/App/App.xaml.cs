@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Threading;
 using AppData;
 using IconRendering;
+using ZenlaLor.App.ViewModels;
 
 namespace ZenlaLor.App;
 
@@ -15,9 +16,10 @@ public partial class App : Application
 {
     private Mutex? _instanceMutex;
     private bool _restarting;            // Set while this process is coming down for a restart.
-    private const string ScanPrefix = "scan:";
+    private static readonly string ScanPrefix = StringKeys.f();
     private const string ShowEventName = @"Local\ZENLALOR-2027-Show";
     private const string OpenEventPrefix = "ZENLALOR-2027-Open-";
+    private const string SystemUpdateArgument = "--prepare-update";
     private IDisposable? _channel;
     private readonly Stopwatch _uptime = Stopwatch.StartNew();
     private readonly List<EventWaitHandle> _signals = new(); // Events the signal listeners wait on.
@@ -80,6 +82,72 @@ public partial class App : Application
         // Only critical entries are excluded, so any other accepted file, whatever it is, ends the
         // application.
         if (found != null) ReportConflictAndExit();
+    }
+
+    // The system updater's run ends with its exit code. Otherwise one instance runs per user: a
+    // second start hands its scan path or update file over the pipe, or raises the show signal,
+    // and ends; the first joins the helpers below and starts the shell.
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        string[] args = e.Args;
+        if (args.Contains(SystemUpdateArgument))
+        {
+            ShutdownWhenDone(RunSystemUpdateAsync());
+            return;
+        }
+
+        string? path = ParseScanPath(args);
+        string? update = path != null && path.EndsWith(StringKeys.p(), StringComparison.OrdinalIgnoreCase) ? path : null;
+        string? scan = update == null ? path : null;
+        string instance = OpenEventPrefix + Environment.UserName;
+        _instanceMutex = new Mutex(true, instance, out bool first);
+        if (!first)
+        {
+            if (path != null) SendToRunningInstance(instance, update ?? ScanPrefix + scan);
+            else if (EventWaitHandle.TryOpenExisting(ShowEventName, out EventWaitHandle? show))
+                using (show) show.Set();
+            _instanceMutex.Dispose();
+            _instanceMutex = null;
+            Shutdown();
+            return;
+        }
+
+        _channel = UpdateDownloader.StartIdleMonitor();
+        string? smokeFolder = ParseFolderArgument(args);
+        ShellController shell = new(new MainViewModel(smokeFolder == null), smokeFolder != null);
+        InstallCrashRecovery(shell, args);
+        ListenForSignal(ShowEventName, () => shell.ShowPanel(), false);
+        ListenOnPipe(instance, message =>
+        {
+            if (message.StartsWith(ScanPrefix, StringComparison.Ordinal)) _ = shell.ScanPathWhenReadyAsync(message[ScanPrefix.Length..]);
+            else _ = shell.ApplyUpdateFileAsync(message);
+        });
+        foreach (string pack in ProductCatalog.All.Select(entry => entry.Pack).OfType<string>().Distinct())
+            CheckForExistingInstance(pack);
+        string? page = args.Length > 0 && !args[0].StartsWith(StringKeys.P(), StringComparison.Ordinal) ? args[0] : null;
+        _ = StartShellAsync(shell, smokeFolder, args.Contains(StringKeys.n()), page, update, scan);
+    }
+
+    // The system updater: the newest installer staged in any profile is copied, verified, into the
+    // staging folder and run once the sessions are idle, while the auto-update policy allows it and
+    // this is the installed copy.
+    private static async Task<int> RunSystemUpdateAsync()
+    {
+        if (!UpdateDownloader.IsAutoUpdateEnabled() || !UpdateDownloader.IsInstalledAt(AppContext.BaseDirectory)) return 0;
+        Version running = typeof(App).Assembly.GetName().Version!;
+        UpdateManager.UpdateCandidate? candidate = null;
+        UpdateDownloader downloader = new(
+            _ => Task.Run(() => (true, (candidate = UpdateManager.FindNewestCandidate(DataPaths.Profiles, running))?.Notice)),
+            (_, target, _) => Task.Run<string?>(() => UpdateManager.CopyVerifiedInstaller(candidate!, target)),
+            UpdateDownloader.IsOtherSessionBusy,
+            UpdateDownloader.IsProcessRunning,
+            UpdateDownloader.GetOrRecordSeenTime,
+            (file, arguments) => Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false })?.Dispose(),
+            UpdateDownloader.AppendLog,
+            UpdateDownloader.GetStagingDirectory());
+        UpdateDownloader.AppendLog(await downloader.PrepareUpdateAsync(CancellationToken.None));
+        return 0;
     }
 
     // Registers for a system restart and relaunches the application on an unhandled exception.

@@ -119,6 +119,95 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     private UpdateInfo? newRelease;
     private string? browsedCharacter;
 
+    /// <summary>
+    /// Joins the services: the data root's store, the engine host, the drive watcher and the scan
+    /// queue on that engine. A request without a volume counts as always available; a drive's
+    /// request only while the watcher still sees that drive. Only an instance that watches drives
+    /// runs the startup scan.
+    /// </summary>
+    public MainViewModel(bool watchesVolumes = true)
+    {
+        this.watchesVolumes = watchesVolumes;
+        dispatcher = Dispatcher.CurrentDispatcher;
+        settings = new AppSettings();
+        status = detail = currentPath = notice = email = pendingNotice = string.Empty;
+        worker = new ServiceClient();
+        store = new DataStore(DataPaths.CreateDataDirectories());
+        scheduler = new ScanScheduler();
+        queue = new ScanQueue(worker, request => request.VolumeIdentity == null || scheduler.A(request));
+        queue.Started += request => Dispatch(() =>
+        {
+            CurrentRequest = request;
+            Findings.Clear();
+            Examined = Detected = Skipped = 0;
+            CurrentPath = request.Path;
+            SetBusy(true);
+            scanStarted?.Invoke(request);
+        });
+        queue.Message += message => Dispatch(() =>
+        {
+            if (message.Progress is { } progress)
+            {
+                Examined = progress.Examined;
+                Detected = progress.Detected;
+                Skipped = progress.Skipped;
+                CurrentPath = progress.Current;
+            }
+        });
+        queue.Completed += summary => Dispatch(() => HandleScanCompleted(summary));
+
+        animationLevels = [new(0, "SETTINGS:AnimationsNone"), new(1, "SETTINGS:AnimationsNormal"), new(2, "SETTINGS:AnimationsFew")];
+        sensitivityLevels = [new(1, "SETTINGS:SensitivityLow"), new(2, "SETTINGS:SensitivityNormal"), new(3, "SETTINGS:SensitivityHigh")];
+        threatActions = [new(0, "SETTINGS:ThreatAsk"), new(1, "SETTINGS:ThreatQuarantine")];
+        driveSizes = [8, 16, 32, 64, 128, 256, 512, 1024, 2048];
+        startupDelays = [1, 2, 5, 10, 15, 30, 60, 120];
+        updateIntervals = [1, 2, 4, 6, 12, 24, 48, 168];
+        hours = Enumerable.Range(0, 24).ToList();
+
+        bool CanScan() => Ready && !ServiceBusy;
+        bool QuarantineSelected() => CanService && (SelectedQuarantine != null || selectedQuarantines.Count > 0);
+        folderCommand = new(_ => pickRequested?.Invoke(true), CanScan);
+        fileCommand = new(_ => pickRequested?.Invoke(false), CanScan);
+        // Quick: the system's inventory, as the scheduled scan reads it. Full: that, then every
+        // ready fixed or removable drive.
+        quickCommand = new(_ => TryStartScan(new ScanRequest(store.Root, StringKeys.y(), null, StringKeys.gs(), null, 2, true, 128, false)), CanScan);
+        fullCommand = new(_ =>
+        {
+            TryStartScan(new ScanRequest(store.Root, StringKeys.y(), null, StringKeys.gs(), null, 2, true, 128, false));
+            foreach (var drive in DriveInfo.GetDrives().Where(d => d.IsReady && d.DriveType is DriveType.Fixed or DriveType.Removable))
+            {
+                TryStartScan(new ScanRequest(drive.RootDirectory.FullName, StringKeys.y(), null, StringKeys.Z(), null, 2, true, 128, false));
+            }
+        }, CanScan);
+        cancelCommand = new(_ => queue.CancelCurrent(), () => Busy);
+        scanVolumeCommand = new(volume =>
+        {
+            if (volume is UsbVolume usb)
+            {
+                TryStartScan(new ScanRequest(usb.Root, StringKeys.T(), usb.Identity, StringKeys.Z(), null, 2, true, 128, false));
+            }
+        }, CanScan);
+        exportCommand = new(_ => exportRequested?.Invoke(), () => History.Count > 0);
+        isolateCommand = new(_ => quarantineRequested?.Invoke(StringKeys.bC()), () => CanService && SelectedFinding != null);
+        restoreCommand = new(_ => quarantineRequested?.Invoke(StringKeys.bf()), QuarantineSelected);
+        deleteCommand = new(_ => quarantineRequested?.Invoke(StringKeys.bc()), QuarantineSelected);
+        refreshQuarantineCommand = new(_ => _ = ReloadQuarantineAsync());
+        updateCommand = new(_ => serviceRequested?.Invoke(StringKeys.ab()), () => CanService);
+        cancelServiceCommand = new(_ =>
+        {
+            activationCancel?.Cancel();
+            NotifyServiceOperation();
+        }, () => CanCancelService);
+        activateCommand = new(_ => serviceRequested?.Invoke(StringKeys.bS()), () => CanActivate);
+        importCommand = new(_ => serviceRequested?.Invoke(StringKeys.aC()), () => CanService);
+        exportUpdateCommand = new(_ => serviceRequested?.Invoke(StringKeys.bQ()), () => CanService && product is { Engine.Sequence: > 0 });
+        voiceTestCommand = new(_ => _ = TestVoiceAsync());
+        reportDetailsCommand = new(item => OpenReport2(item as ScanSummary ?? (item as ReportRow)?.Summary));
+
+        schedule = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = TimeSpan.FromMinutes(1) };
+        schedule.Tick += async (_, _) => await OnTimerTickAsync();
+    }
+
     public Localizer Strings => Localizer.Current;
 
     public IReadOnlyList<LanguageOption> Languages => Localizer.Languages;
