@@ -230,7 +230,7 @@ public class SecurityTests
     }
 
     [Fact]
-    public void SignedManifestListsEveryFileButItselfWithItsHash()
+    public void SignedManifestListsTheMatchingFilesInOrderWithTheirHashes()
     {
         using var folder = new TempFolder();
         // The search pattern is a hidden string (LiteralStrings.Cg()); files of that very name match it.
