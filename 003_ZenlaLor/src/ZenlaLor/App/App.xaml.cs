@@ -98,8 +98,9 @@ public partial class App : Application
         }
 
         string? path = ParseScanPath(args);
-        string? update = path != null && path.EndsWith(StringKeys.p(), StringComparison.OrdinalIgnoreCase) ? path : null;
-        string? scan = update == null ? path : null;
+        // The scan flag names a scan; a file found by its extension alone is an update package.
+        string? scan = args.Contains(StringKeys.o()) ? path : null;
+        string? update = scan == null ? path : null;
         string instance = OpenEventPrefix + Environment.UserName;
         _instanceMutex = new Mutex(true, instance, out bool first);
         if (!first)
