@@ -93,7 +93,7 @@ public partial class App : Application
         string[] args = e.Args;
         if (args.Contains(SystemUpdateArgument))
         {
-            ShutdownWhenDone(RunSystemUpdateAsync());
+            _ = RunSystemUpdateAsync().ContinueWith(ShutdownWhenDone, TaskScheduler.Default);
             return;
         }
 
