@@ -2826,8 +2826,9 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     }
 
     /// <summary>
-    /// Follows the drive watcher until shutdown: the attached drives become Volumes, and new ones
-    /// go through FlushPendingVolumes to the scan queue. While a service operation runs they are
+    /// Follows the drive watcher until shutdown: the running scan of a drive that left is cancelled,
+    /// the attached drives become Volumes, and new ones go through FlushPendingVolumes to the scan
+    /// queue. While a service operation runs they are
     /// held back; its end flushes them.
     /// </summary>
     private async Task WatchVolumes()
@@ -2836,6 +2837,8 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         {
             await foreach (var (attached, added) in scheduler.Changes.ReadAllAsync(stopping.Token))
             {
+                // A drive's scan ends once its drive is gone.
+                queue.CancelCurrentIfRejected();
                 Dispatch(() =>
                 {
                     Volumes.Clear();
