@@ -2828,8 +2828,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     /// <summary>
     /// Follows the drive watcher until shutdown: the running scan of a drive that left is cancelled,
     /// the attached drives become Volumes, and new ones go through FlushPendingVolumes to the scan
-    /// queue. While a service operation runs they are
-    /// held back; its end flushes them.
+    /// queue; while a service operation runs they are held back, and its end flushes them.
     /// </summary>
     private async Task WatchVolumes()
     {
