@@ -26,6 +26,15 @@ public static class DirectoryGuard
     {
         VerifyPath(path);
         if (Directory.Exists(path)) return;
+        Create(path, OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().User! : null);
+    }
+
+    /// <summary>
+    /// Creates the folder with full control for SYSTEM, Administrators and the given user alone,
+    /// inherited by everything below it (off Windows, a plain folder).
+    /// </summary>
+    internal static void Create(string path, IdentityReference? user)
+    {
         if (!OperatingSystem.IsWindows())
         {
             Directory.CreateDirectory(path);
@@ -33,8 +42,8 @@ public static class DirectoryGuard
         }
         DirectorySecurity security = new();
         security.SetAccessRuleProtection(true, false);
-        foreach (IdentityReference sid in new IdentityReference[] { WindowsIdentity.GetCurrent().User!,
-            new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null) })
+        foreach (IdentityReference sid in new IdentityReference?[] { user,
+            new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null) }.OfType<IdentityReference>())
             security.AddAccessRule(new(sid, FileSystemRights.FullControl,
                 InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
         new DirectoryInfo(path).Create(security);

@@ -1,6 +1,3 @@
-using System.Security.AccessControl;
-using System.Security.Principal;
-
 namespace App.Security;
 
 /// <summary>Keeps the system updater's staging tree out of other users' reach.</summary>
@@ -23,17 +20,7 @@ public static class UpdateService
     {
         if (!Directory.Exists(path))
         {
-            if (!OperatingSystem.IsWindows())
-            {
-                Directory.CreateDirectory(path);
-                return;
-            }
-            DirectorySecurity security = new();
-            security.SetAccessRuleProtection(true, false);
-            foreach (WellKnownSidType sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
-                security.AddAccessRule(new(new SecurityIdentifier(sid, null), FileSystemRights.FullControl,
-                    InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
-            new DirectoryInfo(path).Create(security);
+            DirectoryGuard.Create(path, null);
             return;
         }
         foreach (FileSystemInfo entry in new DirectoryInfo(path).EnumerateFileSystemInfos())
