@@ -173,7 +173,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         quickCommand = new(_ => TryStartScan(new ScanRequest(store.Root, StringKeys.y(), null, StringKeys.gs(), null, 2, true, 128, false)), CanScan);
         fullCommand = new(_ =>
         {
-            TryStartScan(new ScanRequest(store.Root, StringKeys.y(), null, StringKeys.gs(), null, 2, true, 128, false));
+            quickCommand.Execute(null);
             foreach (var drive in DriveInfo.GetDrives().Where(d => d.IsReady && d.DriveType is DriveType.Fixed or DriveType.Removable))
             {
                 TryStartScan(new ScanRequest(drive.RootDirectory.FullName, StringKeys.y(), null, StringKeys.Z(), null, 2, true, 128, false));
