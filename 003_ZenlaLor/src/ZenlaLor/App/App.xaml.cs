@@ -118,14 +118,14 @@ public partial class App : Application
         string? smokeFolder = ParseFolderArgument(args);
         ShellController shell = new(new MainViewModel(smokeFolder == null), smokeFolder != null);
         InstallCrashRecovery(shell, args);
-        ListenForSignal(ShowEventName, () => shell.ShowPanel(), false);
+        ListenForSignal(ShowEventName, shell.OnTrayActivated, false);
         ListenOnPipe(instance, message =>
         {
             if (message.StartsWith(ScanPrefix, StringComparison.Ordinal)) _ = shell.ScanPathWhenReadyAsync(message[ScanPrefix.Length..]);
             else _ = shell.ApplyUpdateFileAsync(message);
         });
-        foreach (string pack in ProductCatalog.All.Select(entry => entry.Pack).OfType<string>().Distinct())
-            CheckForExistingInstance(pack);
+        foreach (string id in ProductCatalog.All.Where(entry => entry.Pack != null).Select(entry => entry.Id).Distinct())
+            CheckForExistingInstance(id);
         string? page = args.Length > 0 && !args[0].StartsWith(StringKeys.P(), StringComparison.Ordinal) ? args[0] : null;
         _ = StartShellAsync(shell, smokeFolder, args.Contains(StringKeys.n()), page, update, scan);
     }
