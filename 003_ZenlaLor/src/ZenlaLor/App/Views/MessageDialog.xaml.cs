@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using AppData;
+using ZenlaLor.App.Localization;
 
 namespace ZenlaLor.App.Views;
 
@@ -24,8 +25,8 @@ public partial class MessageDialog : ChromeWindow {
         // "Ok" takes the warning button style, just as "Warn" does; only the badge and the glyph
         // differ.
         var (badge, glyph, primary) = tone switch {
-            _ when tone == StringKeys.DE() || tone == StringKeys.By() => ("Warn", "\uE7BA", "ButtonWarning"),
-            _ when tone == StringKeys.Bz() => ("Ok", "\uE8FB", "ButtonWarning"),
+            _ when tone == StringKeys.DE() || tone == StringKeys.By() => (Strings.Warn, "\uE7BA", "ButtonWarning"),
+            _ when tone == StringKeys.Bz() => (Strings.Ok, "\uE8FB", "ButtonWarning"),
             _ => ("BadgeDanger", "\uE730", "ButtonDanger")
         };
         var brush = (Brush)Application.Current.Resources[badge];

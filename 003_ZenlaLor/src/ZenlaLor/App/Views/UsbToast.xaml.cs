@@ -118,7 +118,7 @@ public partial class UsbToast : ChromeWindow
             ShowResult(Strings.Clean, Strings.Ok, loc[Strings.ClipboardReady]);
         }
 
-        DetailText.Text = loc.TranslateFormat(Strings.ItemsExaminedFormat, summary.Examined.ToString(AppData.StringKeys.FQ(), loc.Culture));
+        DetailText.Text = loc.TranslateFormat(Strings.ItemsExaminedFormat, summary.Examined.ToString("N0", loc.Culture));
         // The hide timer starts only for a visible, clean, finished result; threats and failures
         // stay on screen.
         if (IsVisible && count == 0 && !failed)
@@ -194,7 +194,7 @@ public partial class UsbToast : ChromeWindow
     private void UpdateCount()
     {
         Localizer loc = Localizer.Current;
-        DetailText.Text = loc[Strings.FilesPrefix] + Strings.CountSeparator + _shell.Model.Examined.ToString(AppData.StringKeys.FQ(), loc.Culture);
+        DetailText.Text = loc[Strings.FilesPrefix] + Strings.CountSeparator + _shell.Model.Examined.ToString("N0", loc.Culture);
     }
 
     private void OnCloseClick(object sender, RoutedEventArgs e)
