@@ -28,7 +28,7 @@ public sealed record EngineDatabase(ulong Sequence, long Issued, long Expires,
         byte[] key = PackageCrypto.DeriveMasterKey(package.AsSpan(8, 8));
         PackageCrypto.XorKeystream(key, package.AsSpan(8, 8), body, 0);
         CryptographicOperations.ZeroMemory(key);
-        try { return JsonSerializer.Deserialize<EngineDatabase>(body, Json); }
+        try { return JsonSerializer.Deserialize<EngineDatabase>(body, Json) is { Hashes: not null, Patterns: not null } database ? database : null; }
         catch (JsonException) { return null; }
     }
 }

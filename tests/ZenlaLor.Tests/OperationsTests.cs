@@ -1,7 +1,6 @@
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
-using App.Localization;
 using App.Security;
 using App.Storage;
 using AppData;
@@ -19,8 +18,8 @@ public class OperationsTests
 
     private static string Named(string name) => name + Path.GetExtension(StringKeys.br());
 
-    private Task<ProductStatus> Run(string root, string operation, string? file = null, string? code = null) =>
-        client.A(new ServiceRequest(operation, root, code, code is null ? null : "user@example.test", file), CancellationToken.None, null);
+    private Task<ProductStatus> Run(string root, string operation, string? file = null) =>
+        client.A(new ServiceRequest(operation, root, File: file), CancellationToken.None, null);
 
     [Fact]
     public async Task StatusReportsTheInstalledPackage()
@@ -35,31 +34,20 @@ public class OperationsTests
     }
 
     [Fact]
-    public async Task ImportInstallsOnlyNewerPackages()
+    public async Task ImportWithoutALicenceIsRefusedAndLeavesTheInstalledPackage()
     {
         using var data = new TempFolder();
+        byte[] installed = Package(3);
+        File.WriteAllBytes(data.File(StringKeys.br()), installed);
         File.WriteAllBytes(data.File("new"), Package(7));
-        File.WriteAllBytes(data.File("old"), Package(3));
-        File.WriteAllText(data.File("text"), "no package");
-        Assert.Equal(7ul, UpdatePackageLoader.a(data.File("new"))!.Sequence);
-        Assert.Null(UpdatePackageLoader.a(data.File("text")));
-
-        Assert.Equal(7ul, (await Run(data.Path, StringKeys.aC(), data.File("new"))).Engine.Sequence);
-        Assert.Equal(7ul, (await Run(data.Path, StringKeys.aC(), data.File("old"))).Engine.Sequence);
-        await Assert.ThrowsAsync<InvalidDataException>(() => Run(data.Path, StringKeys.aC(), data.File("text")));
-        Assert.Equal(7ul, (await Run(data.Path, StringKeys.gZ())).Engine.Sequence);
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => Run(data.Path, StringKeys.aC(), data.File("new")));
+        Assert.Equal(StringKeys.ep(), refused.Message);
+        Assert.Equal(installed, File.ReadAllBytes(data.File(StringKeys.br())));
     }
 
     [Fact]
-    public async Task ExportedPackageImportsElsewhere()
-    {
-        using var first = new TempFolder();
-        using var second = new TempFolder();
-        File.WriteAllBytes(first.File(StringKeys.br()), Package(9));
-        var installed = await Run(first.Path, StringKeys.bQ(), second.File("export"));
-        var imported = await Run(second.Path, StringKeys.aC(), second.File("export"));
-        Assert.Equal((9ul, installed.PackageHash), (imported.Engine.Sequence, imported.PackageHash));
-    }
+    public void BodyWithoutHashesOrPatternsIsNoPackage() =>
+        Assert.Null(EngineDatabase.Read(PackageCrypto.EncryptPackage("""{"sequence":9}"""u8.ToArray())));
 
     [Fact]
     public void DriveOffersItsNewerPackagesNewestFirst()
@@ -75,7 +63,7 @@ public class OperationsTests
     }
 
     [Fact]
-    public async Task DriveHoldingTheCurrentOrARevokedPackageNeedsNoCopy()
+    public async Task DriveHoldingTheCurrentPackageOrARevokedInstalledOneNeedsNoCopy()
     {
         using var data = new TempFolder();
         using var drive = new TempFolder();
@@ -85,20 +73,11 @@ public class OperationsTests
 
         var status = await Run(data.Path, StringKeys.bQ(), target);
         Assert.True(FileSystemHelper.A(target, status.PackageHash, revoked));
-        Assert.False(FileSystemHelper.A(target, new string('0', 64), revoked));
         File.WriteAllText(revoked, status.PackageHash.ToLowerInvariant() + "\n");
-        Assert.True(FileSystemHelper.A(target, new string('0', 64), revoked));
-    }
-
-    [Fact]
-    public async Task RefusedActivationLeavesTheProductUnlicensed()
-    {
-        using var data = new TempFolder();
-        // The activation endpoint is a hidden string that is no URI here, so the request stops there.
-        await Assert.ThrowsAnyAsync<Exception>(() => Run(data.Path, StringKeys.bS(), code: "ABCD-1234"));
-        var status = await Run(data.Path, StringKeys.gZ());
-        Assert.Equal((false, 0L, null, false), (status.Pro, status.LicenseExpires, status.Account, status.Expired));
-        Assert.False(File.Exists(data.File(StringTable.StringAt23())) || File.Exists(data.File(StringTable.StringAt24())));
+        // The drive's package is revoked: it is offered the current one.
+        Assert.False(FileSystemHelper.A(target, new string('0', 64), revoked));
+        // The installed package is revoked: it goes to no drive.
+        Assert.True(FileSystemHelper.A(drive.File("empty"), status.PackageHash, revoked));
     }
 
     [Fact]

@@ -48,14 +48,14 @@ public static class FileSystemHelper
             .ToList();
 
     /// <summary>
-    /// True when <paramref name="target"/> already holds the package with <paramref name="packageHash"/>
-    /// or one whose hash is listed (one a line) in <paramref name="revokedPath"/>: then no copy is made.
+    /// True when the package with <paramref name="packageHash"/> is listed (one hash a line) in
+    /// <paramref name="revokedPath"/> or <paramref name="target"/> already holds it: then no copy is made.
     /// </summary>
     public static bool A(string target, string? packageHash, string revokedPath)
     {
+        if (File.Exists(revokedPath) && File.ReadLines(revokedPath).Any(line => string.Equals(line.Trim(), packageHash, StringComparison.OrdinalIgnoreCase))) return true;
         if (!File.Exists(target)) return false;
         string hash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(target)));
-        return string.Equals(hash, packageHash, StringComparison.OrdinalIgnoreCase)
-            || File.Exists(revokedPath) && File.ReadLines(revokedPath).Any(line => string.Equals(line.Trim(), hash, StringComparison.OrdinalIgnoreCase));
+        return string.Equals(hash, packageHash, StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -25,7 +25,7 @@ public sealed partial class ServiceClient
         var engine = new NativeEngine(request.DataRoot);
         string operation = request.Operation;
         if (operation == StringKeys.aC())
-            Install(engine, File.ReadAllBytes(request.File!));
+            Install(engine, engine.Product.Pro ? File.ReadAllBytes(request.File!) : throw new InvalidOperationException(StringKeys.ep()));
         else if (operation == StringKeys.bQ())
             File.Copy(engine.PackagePath, request.File!, true);
         else if (operation != StringKeys.gZ())
