@@ -133,6 +133,16 @@ public class EngineTests
     }
 
     [Fact]
+    public void ExportedHistoryReadsBackWithItsFindings()
+    {
+        var summary = new ScanSummary("id", "x", "Manual", DateTimeOffset.Now, 1, 1, 1, 0, false, null,
+            new EngineInfo(7, 1, 1, 100, 200), [new Finding("x.exe", StringKeys.ap(), "Test.Bad", Sha(Bad), 100)], 0);
+        var loaded = JsonSerializer.Deserialize<ScanSummary>(ScanReportFormatter.ToJson(summary))!;
+        Assert.Equal(summary.Findings, loaded.Findings);
+        Assert.Equal(summary with { Findings = loaded.Findings }, loaded);
+    }
+
+    [Fact]
     public async Task DuplicatesAreRefusedWhileQueuedOrRunningAndAFileThatCannotBeReadIsSkipped()
     {
         using var root = new TempFolder();

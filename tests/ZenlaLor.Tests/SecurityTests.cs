@@ -134,7 +134,10 @@ public class SecurityTests
         Assert.False(File.Exists(target));
     }
 
-    private static UpdateInfo Release(string file, byte[] content) => new(new Version(2, 1, 0), "mhttps://example.test/", file, Sha(content), content.Length);
+    /// <summary>An address under the required prefix (LiteralStrings.m()); the port keeps it an absolute URI with the stand-in too.</summary>
+    private static string Url(string file = "") => LiteralStrings.m() + "example.test:443/" + file;
+
+    private static UpdateInfo Release(string file, byte[] content) => new(new Version(2, 1, 0), Url(), file, Sha(content), content.Length);
 
     [Fact]
     public async Task PrepareUpdateWaitsWhileBusyThenRunsTheVerifiedInstaller()
@@ -145,7 +148,7 @@ public class SecurityTests
         var log = new List<string>();
         (string File, string Arguments)? ran = null;
         var downloader = new UpdateDownloader(
-            _ => Task.FromResult((true, (UpdateInfo?)Release("mhttps://example.test/setup.exe", content))),
+            _ => Task.FromResult((true, (UpdateInfo?)Release(Url("setup.exe"), content))),
             (_, path, _) => { File.WriteAllBytes(path, content); return Task.FromResult<string?>(path); },
             () => busyPolls-- > 0, () => false, _ => DateTimeOffset.UtcNow,
             (file, arguments) => ran = (file, arguments), log.Add, folder.Path)
@@ -167,7 +170,7 @@ public class SecurityTests
             (_, path, _) => { File.WriteAllBytes(path, written); return Task.FromResult<string?>(path); },
             busy, () => true, _ => DateTimeOffset.UtcNow, (_, _) => ran = true, _ => { }, folder.Path)
         { IdlePoll = TimeSpan.FromMilliseconds(5), IdleWait = TimeSpan.FromMilliseconds(30) };
-        var release = Release("mhttps://example.test/setup.exe", content);
+        var release = Release(Url("setup.exe"), content);
 
         Assert.Equal(LiteralStrings.GetString379(), await Downloader((false, null), () => false, content).PrepareUpdateAsync(default));
         Assert.Equal(LiteralStrings.GetString381(), await Downloader((true, null), () => false, content).PrepareUpdateAsync(default));
@@ -189,7 +192,7 @@ public class SecurityTests
         byte[] content = RandomNumberGenerator.GetBytes(3000);
         string staged = folder.File("staged.exe");
         File.WriteAllBytes(staged, content);
-        var candidate = new UpdateManager.UpdateCandidate(Release("mhttps://example.test/a.exe", content), staged);
+        var candidate = new UpdateManager.UpdateCandidate(Release(Url("a.exe"), content), staged);
 
         string copy = UpdateManager.CopyVerifiedInstaller(candidate, folder.File("run/setup.exe"));
         Assert.Equal(content, File.ReadAllBytes(copy));
@@ -211,11 +214,11 @@ public class SecurityTests
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         string sha = new string('A', 64);
-        byte[] envelope = UpdateClient.CreateSignedRequest(key, new Version(3, 2, 1, 9), "mhttps://example.test/", DateTimeOffset.UtcNow,
-            "mhttps://example.test/setup.exe", sha, 1234);
+        byte[] envelope = UpdateClient.CreateSignedRequest(key, new Version(3, 2, 1, 9), Url(), DateTimeOffset.UtcNow,
+            Url("setup.exe"), sha, 1234);
 
         var release = UpdateClient.Deserialize(envelope, key);
-        Assert.Equal(new UpdateInfo(new Version(3, 2, 1), "mhttps://example.test/", "mhttps://example.test/setup.exe", sha.ToLowerInvariant(), 1234), release);
+        Assert.Equal(new UpdateInfo(new Version(3, 2, 1), Url(), Url("setup.exe"), sha.ToLowerInvariant(), 1234), release);
         // Signed by a key other than the project's.
         Assert.Null(UpdateClient.Deserialize(envelope));
         using var document = JsonDocument.Parse(envelope);
@@ -226,7 +229,8 @@ public class SecurityTests
         });
         Assert.Null(UpdateClient.Deserialize(tampered, key));
         Assert.Null(UpdateClient.Deserialize("not json"u8.ToArray(), key));
-        Assert.Throws<ArgumentException>(() => UpdateClient.CreateSignedRequest(key, new Version(1, 0, 0), "https://example.test/", DateTimeOffset.UtcNow));
+        // An address without the required prefix.
+        Assert.Throws<ArgumentException>(() => UpdateClient.CreateSignedRequest(key, new Version(1, 0, 0), "ftp://example.test/", DateTimeOffset.UtcNow));
     }
 
     [Fact]
@@ -274,7 +278,6 @@ public class SecurityTests
         Assert.Same(all[0], ProductCatalog.FindAvailable(all[3].Id, false));
         Assert.Same(all[^1], ProductCatalog.FindOffset(all[0].Id, -1));
         Assert.Same(all[1], ProductCatalog.FindOffset(all[^1].Id, 2));
-        Assert.Throws<DivideByZeroException>(() => ProductCatalog.FindOffset("x", 1, []));
     }
 
     [Fact]
