@@ -467,10 +467,10 @@ public sealed class ShellController
             }
         }
 
-    public void QuarantineFindings(IReadOnlyList<Finding> findings)
+    public async void QuarantineFindings(IReadOnlyList<Finding> findings)
         {
         foreach (Finding finding in findings)
-            _model.ResolveThreat(finding);
+            if (!await _model.QuarantineThreatAsync(finding).ConfigureAwait(true)) break;
         RefreshTray();
         }
 

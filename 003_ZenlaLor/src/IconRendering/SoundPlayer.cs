@@ -22,9 +22,9 @@ internal sealed class SoundPlayer:IDisposable
  }
  public void PlayCueSounds(IEnumerable<Cue>cues)
  {
-  // With volume at zero nothing is loaded; otherwise this only preloads players and plays nothing.
+  // With volume at zero nothing is loaded; otherwise each distinct sound plays once at its cue's level.
   if(Volume<=0)return;
-  foreach(var name in cues.Select(cue=>cue.Sound).Distinct().ToList())GetPlayer(name);
+  foreach(var cue in cues.DistinctBy(cue=>cue.Sound).ToList())PlayClip(cue.Sound,Volume*cue.Volume);
  }
  public void PlayScaled(string sound,double scale)
  {
@@ -42,8 +42,8 @@ internal sealed class SoundPlayer:IDisposable
  private MediaPlayer?GetPlayer(string name)
  {
   if(players.TryGetValue(name,out var player))return player;var path=Path.Combine(folder,name+AppData.StringKeys.Bd());
-  // A failed media load replaces the cache entry with null after the fact.
-  if(File.Exists(path))try{player=new MediaPlayer();player.MediaOpened+=(_,_)=>Opened++;player.MediaEnded+=(_,_)=>Ended++;player.MediaFailed+=(_,_)=>players[name]=null;player.Open(new Uri(path));}catch(Exception ex)when(ex is InvalidOperationException or NotSupportedException or UriFormatException or System.Runtime.InteropServices.COMException){player=null;}
+  // A failed media load closes the player and replaces the cache entry with null after the fact.
+  if(File.Exists(path))try{player=new MediaPlayer();player.MediaOpened+=(_,_)=>Opened++;player.MediaEnded+=(_,_)=>Ended++;player.MediaFailed+=(sender,_)=>{players[name]=null;((MediaPlayer)sender!).Close();};player.Open(new Uri(path));}catch(Exception ex)when(ex is InvalidOperationException or NotSupportedException or UriFormatException or System.Runtime.InteropServices.COMException){player=null;}
   players[name]=player;return player;
  }
  public void Dispose(){foreach(var player in players.Values)player?.Close();players.Clear();}

@@ -272,6 +272,10 @@ internal static class WindowTools
                         }
                         await stream.WriteAsync(answer, askingStop.Token);
                     }
+                    catch (IOException)
+                    {
+                        // A client that resets or drops its connection ends only its own exchange.
+                    }
                     finally
                     {
                         ((IDisposable)client)?.Dispose();

@@ -253,6 +253,7 @@ public partial class MainWindow : ChromeWindow
     
     void MenuHelp_Click(object _, RoutedEventArgs __)
     {
+        CloseMenu();
         shell.Navigate(StringKeys.BL());
     }
     

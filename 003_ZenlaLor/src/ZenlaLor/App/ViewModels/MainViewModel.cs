@@ -2319,12 +2319,14 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     }
 
     /// <summary>
-    /// Captures the selection before the pool work starts, so later UI changes cannot redirect the
-    /// action. Quarantining needs SelectedFinding, while restore and delete need
+    /// Captures the selection before any wait for a running operation, so later UI changes cannot
+    /// redirect the action. Quarantining needs SelectedFinding, while restore and delete need
     /// SelectedQuarantine.
     /// </summary>
     public async Task<bool> RunQuarantineActionAsync(string action, string? destination = null)
     {
+        var finding = SelectedFinding;
+        var item = SelectedQuarantine;
         if (ServiceBusy)
         {
             await WaitForServiceAsync();
@@ -2336,8 +2338,6 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             return false;
         }
 
-        var finding = SelectedFinding;
-        var item = SelectedQuarantine;
         ServiceBusy = true;
         try
         {

@@ -19,6 +19,7 @@ public partial class UsbToast : ChromeWindow
     private readonly ShellController _shell;
     private bool _isScanning;
     private string? _scanId;
+    private bool _hidePaused;
 
     public UsbToast(ShellController shell)
     {
@@ -38,8 +39,9 @@ public partial class UsbToast : ChromeWindow
             if (!_shell.Exiting) { e.Cancel = true; Hide(); }
         };
         // While the pointer rests on the toast the auto-hide is paused, so a
-        // result the user is about to read never vanishes mid-sentence.
-        MouseEnter += (_, _) => _hideTimer.Stop();
+        // result the user is about to read never vanishes mid-sentence; leaving resumes it.
+        MouseEnter += (_, _) => { _hidePaused = _hideTimer.IsEnabled; _hideTimer.Stop(); };
+        MouseLeave += (_, _) => { if (_hidePaused && IsVisible && !_isScanning) _hideTimer.Start(); _hidePaused = false; };
     }
 
     public bool Running
@@ -69,6 +71,7 @@ public partial class UsbToast : ChromeWindow
     public void ShowScanning(ScanRequest request, string fileName, bool reveal = true)
     {
         _isScanning = true;
+        _hidePaused = false;
         _hideTimer.Stop();
         TitleText.Text = Strings.ToastScan;
         TitleText.Foreground = (Brush)FindResource(ThemeManager.DangerText);
