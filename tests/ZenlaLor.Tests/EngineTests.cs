@@ -86,6 +86,22 @@ public class EngineTests
     }
 
     [Fact]
+    public async Task SystemScanReportsEachSourceItCannotReadAsAnInventoryFinding()
+    {
+        using var root = new TempFolder();
+        await using var queue = new ScanQueue(new ServiceClient(), _ => true);
+        var done = Completions(queue);
+
+        // Here no Windows source can be read, so each one is reported.
+        Assert.True(queue.TryEnqueue(new ScanRequest(root.Path, StringKeys.y(), null, StringKeys.gs(), root.Path)));
+        ScanSummary summary = Next(done);
+
+        Assert.NotEmpty(summary.Findings);
+        Assert.All(summary.Findings, finding => Assert.Equal(("system-inventory", true),
+            (finding.Kind, finding.Detail.StartsWith(AnalysisErrors.PersistenceEnumerationFailed + ": "))));
+    }
+
+    [Fact]
     public void QuarantineIsolatesListsRestoresAndDeletes()
     {
         using var root = new TempFolder();

@@ -182,6 +182,10 @@ public class SecurityTests
             (_, path, _) => { File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(2000)); return Task.FromResult<string?>(path); },
             () => false, () => true, _ => DateTimeOffset.UtcNow.AddDays(-3), (_, _) => ran = true, _ => { }, folder.Path);
         Assert.Equal(LiteralStrings.GetString388(), await forced.PrepareUpdateAsync(default));
+        // A download that hands back no file fails the same way.
+        var lost = new UpdateDownloader(_ => Task.FromResult((true, (UpdateInfo?)release)), (_, _, _) => Task.FromResult<string?>(null),
+            () => false, () => false, _ => DateTimeOffset.UtcNow, (_, _) => ran = true, _ => { }, folder.Path);
+        Assert.Equal(LiteralStrings.GetString388(), await lost.PrepareUpdateAsync(default));
         Assert.False(ran);
     }
 

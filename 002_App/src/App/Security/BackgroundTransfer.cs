@@ -237,11 +237,11 @@ public static class BackgroundTransfer
         void GetError(out ITransferError error);
 
         void JobSlot10();
-        void JobSlot11();
-        void JobSlot12();
 
         void SetDisplayName([MarshalAs(UnmanagedType.LPWStr)] string name);
 
+        void JobSlot11();
+        void JobSlot12();
         void JobSlot13();
 
         void SetPriority(int priority);

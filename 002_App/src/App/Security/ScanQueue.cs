@@ -130,7 +130,7 @@ public sealed partial class ScanQueue : IAsyncDisposable
                         0L,
                         0L,
                         0L,
-                        queueCancellation.IsCancellationRequested,
+                        currentCancellation!.IsCancellationRequested,
                         exception.Message,
                         null,
                         new List<Finding>(),

@@ -141,7 +141,7 @@ public sealed class UpdateDownloader
         {
             try
             {
-                File.Delete(file!);
+                if (file is not null) File.Delete(file);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {

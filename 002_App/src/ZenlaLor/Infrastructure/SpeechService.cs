@@ -89,7 +89,7 @@ public sealed class SpeechService : IDisposable
 
                         // A voice is still listed when its language cannot be read; only its
                         // language is empty.
-                        list.Add(new LocalizedItem((string)token.GetId,
+                        list.Add(new LocalizedItem((string)token.Id,
                             (string)token.GetDescription(), language));
                     }
                     finally
@@ -161,7 +161,7 @@ public sealed class SpeechService : IDisposable
                         dynamic candidate = tokens.Item(i);
                         try
                         {
-                            if ((string)candidate.GetId == id)
+                            if ((string)candidate.Id == id)
                             {
                                 voice.Voice = candidate;
                                 break;

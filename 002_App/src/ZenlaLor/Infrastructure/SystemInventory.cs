@@ -74,7 +74,7 @@ public static partial class SystemInventory
                     emit(resolved_value);
             }
         }
-        void ReportError(string context, Exception ex) => report(new(context, AnalysisErrors.PersistenceEnumerationFailed, ex.Message, null, 0, null));
+        void ReportError(string context, Exception ex) => report(new(context, "system-inventory", AnalysisErrors.PersistenceEnumerationFailed + ": " + ex.Message, null, 0, null));
         void WalkFolder(dynamic folder, int depth)
         {
             try
@@ -269,7 +269,7 @@ public static partial class SystemInventory
                     }
                     visit(row);
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException) { report("Win32_" + "Process", ex); }
+                catch (Exception ex) when (ex is not OperationCanceledException) { report(query, ex); }
                 finally { Release(properties); Release(item); }
             }
         }
