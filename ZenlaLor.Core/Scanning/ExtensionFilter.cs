@@ -23,18 +23,18 @@ public static class ExtensionFilter
     /// Level 3 or higher returns null, which means every file is scanned; below that a non-empty
     /// list replaces the defaults entirely.
     /// </summary>
-    public static HashSet<string>? BuildFilter(int Level, IReadOnlyList<string>? fromBase) =>
-        Level < 3 ? new(fromBase is { Count: > 0 } ? fromBase : Defaults, StringComparer.OrdinalIgnoreCase) : null;
+    public static HashSet<string>? BuildFilter(int level, IReadOnlyList<string>? extensions) =>
+        level < 3 ? new(extensions is { Count: > 0 } ? extensions : Defaults, StringComparer.OrdinalIgnoreCase) : null;
 
-    public static bool IsFiltered(HashSet<string>? filter, string File)
+    public static bool IsFiltered(HashSet<string>? filter, string file)
     {
         if (filter is null) return true;
-        string Name = Path.GetFileName(File);
+        string name = Path.GetFileName(file);
         // The engine's own JSON file is always scanned, whatever the extension filter holds.
-        if (Name.Equals(".zenlalor-engine.json", StringComparison.OrdinalIgnoreCase)) return true;
-        string Extension = Path.GetExtension(Name);
+        if (name.Equals(".zenlalor-engine.json", StringComparison.OrdinalIgnoreCase)) return true;
+        string extension = Path.GetExtension(name);
         // A bare trailing dot or no extension never matches, since the dot is stripped before
         // lookup.
-        return Extension.Length > 1 && filter.Contains(Extension[1..]);
+        return extension.Length > 1 && filter.Contains(extension[1..]);
     }
 }
