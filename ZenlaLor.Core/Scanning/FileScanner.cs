@@ -25,8 +25,7 @@ public static class FileScanner
             else if (pe.Status == StringPool.GetString129() || pe.Status == StringPool.GetString127()) Add(StringPool.GetString130() + pe.Family + StringPool.GetString131() + string.Join(StringPool.GetString132(), pe.Reasons), pe.Status == StringPool.GetString129(), pe.Score);
         }
         if (deep && (ext == StringPool.GetString120() || ext == StringPool.GetString123() || ext == StringPool.GetString133())) {
-            var attrs = attributes;
-            if ((attrs & FileAttributes.Hidden) != 0) Add(StringPool.GetString134(), false, 0);
+            if ((attributes & FileAttributes.Hidden) != 0) Add(StringPool.GetString134(), false, 0);
             if (new[] { StringPool.GetString135(), StringPool.GetString136(), StringPool.GetString137(), StringPool.GetString138(), StringPool.GetString139(), StringPool.GetString140(), StringPool.GetString141(), StringPool.GetString142(), StringPool.GetString143(), StringPool.GetString144() }.Any(name.EndsWith)) Add(StringPool.GetString145(), false, 0);
             // The name[..^4] slice assumes the matched suffix is four characters long. It flags
             // ten or more trailing spaces before the extension, on files under 512,000 bytes.
@@ -84,7 +83,7 @@ public static class FileScanner
         // This is Shannon entropy in bits per byte, ranging from 0 to 8. An empty span leaves
         // every count at zero and returns 0. The 7.55 cut-off used elsewhere is close to random
         // data.
-        double h = 0; foreach (var c in counts) if (c > 0) { double p = (double)c / bytes.Length; h -= p * Math.Log2(p); } return h;
+        double entropy = 0; foreach (var c in counts) if (c > 0) { double p = (double)c / bytes.Length; entropy -= p * Math.Log2(p); } return entropy;
     }
     /// <summary>
     /// A BOM selects UTF-16 LE, UTF-16 BE or UTF-8 and is stripped. Without a BOM, Latin-1 maps
@@ -112,22 +111,22 @@ public static class FileScanner
         // Reads the e_lfanew field at offset 0x3c. It must leave 256 bytes after it so the PE
         // signature and file header reads stay in bounds. The earlier 4096-byte minimum ensures
         // offset 0x3c exists.
-        uint e = U(0x3c); if (e < 64 || e > bytes.Length - 256) return Result(StringPool.GetString208(), StringPool.GetString207(), 0);
-        int ntHeader = (int)e; if (!span.Slice(ntHeader, 4).SequenceEqual("PE\0\0"u8)) return Result(StringPool.GetString208(), StringPool.GetString207(), 0);
-        var sections = U16(ntHeader + 6); var optSize = U16(ntHeader + 20); int optional = ntHeader + 24;
+        uint lfanew = ReadUInt32(0x3c); if (lfanew < 64 || lfanew > bytes.Length - 256) return Result(StringPool.GetString208(), StringPool.GetString207(), 0);
+        int ntHeader = (int)lfanew; if (!span.Slice(ntHeader, 4).SequenceEqual("PE\0\0"u8)) return Result(StringPool.GetString208(), StringPool.GetString207(), 0);
+        var sections = ReadUInt16(ntHeader + 6); var optSize = ReadUInt16(ntHeader + 20); int optional = ntHeader + 24;
         // Bounds the section table before the loop. With 96 sections of 40 bytes each, the table
         // spans at most 3840 bytes. Every header read in the loop therefore lands inside the
         // buffer, but the raw data ranges are checked separately through rangeOk.
         if (sections > 96 || sections == 0 || optSize < 96 || optional + optSize + sections*40 > bytes.Length) return Result(StringPool.GetString208(), StringPool.GetString207(), 0);
-        var magic = U16(optional); if (magic is not (0x10b or 0x20b)) return Result(StringPool.GetString208(), StringPool.GetString207(), 0);
-        var ep = U(optional + 16);
+        var magic = ReadUInt16(optional); if (magic is not (0x10b or 0x20b)) return Result(StringPool.GetString208(), StringPool.GetString207(), 0);
+        var ep = ReadUInt32(optional + 16);
         var overlap = false; bool hasExecSection=false,packerMarker=false,overlapCode=false,pointerAnomaly=false,epInside=false,entropySampled=false,highEntropyExec=false;
         int writeExec = 0;
         long maxEndRaw=0; string? firstGeneric=null;
         for (int i=0;i<sections;i++)
         {
-            int s = optional + optSize + i*40; var name = Encoding.ASCII.GetString(bytes, s, 8).TrimEnd('\0').ToLowerInvariant();
-            uint vs=U(s+8),va=U(s+12),sizeRaw=U(s+16),ptrRaw=U(s+20),chars=U(s+36);
+            int header = optional + optSize + i*40; var name = Encoding.ASCII.GetString(bytes, header, 8).TrimEnd('\0').ToLowerInvariant();
+            uint vs=ReadUInt32(header+8),va=ReadUInt32(header+12),sizeRaw=ReadUInt32(header+16),ptrRaw=ReadUInt32(header+20),chars=ReadUInt32(header+36);
             long end = (long)ptrRaw + sizeRaw; maxEndRaw=Math.Max(maxEndRaw,end);
             bool rangeOk = ptrRaw>0 && sizeRaw>0 && end <= bytes.Length;
             firstGeneric ??= new[]{ StringPool.GetString209(), StringPool.GetString210(), StringPool.GetString211(), StringPool.GetString212(), StringPool.GetString213() }.FirstOrDefault(name.Contains);
@@ -185,8 +184,8 @@ public static class FileScanner
         // the signals seen so far.
         ScanResult Result(string status, string family = "", int minScore = 0) => new(status, Math.Max(Math.Clamp(score, 0, 100), minScore), family, reasons);
         void Signal(int points, string reason) { score += points; reasons.Add(reason); }
-        uint U(int pos) => BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(pos, 4));
-        ushort U16(int pos) => BinaryPrimitives.ReadUInt16LittleEndian(bytes.AsSpan(pos, 2));
+        uint ReadUInt32(int pos) => BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(pos, 4));
+        ushort ReadUInt16(int pos) => BinaryPrimitives.ReadUInt16LittleEndian(bytes.AsSpan(pos, 2));
     }
 
     public sealed record ScanResult(string Status, int Score, string Family, List<string> Reasons);
