@@ -678,7 +678,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
                 return null;
             }
 
-            var installer = Path.Combine(UpdateManager.GetNoticePath(store.Root), UpdateFiles.GetVersionFolder(notice.Version));
+            var installer = Path.Combine(UpdateManager.GetNoticePath(store.Root), UpdateFiles.GetInstallerFileName(notice.Version));
             var staging = UpdateManager.DownloadAndVerifyAsync(store.Root, Client(), notice, signed, cancel.Token);
             // UpdateManager reports no progress, so the percentage is read from the partial
             // download beside the installer.
@@ -694,7 +694,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
             await staging;
             return await Task.Run(() => UpdateManager.CopyVerifiedInstaller(new UpdateManager.UpdateCandidate(notice, installer),
-                Path.Combine(UpdateFiles.Folder, UpdateFiles.GetVersionFolder(notice.Version))));
+                Path.Combine(UpdateFiles.Folder, UpdateFiles.GetInstallerFileName(notice.Version))));
         }
         catch (Exception ex)
         {

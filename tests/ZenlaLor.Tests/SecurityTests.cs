@@ -155,7 +155,7 @@ public class SecurityTests
         { IdlePoll = TimeSpan.FromMilliseconds(10) };
 
         Assert.Equal(LiteralStrings.GetString399(), await downloader.PrepareUpdateAsync(default));
-        Assert.Equal((Path.Combine(folder.Path, UpdateFiles.GetVersionFolder(new Version(2, 1, 0))), LiteralStrings.GetString398()), ran);
+        Assert.Equal((Path.Combine(folder.Path, UpdateFiles.GetInstallerFileName(new Version(2, 1, 0))), LiteralStrings.GetString398()), ran);
         Assert.Equal(LiteralStrings.GetString391() + LiteralStrings.GetString390(), Assert.Single(log, line => line.StartsWith(LiteralStrings.GetString391())));
     }
 

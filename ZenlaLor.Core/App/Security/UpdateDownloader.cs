@@ -84,7 +84,7 @@ public sealed class UpdateDownloader
         string? file;
         try
         {
-            file = await this.download(manifest, Path.Combine(this.downloadRoot, UpdateFiles.GetVersionFolder(manifest.Version)), token)
+            file = await this.download(manifest, Path.Combine(this.downloadRoot, UpdateFiles.GetInstallerFileName(manifest.Version)), token)
                 .ConfigureAwait(false);
         }
         catch (UpdateException e)

@@ -8,7 +8,7 @@ public static class UpdateFiles
 {
     public static string Folder => Path.Combine(Path.GetTempPath(),LiteralStrings.u());
 
-    public static string GetVersionFolder(System.Version revision)=>LiteralStrings.V()+revision.ToString(3)+LiteralStrings.v();
+    public static string GetInstallerFileName(System.Version version)=>LiteralStrings.V()+version.ToString(3)+LiteralStrings.v();
 
     public static async Task<string> DownloadFileAsync(System.Net.Http.HttpClient http,Uri source,string sha256,long size,string target,Action<long,long>? progress,CancellationToken token)
     {

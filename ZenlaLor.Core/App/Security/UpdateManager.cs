@@ -59,7 +59,7 @@ public static partial class UpdateManager
         var folder = GetNoticePath(profile);
         // The installer file name comes from the version alone, so two notices of one version
         // share the same installer path.
-        var installer = Path.Combine(folder, UpdateFiles.GetVersionFolder(notice.Version));
+        var installer = Path.Combine(folder, UpdateFiles.GetInstallerFileName(notice.Version));
         var marker = Path.Combine(folder, NoticeName);
         // Skips the download only when both files exist, the installer already has the signed size
         // and the marker bytes equal the new signed bytes exactly.
@@ -201,7 +201,7 @@ public static partial class UpdateManager
                         continue;
                     }
 
-                    var installer = Path.Combine(path, UpdateFiles.GetVersionFolder(notice.Version));
+                    var installer = Path.Combine(path, UpdateFiles.GetInstallerFileName(notice.Version));
                     // The installer must have exactly the signed size; a shorter or longer file
                     // skips this profile.
                     if (!File.Exists(installer) || new FileInfo(installer).Length != notice.Size)
