@@ -678,7 +678,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
                 return null;
             }
 
-            var installer = Path.Combine(UpdateManager.GetNoticePath(store.Root), UpdateFiles.GetInstallerFileName(notice.Version));
+            var installer = Path.Combine(UpdateManager.GetUpdateFolder(store.Root), UpdateFiles.GetInstallerFileName(notice.Version));
             var staging = UpdateManager.DownloadAndVerifyAsync(store.Root, Client(), notice, signed, cancel.Token);
             // UpdateManager reports no progress, so the percentage is read from the partial
             // download beside the installer.

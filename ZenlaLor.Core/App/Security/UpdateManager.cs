@@ -22,7 +22,7 @@ public static partial class UpdateManager
     private const int MaxNoticeBytes = 16384;
 
     /// <summary>The folder that holds the staged update.</summary>
-    public static string GetNoticePath(string profile) => Path.Combine(profile, FolderName);
+    public static string GetUpdateFolder(string profile) => Path.Combine(profile, FolderName);
 
     /// <summary>
     /// Downloads the installer that <paramref name="notice"/> names into the
@@ -56,7 +56,7 @@ public static partial class UpdateManager
             return;
         }
 
-        var folder = GetNoticePath(profile);
+        var folder = GetUpdateFolder(profile);
         // The installer file name comes from the version alone, so two notices of one version
         // share the same installer path.
         var installer = Path.Combine(folder, UpdateFiles.GetInstallerFileName(notice.Version));
@@ -100,7 +100,7 @@ public static partial class UpdateManager
         // folder as it was.
         try
         {
-            var folder = GetNoticePath(profile);
+            var folder = GetUpdateFolder(profile);
             if (!Directory.Exists(folder))
             {
                 return;
@@ -116,11 +116,9 @@ public static partial class UpdateManager
                 if (name.Equals(NoticeName, StringComparison.OrdinalIgnoreCase))
                 {
                     // Size before reading: a marker is small.
-                    var stateStale = new FileInfo(file).Length <= MaxNoticeBytes
+                    stale = new FileInfo(file).Length <= MaxNoticeBytes
                         ? UpdateClient.Deserialize(File.ReadAllBytes(file)) is not { } state || state.Version <= running
                         : true;
-
-                    stale = stateStale;
                 }
                 else
                 {
@@ -181,20 +179,20 @@ public static partial class UpdateManager
             {
                 try
                 {
-                    var path = GetNoticePath(folder);
-                    var state = Path.Combine(path, NoticeName);
+                    var path = GetUpdateFolder(folder);
+                    var marker = Path.Combine(path, NoticeName);
                     // The size check comes before the access check and the read, so an oversized
                     // marker is never loaded.
-                    if (!File.Exists(state) || new FileInfo(state).Length > MaxNoticeBytes)
+                    if (!File.Exists(marker) || new FileInfo(marker).Length > MaxNoticeBytes)
                     {
                         continue;
                     }
 
                     // Any exception besides IO or access errors passes through this loop and ends
                     // the whole search.
-                    PathAcl.Require(state);
+                    PathAcl.Require(marker);
 
-                    var notice = UpdateClient.Deserialize(File.ReadAllBytes(state));
+                    var notice = UpdateClient.Deserialize(File.ReadAllBytes(marker));
                     if (notice is null || notice.File is null || notice.Sha256 is null
                         || notice.Size <= 0 || notice.Version <= running)
                     {
