@@ -61,17 +61,17 @@ public static partial class SystemInventory
             List<string> resolved = ResolveCommand(value).ToList();
             if (resolved.Count == 0)
                 report(new(value, "system-inventory", AnalysisErrors.UnresolvedPersistenceCommand, null, 0, null));
-            foreach (string resolved_value in resolved)
+            foreach (string resolvedPath in resolved)
             {
                 // Once 100,000 unique values exist, the remaining candidates of this entry are
                 // dropped with one report. Each later entry that resolves anything reports again.
                 if (found.Count >= 100_000)
                 {
-                    report(new(resolved_value, "system-inventory", AnalysisErrors.InventoryLimitReached, null, 0, null));
+                    report(new(resolvedPath, "system-inventory", AnalysisErrors.InventoryLimitReached, null, 0, null));
                     return; // Preserve the initial 100k values rather than filtering expensive later ingest.
                 }
-                if (found.Add(resolved_value))
-                    emit(resolved_value);
+                if (found.Add(resolvedPath))
+                    emit(resolvedPath);
             }
         }
         void ReportError(string context, Exception ex) => report(new(context, "system-inventory", AnalysisErrors.PersistenceEnumerationFailed + ": " + ex.Message, null, 0, null));
@@ -132,7 +132,7 @@ public static partial class SystemInventory
             finally { Release(folder); }
         }
 
-        Wmi(
+        QueryWmi(
             "SELECT ProcessId,Name,ExecutablePath,CommandLine FROM Win32_Process",
             row =>
             {
@@ -147,7 +147,7 @@ public static partial class SystemInventory
                         .Contains(Path.GetFileName(value), StringComparer.OrdinalIgnoreCase))
                     ReportFound(commandLine);
             }, ReportError, token);
-        Wmi(
+        QueryWmi(
             "SELECT Name,PathName FROM Win32_Service",
             row =>
             {
@@ -159,8 +159,8 @@ public static partial class SystemInventory
                 // Parameters\ServiceDll.
                 ReportFound(parameters?.GetValue("ServiceDll") as string);
             }, ReportError, token);
-        Wmi("SELECT PathName FROM Win32_SystemDriver", row => ReportFound(row.GetValueOrDefault("PathName") as string), ReportError, token);
-        static void Collect(RegistryKey root, Action<string?> reportValue)
+        QueryWmi("SELECT PathName FROM Win32_SystemDriver", row => ReportFound(row.GetValueOrDefault("PathName") as string), ReportError, token);
+        static void CollectRunEntries(RegistryKey root, Action<string?> reportValue)
         {
             foreach (string path in new[] { @"Software\Microsoft\Windows\CurrentVersion\Run", @"Software\Microsoft\Windows\CurrentVersion\RunOnce" })
             {
@@ -188,7 +188,7 @@ public static partial class SystemInventory
                 try
                 {
                     using RegistryKey root = RegistryKey.OpenBaseKey(hive, view);
-                    Collect(root, ReportFound);
+                    CollectRunEntries(root, ReportFound);
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException) { ReportError(@"Registry Run keys " + hive, ex); }
             }
@@ -206,7 +206,7 @@ public static partial class SystemInventory
                     ReportFound(file);
                     if (Path.GetExtension(file).Equals(".lnk", StringComparison.OrdinalIgnoreCase))
                     {
-                        (string target, string arguments) = Shortcut(file);
+                        (string target, string arguments) = ReadShortcut(file);
                         ReportFound(target);
                         ReportFound(arguments);
                     }
@@ -226,28 +226,28 @@ public static partial class SystemInventory
         finally { Release(scheduler); }
     }
 
-    private static void Wmi(
+    private static void QueryWmi(
         string query,
         Action<IReadOnlyDictionary<string, object?>> visit,
         Action<string, Exception> report,
         CancellationToken token)
     {
-        object? factory = null;
         object? locator = null;
-        object? service = null;
+        object? services = null;
+        object? results = null;
         string phase = "creating WbemScripting.SWbemLocator";
         try
         {
-            factory = Activator.CreateInstance(Type.GetTypeFromProgID("WbemScripting.SWbemLocator")!)!;
+            locator = Activator.CreateInstance(Type.GetTypeFromProgID("WbemScripting.SWbemLocator")!)!;
             phase = "constructing WbemScripting.SWbemLocator";
-            locator = ((dynamic)factory).ConnectServer(".", @"root\cimv2");
+            services = ((dynamic)locator).ConnectServer(".", @"root\cimv2");
             phase = "connecting to CIM via WbemScripting.SWbemLocator";
-            service = ((dynamic)locator!).ExecQuery(query, "WQL", 16);
+            results = ((dynamic)services!).ExecQuery(query, "WQL", 16);
             phase = "executing CIM query";
             // Skips "SELECT " and takes the text up to " FROM ". Column lists must therefore be
             // comma-separated with no spaces.
             string[] requested = query[7..query.IndexOf(" FROM ", StringComparison.Ordinal)].Split(',');
-            foreach (object item in (System.Collections.IEnumerable)service!)
+            foreach (object item in (System.Collections.IEnumerable)results!)
             {
                 object? properties = null;
                 try
@@ -274,7 +274,7 @@ public static partial class SystemInventory
             }
         }
         catch (Exception ex) when (ex is not OperationCanceledException) { report(phase + ": " + query, ex); }
-        finally { Release(service); Release(locator); Release(factory); }
+        finally { Release(results); Release(services); Release(locator); }
     }
 
     private static void Release(object? value)
@@ -287,7 +287,7 @@ public static partial class SystemInventory
 
     [GeneratedRegex("\"([^\"]+)\"")]
     private static partial Regex Quoted();
-    public static (string Target, string Arguments) Shortcut(string path)
+    public static (string Target, string Arguments) ReadShortcut(string path)
     {
         object? shell = null, shortcut = null;
         try
