@@ -60,8 +60,8 @@ public sealed class UpdateDownloader
     /// </summary>
     public async Task<string> PrepareUpdateAsync(CancellationToken token)
     {
-        (bool Ok, UpdateInfo? Manifest) check = await this.check(token).ConfigureAwait(false);
-        switch (check)
+        (bool Ok, UpdateInfo? Manifest) result = await this.check(token).ConfigureAwait(false);
+        switch (result)
         {
             case (false, _):
                 this.report(LiteralStrings.GetString378());
@@ -75,11 +75,11 @@ public sealed class UpdateDownloader
             case (true, { File: null } or { Sha256: null } or { Size: <= 0 }):
                 // ToString(3) needs a build component; a version without one throws
                 // ArgumentException.
-                this.report(LiteralStrings.GetString382() + check.Manifest.Version.ToString(3)
+                this.report(LiteralStrings.GetString382() + result.Manifest.Version.ToString(3)
                     + LiteralStrings.GetString383());
                 return LiteralStrings.GetString384();
         }
-        UpdateInfo manifest = check.Manifest;
+        UpdateInfo manifest = result.Manifest;
         this.report(LiteralStrings.GetString385() + manifest.Version.ToString(3));
         string? file;
         try
@@ -342,9 +342,9 @@ public sealed class UpdateDownloader
                 // A record for another version or hash, or an unparsable one, is overwritten. A
                 // new hash for the same version therefore restarts the ForceAfter clock.
                 if (parts is { Length: 3 } && parts[0] + LiteralStrings.GetString17() + parts[1] == value &&
-                    long.TryParse(parts[2], out long t))
+                    long.TryParse(parts[2], out long seconds))
                 {
-                    return DateTimeOffset.FromUnixTimeSeconds(t);
+                    return DateTimeOffset.FromUnixTimeSeconds(seconds);
                 }
             }
             File.WriteAllText(path, value + LiteralStrings.GetString17() + DateTimeOffset.UtcNow.ToUnixTimeSeconds());

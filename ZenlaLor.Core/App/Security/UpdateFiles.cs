@@ -31,9 +31,9 @@ public static class UpdateFiles
         if(offset>size){File.Delete(temporary);offset=0;}
         if(offset<size)
         {
-            using var initial=new HttpRequestMessage(HttpMethod.Get,source);
-            if(offset>0)initial.Headers.Range=new(offset,null);
-            using var response=await http.SendAsync(initial,HttpCompletionOption.ResponseHeadersRead,token);
+            using var request=new HttpRequestMessage(HttpMethod.Get,source);
+            if(offset>0)request.Headers.Range=new(offset,null);
+            using var response=await http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,token);
             // If a server ignores Range and answers 200, it sends the whole file. Resetting offset
             // to zero makes the output stream recreate the file instead of appending.
             if(offset>0&&response.StatusCode!=HttpStatusCode.PartialContent)offset=0;
