@@ -36,7 +36,7 @@ public sealed class SpeechService : IDisposable
         {
             // Flag 3 combines asynchronous speaking with purge-before-speak, so an empty utterance
             // discards whatever the engine is still speaking or has pending.
-            work.TryAdd(v => v.Speak(string.Empty, 3));
+            work.TryAdd(voice => voice.Speak(string.Empty, 3));
         }
     }
 

@@ -49,9 +49,9 @@ public sealed class Localizer : INotifyPropertyChanged
 
         language = code;
         // One code maps to a different culture name, and Culture must apply the same mapping.
-        CultureInfo c = CultureInfo.GetCultureInfo(code == LiteralStrings.GetString122() ? LiteralStrings.GetString123() : code);
-        CultureInfo.CurrentCulture = c;
-        CultureInfo.CurrentUICulture = c;
+        CultureInfo culture = CultureInfo.GetCultureInfo(code == LiteralStrings.GetString122() ? LiteralStrings.GetString123() : code);
+        CultureInfo.CurrentCulture = culture;
+        CultureInfo.CurrentUICulture = culture;
 
         // Raised only after the language and culture are set, so handlers read the new values.
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(LiteralStrings.GetString132()));

@@ -55,7 +55,7 @@ public static class ScanReportFormatter
     internal static string HtmlEncodeValue(object value)
     {
         // A null value falls back to the same text as an unknown action before encoding.
-        string s = value?.ToString() ?? LiteralStrings.t();
-        return WebUtility.HtmlEncode(s);
+        string text = value?.ToString() ?? LiteralStrings.t();
+        return WebUtility.HtmlEncode(text);
     }
 }
