@@ -1462,7 +1462,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         {
             // Settings and history are loaded off the UI thread. Only the 20 newest entries are
             // shown, which matches the trimming in ApplySummary.
-            var (loaded, saved) = await Task.Run(() => (store.A(), store.a()));
+            var (loaded, saved) = await Task.Run(() => (store.LoadSettings(), store.LoadHistory()));
             settings = loaded;
             Strings.SetLanguage(settings.Language);
             OnPropertyChanged(null);
@@ -1579,7 +1579,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         // The save works on a copy, because History may change on the UI thread while the save
         // runs on the pool.
         var snapshot = History.ToList();
-        _ = RunExclusiveAsync(() => store.A(snapshot));
+        _ = RunExclusiveAsync(() => store.SaveHistory(snapshot));
         foreach (var finding in s.Findings.Where(IsThreatKind))
         {
             if (!pendingThreats.Any(x => Same(x, finding)))
@@ -1734,7 +1734,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         // fresh save.
         historySavePending = false;
         var snapshot = History.ToList();
-        return RunExclusiveAsync(() => store.A(snapshot));
+        return RunExclusiveAsync(() => store.SaveHistory(snapshot));
     }
 
     public SettingsSnapshot CaptureSettings() => new(settings, StartWithWindows);
@@ -2777,7 +2777,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         OnPropertyChanged(null);
         // Writes are queued through the gate in call order. The settings field is updated right
         // away, so reads never wait for disk.
-        _ = RunExclusiveAsync(() => store.A(value));
+        _ = RunExclusiveAsync(() => store.SaveSettings(value));
     }
 
     private async Task RunExclusiveAsync(Action action)

@@ -14,16 +14,16 @@ public sealed class DataStore(string root)
     private string HistoryPath => Path.Combine(Root, "history.json");
 
     /// <summary>The saved settings, or the defaults when none are saved.</summary>
-    public AppSettings A() => File.Exists(SettingsPath) ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllBytes(SettingsPath)) ?? new() : new();
+    public AppSettings LoadSettings() => File.Exists(SettingsPath) ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllBytes(SettingsPath)) ?? new() : new();
 
-    public void A(AppSettings settings) => Write(SettingsPath, settings);
+    public void SaveSettings(AppSettings settings) => Write(SettingsPath, settings);
 
     /// <summary>The saved history, newest first.</summary>
-    public IEnumerable<ScanSummary> a() => File.Exists(HistoryPath)
+    public IEnumerable<ScanSummary> LoadHistory() => File.Exists(HistoryPath)
         ? (JsonSerializer.Deserialize<List<ScanSummary>>(File.ReadAllBytes(HistoryPath)) ?? []).OrderByDescending(summary => summary.Started).ToList()
         : [];
 
-    public void A(List<ScanSummary> history) => Write(HistoryPath, history);
+    public void SaveHistory(List<ScanSummary> history) => Write(HistoryPath, history);
 
     private void Write<T>(string path, T value)
     {

@@ -132,20 +132,20 @@ public class EngineTests
     {
         using var root = new TempFolder();
         var store = new DataStore(root.File("data"));
-        Assert.Equal(new AppSettings(), store.A());
-        Assert.Empty(store.a());
+        Assert.Equal(new AppSettings(), store.LoadSettings());
+        Assert.Empty(store.LoadHistory());
 
         var settings = new AppSettings(HeuristicLevel: 3, Language: "en", LastUpdate: DateTimeOffset.Now);
-        store.A(settings);
+        store.SaveSettings(settings);
         var finding = new Finding("x.exe", StringKeys.ap(), "Test.Bad", Sha(Bad), 100);
         ScanSummary Summary(string id, int minutes) => new(id, "x", "Manual", DateTimeOffset.Now.AddMinutes(minutes), 1, 1, 1, 0, false, null,
             new EngineInfo(7, 1, 1, 100, 200), [finding], 0);
-        store.A([Summary("old", -5), Summary("new", 0)]);
+        store.SaveHistory([Summary("old", -5), Summary("new", 0)]);
 
         var loaded = new DataStore(store.Root);
-        Assert.Equal(settings, loaded.A());
-        Assert.Equal(["new", "old"], loaded.a().Select(summary => summary.Id));
-        Assert.Equal(finding, loaded.a().First().Findings.Single());
+        Assert.Equal(settings, loaded.LoadSettings());
+        Assert.Equal(["new", "old"], loaded.LoadHistory().Select(summary => summary.Id));
+        Assert.Equal(finding, loaded.LoadHistory().First().Findings.Single());
     }
 
     [Fact]
