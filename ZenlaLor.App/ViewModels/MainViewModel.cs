@@ -2039,7 +2039,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     {
         try
         {
-            var entries = await Task.Run(() => new QuarantineStore(store.Root).A());
+            var entries = await Task.Run(() => new QuarantineStore(store.Root).Entries());
             Quarantine.Clear();
             foreach (var entry in entries)
             {
@@ -2266,12 +2266,12 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
     public Task<(int Done, string? Error)> RestoreQuarantineAsync(IReadOnlyList<(QuarantineEntry Item, string Folder)> items)
     {
-        return RunBatchAsync(items.Count, (quarantine, index) => quarantine.A(items[index].Item.Id, items[index].Folder));
+        return RunBatchAsync(items.Count, (quarantine, index) => quarantine.Restore(items[index].Item.Id, items[index].Folder));
     }
 
     public Task<(int Done, string? Error)> DeleteQuarantineAsync(IReadOnlyList<QuarantineEntry> items)
     {
-        return RunBatchAsync(items.Count, (quarantine, index) => quarantine.a(items[index].Id));
+        return RunBatchAsync(items.Count, (quarantine, index) => quarantine.Delete(items[index].Id));
     }
 
     /// <summary>
@@ -2348,15 +2348,15 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
                     var quarantine = new QuarantineStore(store.Root);
                     if (action == StringKeys.bC())
                     {
-                        quarantine.A(finding ?? throw new InvalidOperationException());
+                        quarantine.Add(finding ?? throw new InvalidOperationException());
                     }
                     else if (action == StringKeys.bf())
                     {
-                        quarantine.A(item!.Id, destination);
+                        quarantine.Restore(item!.Id, destination);
                     }
                     else if (action == StringKeys.bc())
                     {
-                        quarantine.a(item!.Id);
+                        quarantine.Delete(item!.Id);
                     }
                     else
                     {

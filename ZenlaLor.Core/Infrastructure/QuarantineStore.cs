@@ -22,7 +22,7 @@ public sealed class QuarantineStore(string root)
     private static string Hash(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes));
 
     /// <summary>Moves the finding's file in; the entry keeps the hash and length it had.</summary>
-    public void A(Finding finding)
+    public void Add(Finding finding)
     {
         byte[] bytes = File.ReadAllBytes(finding.Path);
         QuarantineEntry entry = new(Guid.NewGuid().ToString("N"), Path.GetFullPath(finding.Path), finding.Detail, Hash(bytes), bytes.LongLength, DateTimeOffset.Now);
@@ -45,7 +45,7 @@ public sealed class QuarantineStore(string root)
     }
 
     /// <summary>The entries, newest first.</summary>
-    public IEnumerable<QuarantineEntry> A() => Directory.Exists(folder)
+    public IEnumerable<QuarantineEntry> Entries() => Directory.Exists(folder)
         ? Directory.EnumerateFiles(folder, "*.json").Select(file => JsonSerializer.Deserialize<QuarantineEntry>(File.ReadAllBytes(file))!)
             .OrderByDescending(entry => entry.Created).ToList()
         : [];
@@ -54,7 +54,7 @@ public sealed class QuarantineStore(string root)
     /// Restores to target (a folder keeps the original name; null is the original path), never over an
     /// existing file, and only the bytes the entry recorded.
     /// </summary>
-    public void A(string id, string? target)
+    public void Restore(string id, string? target)
     {
         string data = Path.Combine(folder, Path.GetFileName(id));
         QuarantineEntry entry = JsonSerializer.Deserialize<QuarantineEntry>(File.ReadAllBytes(data + ".json"))!;
@@ -64,10 +64,10 @@ public sealed class QuarantineStore(string root)
             : Directory.Exists(target) ? Path.Combine(target, Path.GetFileName(entry.OriginalPath)) : target);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         using (FileStream stream = new(path, FileMode.CreateNew, FileAccess.Write)) stream.Write(bytes);
-        a(id);
+        Delete(id);
     }
 
-    public void a(string id)
+    public void Delete(string id)
     {
         string data = Path.Combine(folder, Path.GetFileName(id));
         File.Delete(data);

@@ -110,20 +110,20 @@ public class EngineTests
         File.WriteAllBytes(file, Bad);
         var store = new QuarantineStore(root.Path);
 
-        store.A(new Finding(file, StringKeys.ap(), "Test.Bad"));
-        QuarantineEntry entry = Assert.Single(store.A());
+        store.Add(new Finding(file, StringKeys.ap(), "Test.Bad"));
+        QuarantineEntry entry = Assert.Single(store.Entries());
         Assert.False(File.Exists(file));
         Assert.Equal((file, "Test.Bad", Sha(Bad), Bad.LongLength), (entry.OriginalPath, entry.Threat, entry.Sha256.ToLowerInvariant(), entry.Length));
         Assert.DoesNotContain(Directory.GetFiles(root.Path, "*", SearchOption.AllDirectories),
             stored => stored.EndsWith(".exe") || File.ReadAllBytes(stored).AsSpan().IndexOf(Bad) >= 0);
 
-        store.A(entry.Id, null);
+        store.Restore(entry.Id, null);
         Assert.Equal(Bad, File.ReadAllBytes(file));
-        Assert.Empty(store.A());
+        Assert.Empty(store.Entries());
 
-        store.A(new Finding(file, StringKeys.ap(), "Test.Bad"));
-        store.a(Assert.Single(store.A()).Id);
-        Assert.Empty(store.A());
+        store.Add(new Finding(file, StringKeys.ap(), "Test.Bad"));
+        store.Delete(Assert.Single(store.Entries()).Id);
+        Assert.Empty(store.Entries());
         Assert.Empty(Directory.GetFiles(root.Path, "*", SearchOption.AllDirectories));
     }
 
@@ -198,13 +198,13 @@ public class EngineTests
         string file = root.File("bad.exe");
         File.WriteAllBytes(file, Bad);
         var store = new QuarantineStore(root.Path);
-        store.A(new Finding(file, StringKeys.ap(), "Test.Bad"));
-        QuarantineEntry entry = Assert.Single(store.A());
+        store.Add(new Finding(file, StringKeys.ap(), "Test.Bad"));
+        QuarantineEntry entry = Assert.Single(store.Entries());
 
         File.AppendAllText(Path.Combine(root.Path, "Quarantine", entry.Id), "x");
 
-        Assert.Throws<InvalidDataException>(() => store.A(entry.Id, null));
+        Assert.Throws<InvalidDataException>(() => store.Restore(entry.Id, null));
         Assert.False(File.Exists(file));
-        Assert.Single(store.A());
+        Assert.Single(store.Entries());
     }
 }
