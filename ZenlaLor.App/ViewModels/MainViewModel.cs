@@ -134,7 +134,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         worker = new ServiceClient();
         store = new DataStore(DataPaths.CreateDataDirectories());
         scheduler = new ScanScheduler();
-        queue = new ScanQueue(worker, request => request.VolumeIdentity == null || scheduler.A(request));
+        queue = new ScanQueue(worker, request => request.VolumeIdentity == null || scheduler.IsAttached(request));
         queue.Started += request => Dispatch(() =>
         {
             CurrentRequest = request;
@@ -1509,7 +1509,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
         if (watchUsb)
         {
-            scheduler.A();
+            scheduler.Start();
             schedule.Start();
             NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
             if (Narrator)
@@ -2403,7 +2403,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             // The first call uses the last flag set to false and the second, which queues the
             // scan, sets it to true. The scheduler call decides whether the drive is still
             // eligible, and only then is the size limit checked.
-            if (scheduler.A(new ScanRequest(volume.Root, StringKeys.T(), volume.Identity, StringKeys.Z(), null, 2, true, 128, false)) && !ExceedsSizeLimit(volume))
+            if (scheduler.IsAttached(new ScanRequest(volume.Root, StringKeys.T(), volume.Identity, StringKeys.Z(), null, 2, true, 128, false)) && !ExceedsSizeLimit(volume))
             {
                 TryStartScan(new ScanRequest(volume.Root, StringKeys.T(), volume.Identity, StringKeys.Z(), null, 2, true, 128, true));
             }
@@ -2437,7 +2437,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         // A scan without a volume identity is treated as always attached. Otherwise each step
         // checks again that the same drive is still present before touching it.
         bool StillAttached() => identity == null
-            || scheduler.A(new ScanRequest(root, StringKeys.T(), identity, StringKeys.Z(), null, 2, true, 128, false));
+            || scheduler.IsAttached(new ScanRequest(root, StringKeys.T(), identity, StringKeys.Z(), null, 2, true, 128, false));
 
         try
         {
@@ -2866,7 +2866,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
     public void RefreshScanScheduler()
     {
-        scheduler.a();
+        scheduler.Refresh();
     }
 
     public async ValueTask DisposeAsync()

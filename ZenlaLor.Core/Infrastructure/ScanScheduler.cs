@@ -19,10 +19,10 @@ public sealed class ScanScheduler : IAsyncDisposable
     public ChannelReader<(IReadOnlyList<UsbVolume> Attached, IReadOnlyList<UsbVolume> Added)> Changes => changes.Reader;
 
     /// <summary>Start: the first look records the drives already attached.</summary>
-    public void A() => a();
+    public void Start() => Refresh();
 
     /// <summary>A device changed: looks again, off the caller's thread, one look after another.</summary>
-    public void a()
+    public void Refresh()
     {
         lock (sync)
             refresh = refresh.ContinueWith(_ =>
@@ -33,7 +33,7 @@ public sealed class ScanScheduler : IAsyncDisposable
     }
 
     /// <summary>True while the request's drive is attached, ready and still the same volume.</summary>
-    public bool A(ScanRequest request) =>
+    public bool IsAttached(ScanRequest request) =>
         Volumes().Any(volume => string.Equals(volume.Root, request.Path, StringComparison.OrdinalIgnoreCase) && volume.Identity == request.VolumeIdentity);
 
     public async ValueTask DisposeAsync()
