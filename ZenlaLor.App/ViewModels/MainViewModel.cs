@@ -1481,7 +1481,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
         try
         {
-            product = await worker.A(new ServiceRequest(StringKeys.gZ(), store.Root, null, null, null, null), stopping.Token, null);
+            product = await worker.RunAsync(new ServiceRequest(StringKeys.gZ(), store.Root, null, null, null, null), stopping.Token, null);
             Ready = true;
             Localize();
             baseStale = BaseOutdated;
@@ -1971,7 +1971,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             NotifyServiceOperation();
             try
             {
-                product = await worker.A(
+                product = await worker.RunAsync(
                     new ServiceRequest(operation, store.Root, code, Email, file, BuildProxyOptions()),
                     cancel.Token,
                     (received, total) => Dispatch(() =>
@@ -2015,7 +2015,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             // because the notice already describes the first failure.
             try
             {
-                product = await worker.A(new ServiceRequest(StringKeys.gZ(), store.Root, null, null, null, null), stopping.Token, null);
+                product = await worker.RunAsync(new ServiceRequest(StringKeys.gZ(), store.Root, null, null, null, null), stopping.Token, null);
                 Localize();
             }
             catch
@@ -2549,7 +2549,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             {
                 // Background operations share the busy gate but do not set the cancel source. They
                 // can be stopped only by shutdown, and they never change the notice.
-                product = await worker.A(new ServiceRequest(operation, store.Root, null, null, file, BuildProxyOptions()), stopping.Token, null);
+                product = await worker.RunAsync(new ServiceRequest(operation, store.Root, null, null, file, BuildProxyOptions()), stopping.Token, null);
                 Localize();
                 return true;
             }
@@ -2557,7 +2557,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             {
                 try
                 {
-                    product = await worker.A(new ServiceRequest(StringKeys.gZ(), store.Root, null, null, null, null), stopping.Token, null);
+                    product = await worker.RunAsync(new ServiceRequest(StringKeys.gZ(), store.Root, null, null, null, null), stopping.Token, null);
                     Localize();
                 }
                 catch (Exception)

@@ -20,7 +20,7 @@ public sealed partial class ServiceClient
     /// Server operations go through LicenseClient with the request's proxy; progress reports the
     /// bytes of an engine download.
     /// </summary>
-    public Task<ProductStatus> A(ServiceRequest request, CancellationToken token, Action<long, long>? progress) => Task.Run(async () =>
+    public Task<ProductStatus> RunAsync(ServiceRequest request, CancellationToken token, Action<long, long>? progress) => Task.Run(async () =>
     {
         var engine = new NativeEngine(request.DataRoot);
         string operation = request.Operation;

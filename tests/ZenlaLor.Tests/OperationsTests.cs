@@ -19,7 +19,7 @@ public class OperationsTests
     private static string Named(string name) => name + Path.GetExtension(StringKeys.br());
 
     private Task<ProductStatus> Run(string root, string operation, string? file = null) =>
-        client.A(new ServiceRequest(operation, root, File: file), CancellationToken.None, null);
+        client.RunAsync(new ServiceRequest(operation, root, File: file), CancellationToken.None, null);
 
     [Fact]
     public async Task StatusReportsTheInstalledPackage()
