@@ -2412,7 +2412,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
     private bool ExceedsSizeLimit(UsbVolume volume)
     {
-        if (!settings.LimitUsbSize || FileSystemHelper.a(volume.Root) <= settings.MaxUsbSizeGb)
+        if (!settings.LimitUsbSize || FileSystemHelper.SizeInGb(volume.Root) <= settings.MaxUsbSizeGb)
         {
             return false;
         }
@@ -2446,7 +2446,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
                 // Threat files are left hidden while the drive is unhidden. The work is capped at
                 // 200000 entries and stops on shutdown.
                 var keep = summary.Findings.Where(IsThreatKind).Select(x => x.Path).ToList();
-                var unhidden = await Task.Run(() => FileSystemHelper.A(root, keep, stopping.Token, 200000, true));
+                var unhidden = await Task.Run(() => FileSystemHelper.UnhideEntries(root, keep, stopping.Token, 200000, true));
                 if (unhidden > 0)
                 {
                     messages.Add(Strings.TranslateFormat(StringKeys.gV(), new object[] { unhidden }));
@@ -2464,7 +2464,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
                 if (settings.UpdateFromUsb)
                 {
                     ulong installed = product?.Engine.Sequence ?? 0;
-                    var packages = await Task.Run(() => FileSystemHelper.A(root, installed, 64));
+                    var packages = await Task.Run(() => FileSystemHelper.FindNewerPackages(root, installed, 64));
                     foreach (var package in packages)
                     {
                         if (!StillAttached())
@@ -2495,7 +2495,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
                     var revoked = Path.Combine(store.Root, StringKeys.gW(), StringKeys.gw());
                     // The helper's result is negated: false means the package still needs copying,
                     // so only then is the copy step run.
-                    var copied = !await Task.Run(() => FileSystemHelper.A(target, product?.PackageHash, revoked));
+                    var copied = !await Task.Run(() => FileSystemHelper.NeedsNoCopy(target, product?.PackageHash, revoked));
                     if (copied)
                     {
                         copied = await RunBackgroundServiceAsync(StringKeys.bQ(), target);
@@ -2589,7 +2589,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             return UpdateFileResult.Failed;
         }
 
-        var package = await Task.Run(() => UpdatePackageLoader.a(path));
+        var package = await Task.Run(() => UpdatePackageLoader.Load(path));
         if (package == null)
         {
             return UpdateFileResult.Invalid;

@@ -7,14 +7,14 @@ namespace ZenlaLor.Infrastructure;
 public static class FileSystemHelper
 {
     /// <summary>The drive's size in GB (10^9 bytes, as drives are sold).</summary>
-    public static long a(string root) => new DriveInfo(root).TotalSize / 1_000_000_000;
+    public static long SizeInGb(string root) => new DriveInfo(root).TotalSize / 1_000_000_000;
 
     /// <summary>
     /// Clears the hidden flag (and the system flag with <paramref name="system"/>) on the drive's
     /// entries, except the paths in <paramref name="keepHidden"/>, looking at no more than
     /// <paramref name="maxEntries"/> entries. Links are not followed. Returns how many it unhid.
     /// </summary>
-    public static int A(string root, List<string> keepHidden, CancellationToken token, int maxEntries, bool system)
+    public static int UnhideEntries(string root, List<string> keepHidden, CancellationToken token, int maxEntries, bool system)
     {
         var keep = new HashSet<string>(keepHidden, StringComparer.OrdinalIgnoreCase);
         var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint };
@@ -38,9 +38,9 @@ public static class FileSystemHelper
     /// The engine packages in the drive's top folder (named like the installed one, with its
     /// extension) newer than <paramref name="installedSequence"/>, newest first, at most <paramref name="max"/>.
     /// </summary>
-    public static IEnumerable<UpdatePackage> A(string root, ulong installedSequence, int max) =>
+    public static IEnumerable<UpdatePackage> FindNewerPackages(string root, ulong installedSequence, int max) =>
         new DirectoryInfo(root).EnumerateFiles("*" + Path.GetExtension(StringKeys.br()), new EnumerationOptions { IgnoreInaccessible = true })
-            .Select(file => UpdatePackageLoader.a(file.FullName))
+            .Select(file => UpdatePackageLoader.Load(file.FullName))
             .OfType<UpdatePackage>()
             .Where(package => package.Sequence > installedSequence)
             .OrderByDescending(package => package.Sequence)
@@ -51,7 +51,7 @@ public static class FileSystemHelper
     /// True when the package with <paramref name="packageHash"/> is listed (one hash a line) in
     /// <paramref name="revokedPath"/> or <paramref name="target"/> already holds it: then no copy is made.
     /// </summary>
-    public static bool A(string target, string? packageHash, string revokedPath)
+    public static bool NeedsNoCopy(string target, string? packageHash, string revokedPath)
     {
         if (File.Exists(revokedPath) && File.ReadLines(revokedPath).Any(line => string.Equals(line.Trim(), packageHash, StringComparison.OrdinalIgnoreCase))) return true;
         if (!File.Exists(target)) return false;

@@ -11,7 +11,7 @@ public static class UpdatePackageLoader
     public const int MaxPackageBytes = 64 << 20;
 
     /// <summary>The package in the file; null for anything that is not a readable package.</summary>
-    public static UpdatePackage? a(string path)
+    public static UpdatePackage? Load(string path)
     {
         try
         {

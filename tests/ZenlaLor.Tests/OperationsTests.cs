@@ -58,8 +58,8 @@ public class OperationsTests
         File.WriteAllBytes(drive.File(Named("oldest")), Package(1));
         File.WriteAllText(drive.File(Named("text")), "no package");
 
-        Assert.Equal([8ul, 4ul], FileSystemHelper.A(drive.Path, 2, 64).Select(p => p.Sequence));
-        Assert.Equal([drive.File(Named("newest"))], FileSystemHelper.A(drive.Path, 2, 1).Select(p => p.Path));
+        Assert.Equal([8ul, 4ul], FileSystemHelper.FindNewerPackages(drive.Path, 2, 64).Select(p => p.Sequence));
+        Assert.Equal([drive.File(Named("newest"))], FileSystemHelper.FindNewerPackages(drive.Path, 2, 1).Select(p => p.Path));
     }
 
     [Fact]
@@ -69,15 +69,15 @@ public class OperationsTests
         using var drive = new TempFolder();
         File.WriteAllBytes(data.File(StringKeys.br()), Package(6));
         string target = drive.File(StringKeys.br()), revoked = data.File("revoked");
-        Assert.False(FileSystemHelper.A(target, (await Run(data.Path, StringKeys.gZ())).PackageHash, revoked));
+        Assert.False(FileSystemHelper.NeedsNoCopy(target, (await Run(data.Path, StringKeys.gZ())).PackageHash, revoked));
 
         var status = await Run(data.Path, StringKeys.bQ(), target);
-        Assert.True(FileSystemHelper.A(target, status.PackageHash, revoked));
+        Assert.True(FileSystemHelper.NeedsNoCopy(target, status.PackageHash, revoked));
         File.WriteAllText(revoked, status.PackageHash.ToLowerInvariant() + "\n");
         // The drive's package is revoked: it is offered the current one.
-        Assert.False(FileSystemHelper.A(target, new string('0', 64), revoked));
+        Assert.False(FileSystemHelper.NeedsNoCopy(target, new string('0', 64), revoked));
         // The installed package is revoked: it goes to no drive.
-        Assert.True(FileSystemHelper.A(drive.File("empty"), status.PackageHash, revoked));
+        Assert.True(FileSystemHelper.NeedsNoCopy(drive.File("empty"), status.PackageHash, revoked));
     }
 
     [Fact]
