@@ -405,7 +405,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             return null;
         }
 
-        return ProxyFactory.A(settings.ProxyHost, settings.ProxyPort, settings.ProxyUser, ProxyPassword);
+        return ProxyFactory.CreateOptions(settings.ProxyHost, settings.ProxyPort, settings.ProxyUser, ProxyPassword);
     }
 
     private void RefreshChoices()
@@ -593,7 +593,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         if (http == null || wanted != proxyClientFor)
         {
             proxyClientFor = wanted;
-            http = new HttpClient(ProxyFactory.A(wanted, true, true)) { Timeout = TimeSpan.FromSeconds(20) };
+            http = new HttpClient(ProxyFactory.CreateHandler(wanted, true, true)) { Timeout = TimeSpan.FromSeconds(20) };
         }
 
         return http;

@@ -6,7 +6,7 @@ namespace ZenlaLor.Infrastructure;
 public static class ProxyFactory
 {
     /// <summary>The manual proxy of the settings; null without a host or a port. A blank user sends no credentials.</summary>
-    public static ProxyOptions? A(string host, int port, string user, string password) =>
+    public static ProxyOptions? CreateOptions(string host, int port, string user, string password) =>
         host.Length == 0 || port is <= 0 or > 65535 ? null
         : user.Length == 0 ? new ProxyOptions(host, port) : new ProxyOptions(host, port, user, password);
 
@@ -15,7 +15,7 @@ public static class ProxyFactory
     /// through the system proxy when <paramref name="systemProxy"/>, which gets the user's logon
     /// credentials when <paramref name="defaultCredentials"/>.
     /// </summary>
-    public static HttpMessageHandler A(ProxyOptions? options, bool systemProxy, bool defaultCredentials) => new SocketsHttpHandler
+    public static HttpMessageHandler CreateHandler(ProxyOptions? options, bool systemProxy, bool defaultCredentials) => new SocketsHttpHandler
     {
         UseProxy = options is not null || systemProxy,
         Proxy = options is null ? null : new WebProxy(options.Host, options.Port)

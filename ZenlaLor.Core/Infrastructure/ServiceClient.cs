@@ -30,7 +30,7 @@ public sealed partial class ServiceClient
             File.Copy(engine.PackagePath, request.File!, true);
         else if (operation != StringKeys.gZ())
         {
-            using var http = new HttpClient(ProxyFactory.A(request.Proxy, true, true));
+            using var http = new HttpClient(ProxyFactory.CreateHandler(request.Proxy, true, true));
             var licence = new LicenseClient(engine, request.DataRoot, http, progress);
             if (operation == StringKeys.ab()) Install(engine, await licence.DownloadEngineAsync(token));
             else if (operation == StringKeys.bS() || operation == StringKeys.FU()) await licence.ActivateAsync(operation, request.Code ?? string.Empty, request.Email ?? string.Empty, token);

@@ -84,13 +84,13 @@ public class OperationsTests
     public void ProxyOptionsComeFromTheSettings()
     {
         var settings = new AppSettings(ProxyManual: true, ProxyHost: "proxy.test", ProxyPort: 8080, ProxyUser: "user");
-        var options = ProxyFactory.A(settings.ProxyHost, settings.ProxyPort, settings.ProxyUser, "secret");
+        var options = ProxyFactory.CreateOptions(settings.ProxyHost, settings.ProxyPort, settings.ProxyUser, "secret");
         Assert.Equal(new ProxyOptions("proxy.test", 8080, "user", "secret"), options);
-        Assert.Equal(new ProxyOptions("proxy.test", 8080), ProxyFactory.A("proxy.test", 8080, "", "secret"));
-        Assert.Null(ProxyFactory.A("", 8080, "user", "secret"));
-        Assert.Null(ProxyFactory.A("proxy.test", 0, "user", "secret"));
+        Assert.Equal(new ProxyOptions("proxy.test", 8080), ProxyFactory.CreateOptions("proxy.test", 8080, "", "secret"));
+        Assert.Null(ProxyFactory.CreateOptions("", 8080, "user", "secret"));
+        Assert.Null(ProxyFactory.CreateOptions("proxy.test", 0, "user", "secret"));
 
-        var proxy = Assert.IsType<SocketsHttpHandler>(ProxyFactory.A(options, true, true)).Proxy!;
+        var proxy = Assert.IsType<SocketsHttpHandler>(ProxyFactory.CreateHandler(options, true, true)).Proxy!;
         Assert.Equal(new Uri("http://proxy.test:8080/"), proxy.GetProxy(new Uri("https://example.test/")));
         Assert.Equal("user", Assert.IsType<NetworkCredential>(proxy.Credentials).UserName);
     }
