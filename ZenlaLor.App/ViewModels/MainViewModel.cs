@@ -370,7 +370,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
             try
             {
-                return Encoding.UTF8.GetString(DataProtector.a(
+                return Encoding.UTF8.GetString(DataProtector.Unprotect(
                     Convert.FromBase64String(settings.ProxyPassword)));
             }
             catch (Exception ex) when (ex is FormatException or CryptographicException
@@ -393,7 +393,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             {
                 ProxyPassword = clear.Length == 0
                     ? StringKeys.W()
-                    : Convert.ToBase64String(DataProtector.A(Encoding.UTF8.GetBytes(clear)))
+                    : Convert.ToBase64String(DataProtector.Protect(Encoding.UTF8.GetBytes(clear)))
             });
         }
     }
