@@ -262,7 +262,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     /// These two operations need only CanActivate. Every other operation also needs the scan queue
     /// to be empty and nothing else to be running.
     /// </summary>
-    private bool Gated(string s) => s == StringKeys.bS() || s == StringKeys.FU() ? CanActivate : CanService;
+    private bool Gated(string operation) => operation == StringKeys.bS() || operation == StringKeys.FU() ? CanActivate : CanService;
 
     internal void SetBusy(bool value)
     {
@@ -800,7 +800,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             // Remembers which localized notice is showing before the language changes, so the same
             // message can be shown again in the new language afterwards.
             var wasHeard = new[] { StringKeys.fC(), StringKeys.BU(), StringKeys.fc(), StringKeys.em() }
-                .FirstOrDefault(a => Notice == Strings[a]);
+                .FirstOrDefault(key => Notice == Strings[key]);
             var otherLanguageNotice = Notice == BaseNotice;
             var retargetPath = CurrentPath == Strings[StringKeys.fD()];
             SaveSettings(settings with { Language = value });
@@ -959,10 +959,10 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         get => settings.CharacterVolume;
         set
         {
-            var v = Math.Clamp(value, 0, 100);
-            if (v != settings.CharacterVolume)
+            var clamped = Math.Clamp(value, 0, 100);
+            if (clamped != settings.CharacterVolume)
             {
-                SaveSettings(settings with { CharacterVolume = v });
+                SaveSettings(settings with { CharacterVolume = clamped });
             }
         }
     }
@@ -1173,9 +1173,9 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         return FormatCount(threatened == quarantined ? StringKeys.Bp() : StringKeys.BX(), threatened);
     }
 
-    public string FormatCount(string key, long n)
+    public string FormatCount(string key, long count)
     {
-        if (n == 1)
+        if (count == 1)
         {
             var single = Strings[key + StringKeys.fP()];
             if (single != key + StringKeys.fP())
@@ -1184,7 +1184,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             }
         }
 
-        return Strings.TranslateFormat(key, new object[] { n });
+        return Strings.TranslateFormat(key, new object[] { count });
     }
 
     public string ExaminedText => Examined.ToString(StringKeys.FQ(), Strings.Culture);
@@ -1550,37 +1550,37 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         }
     }
 
-    private void ApplySummary(ScanSummary s)
+    private void ApplySummary(ScanSummary summary)
     {
         Busy = false;
-        Status = SummaryStatus(s);
-        Examined = s.Examined;
-        Detected = s.Detected;
-        Skipped = s.Skipped;
-        Detail = Strings.TranslateFormat(StringKeys.Ge(), new object[] { s.Seconds, s.Origin, s.CacheHits, s.Observations });
-        CurrentPath = s.Path;
-        Notice = s.Error is { } error ? TranslateServiceError(error)
-            : s.OmittedDetails > 0 ? Strings.TranslateFormat(StringKeys.GF(), new object[] { s.OmittedDetails })
+        Status = SummaryStatus(summary);
+        Examined = summary.Examined;
+        Detected = summary.Detected;
+        Skipped = summary.Skipped;
+        Detail = Strings.TranslateFormat(StringKeys.Ge(), new object[] { summary.Seconds, summary.Origin, summary.CacheHits, summary.Observations });
+        CurrentPath = summary.Path;
+        Notice = summary.Error is { } error ? TranslateServiceError(error)
+            : summary.OmittedDetails > 0 ? Strings.TranslateFormat(StringKeys.GF(), new object[] { summary.OmittedDetails })
             : Strings[StringKeys.fC()];
         Findings.Clear();
-        foreach (var item in s.Findings)
+        foreach (var item in summary.Findings)
         {
             Findings.Add(item);
         }
 
-        History.Insert(0, s);
+        History.Insert(0, summary);
         // Keeps only the 20 newest summaries. Index 0 is always the newest entry.
         while (History.Count > 20)
         {
             History.RemoveAt(History.Count - 1);
         }
 
-        SelectedHistory = s;
+        SelectedHistory = summary;
         // The save works on a copy, because History may change on the UI thread while the save
         // runs on the pool.
         var snapshot = History.ToList();
         _ = RunExclusiveAsync(() => store.SaveHistory(snapshot));
-        foreach (var finding in s.Findings.Where(IsThreatKind))
+        foreach (var finding in summary.Findings.Where(IsThreatKind))
         {
             if (!pendingThreats.Any(x => Same(x, finding)))
             {
@@ -1588,23 +1588,23 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
             }
         }
 
-        LastSummary = s;
+        LastSummary = summary;
         OnPropertyChanged(StringKeys.Gf());
         OnPropertyChanged(StringKeys.GG());
         NotifyReports();
         OnCommandStates();
         OnPropertyChanged(StringKeys.GE());
         NotifyUpdate();
-        Speak(ScanStatusText.Describe(s, Strings));
+        Speak(ScanStatusText.Describe(summary, Strings));
         // The identity is read before ScanCompleted handlers run, because they may start another
         // scan and change CurrentRequest.
         var identity = CurrentRequest?.VolumeIdentity;
-        scanCompleted?.Invoke(s);
+        scanCompleted?.Invoke(summary);
         // Post-scan actions such as unhiding and the drive update steps run only for scans whose
         // origin is the drive key.
-        if (s.Origin == StringKeys.T())
+        if (summary.Origin == StringKeys.T())
         {
-            _ = RunPostScanActionsAsync(s, identity);
+            _ = RunPostScanActionsAsync(summary, identity);
         }
     }
 
@@ -1787,12 +1787,12 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         }
     }
 
-    private string SummaryStatus(ScanSummary s) => Strings[
-        s.Error != null ? StringKeys.aw()
-        : s.Cancelled ? StringKeys.aX()
-        : s.Skipped > 0 ? StringKeys.ax()
-        : s.Detected > 0 ? StringKeys.aY()
-        : s.Observations > 0 ? StringKeys.ay()
+    private string SummaryStatus(ScanSummary summary) => Strings[
+        summary.Error != null ? StringKeys.aw()
+        : summary.Cancelled ? StringKeys.aX()
+        : summary.Skipped > 0 ? StringKeys.ax()
+        : summary.Detected > 0 ? StringKeys.aY()
+        : summary.Observations > 0 ? StringKeys.ay()
         : StringKeys.aZ()];
 
     private void Localize()
