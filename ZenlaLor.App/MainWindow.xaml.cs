@@ -159,7 +159,7 @@ public partial class MainWindow : ChromeWindow
     
     void Step(int d)
     {
-        shell.Model.A(d);
+        shell.Model.StepBrowsedCharacter(d);
         ShowFeedback(shell.Model.CharacterName);
         
         // One timer is reused; removing the handler before adding it keeps it attached once, and

@@ -982,7 +982,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
     /// <summary>The entry the panel shows: the active one until the user steps through the catalog.</summary>
     public ProductEntry BrowsedCharacter => ProductCatalog.FindById(browsedCharacter ?? ActiveCharacter.Id);
 
-    public void A(int offset)
+    public void StepBrowsedCharacter(int offset)
     {
         browsedCharacter = ProductCatalog.FindOffset(BrowsedCharacter.Id, offset).Id;
         OnPropertyChanged(null);
