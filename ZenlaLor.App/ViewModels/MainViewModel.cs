@@ -202,7 +202,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
         importCommand = new(_ => serviceRequested?.Invoke(StringKeys.aC()), () => CanService);
         exportUpdateCommand = new(_ => serviceRequested?.Invoke(StringKeys.bQ()), () => CanService && product is { Engine.Sequence: > 0 });
         voiceTestCommand = new(_ => _ = TestVoiceAsync());
-        reportDetailsCommand = new(item => OpenReport2(item as ScanSummary ?? (item as ReportRow)?.Summary));
+        reportDetailsCommand = new(item => ShowReport(item as ScanSummary ?? (item as ReportRow)?.Summary));
 
         schedule = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = TimeSpan.FromMinutes(1) };
         schedule.Tick += async (_, _) => await OnTimerTickAsync();
@@ -2169,7 +2169,7 @@ public sealed partial class MainViewModel : ObservableObject, IAsyncDisposable
 
     public RelayCommand ReportDetailsCommand => reportDetailsCommand;
 
-    public void OpenReport2(ScanSummary? summary)
+    public void ShowReport(ScanSummary? summary)
     {
         summary ??= SelectedHistory ?? History.FirstOrDefault();
         if (summary == null)

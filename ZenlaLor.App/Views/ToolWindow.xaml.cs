@@ -126,7 +126,7 @@ public partial class ToolWindow : ChromeWindow
     {
         NavigateTo(StringKeys.Bl());
         // Navigating first closes any open report, so the summary opens on a clean history page.
-        shell.Model.OpenReport2(i);
+        shell.Model.ShowReport(i);
     }
 
     private void OnOpenLastClick(object i, RoutedEventArgs j) => ShowSummary(shell.Model.LastSummary);
@@ -134,14 +134,14 @@ public partial class ToolWindow : ChromeWindow
 
     private void OnHistoryDoubleClick(object i, MouseButtonEventArgs j)
     {
-        if (j.OriginalSource is DependencyObject k && ItemsControl.ContainerFromElement(historyList, k) is ListBoxItem) shell.Model.OpenReport2(null);
+        if (j.OriginalSource is DependencyObject k && ItemsControl.ContainerFromElement(historyList, k) is ListBoxItem) shell.Model.ShowReport(null);
     }
 
     private void OnHistoryKeyDown(object i, KeyEventArgs j)
     {
         if (j.Key == Key.Enter && historyList.SelectedItem is not null)
         {
-            shell.Model.OpenReport2(null);
+            shell.Model.ShowReport(null);
             j.Handled = true;
         }
     }
