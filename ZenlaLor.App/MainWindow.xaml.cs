@@ -133,12 +133,12 @@ public partial class MainWindow : ChromeWindow
         // Hidden or packless, the view is stopped instead of animated.
         if(browsed == null || !IsVisible)
         {
-            characterView.B();
+            characterView.Stop();
             return;
         }
         
         // When m.A fails, the Bc animation is used whatever the shield state.
-        characterView.A(!built ? StringKeys.Bc() : m.ShieldState switch
+        characterView.PlayClip(!built ? StringKeys.Bc() : m.ShieldState switch
         {
             var s when s == StringKeys.ac() => StringKeys.BC(),
             var s when s == StringKeys.aD() => StringKeys.k(),

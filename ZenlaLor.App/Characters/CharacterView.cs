@@ -28,7 +28,7 @@ public sealed class CharacterView : FrameworkElement
     {
         ClipToBounds = true;
         timer.Tick += (_, _) => Advance();
-        Unloaded += (_, _) => B();
+        Unloaded += (_, _) => Stop();
     }
 
     public SpriteSheet? Pack
@@ -37,7 +37,7 @@ public sealed class CharacterView : FrameworkElement
         set
         {
             if (pack == value) return;
-            B();
+            Stop();
             pack = value;
             frames.Clear();
             image = null;
@@ -57,10 +57,10 @@ public sealed class CharacterView : FrameworkElement
     public event Action<Cue>? CueReached;
 
     /// <summary>Plays one clip, a looping clip until replaced and any other once; a clip already running carries on.</summary>
-    public void A(string clip) => a([new AnimationStep(clip, pack != null && pack.Clips.TryGetValue(clip, out Clip? found) && !found.Loop ? 1 : 0)]);
+    public void PlayClip(string clip) => PlayContinuing([new AnimationStep(clip, pack != null && pack.Clips.TryGetValue(clip, out Clip? found) && !found.Loop ? 1 : 0)]);
 
     /// <summary>Starts the steps from their first frame.</summary>
-    public void A(params AnimationStep[] steps)
+    public void Play(params AnimationStep[] steps)
     {
         this.steps = steps;
         step = frame = played = 0;
@@ -75,15 +75,15 @@ public sealed class CharacterView : FrameworkElement
     /// Plays the steps; when the first one repeats the clip that is running, that clip carries on
     /// from its current frame instead of starting over.
     /// </summary>
-    public void a(AnimationStep[] steps)
+    public void PlayContinuing(AnimationStep[] steps)
     {
-        if (!timer.IsEnabled || steps.Length == 0 || steps[0].Clip != CurrentClip) { A(steps); return; }
+        if (!timer.IsEnabled || steps.Length == 0 || steps[0].Clip != CurrentClip) { Play(steps); return; }
         this.steps = steps;
         step = played = 0;
     }
 
     /// <summary>Stops the animation; the frame shown stays.</summary>
-    public void B()
+    public void Stop()
     {
         timer.Stop();
         steps = [];

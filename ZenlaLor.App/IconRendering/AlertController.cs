@@ -74,13 +74,13 @@ public sealed partial class AlertController
   AlertActive=false;if(stage is null||!OnStage||stage.View.CurrentClip==idleStep.Clip)return;
   // Resting stops the timer tick from calling FinishAlert; at level 2 the character leaves
   // instead.
-  dismissed=true;if(Few){LeaveStage();return;}resting=true;stepsDeadline=DateTime.UtcNow+TimeSpan.FromSeconds(15);stage.View.A(new AnimationStep[]{idleStep});
+  dismissed=true;if(Few){LeaveStage();return;}resting=true;stepsDeadline=DateTime.UtcNow+TimeSpan.FromSeconds(15);stage.View.Play(new AnimationStep[]{idleStep});
  }
  private void LeaveStage()
  {
   // The window and players are closed at idle priority after being detached, so the current
   // dispatcher work finishes first; fields are cleared before, so a new stage can start meanwhile.
-  if(stage is null)return;stage.Hide();stage.View.B();OnStage=false;AlertActive=false;resting=false;farewell=false;timer.Stop();var closing=stage;var players=sounds;stage=null;sounds=null;activeKey=AppData.StringKeys.W();closing.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle,()=>{closing.Close();players?.Dispose();IdleCollector.RunWhenIdle(()=>!OnStage);});
+  if(stage is null)return;stage.Hide();stage.View.Stop();OnStage=false;AlertActive=false;resting=false;farewell=false;timer.Stop();var closing=stage;var players=sounds;stage=null;sounds=null;activeKey=AppData.StringKeys.W();closing.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle,()=>{closing.Close();players?.Dispose();IdleCollector.RunWhenIdle(()=>!OnStage);});
  }
  /// <summary>
  /// Unlike LeaveStage, this closes immediately and leaves the resting and farewell flags as they
@@ -107,7 +107,7 @@ public sealed partial class AlertController
   resting=steps.Length==1&&steps[0].Clip==idleStep.Clip;
   // Five seconds of slack are added so the sequence can finish before FinishAlert is forced.
   stepsDeadline=DateTime.UtcNow+timeout+TimeSpan.FromSeconds(5);
-  stage.View.a(steps);
+  stage.View.PlayContinuing(steps);
  }
  /// <summary>
  /// Clicking while idle sends the character away; during any other clip it ends the current

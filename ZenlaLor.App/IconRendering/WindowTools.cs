@@ -219,7 +219,7 @@ internal static class WindowTools
         internal void ShowStatus()
         {
             sentAway = true;
-            stage.View.A(new AnimationStep[] { new AnimationStep(StringKeys.M(), 1) });
+            stage.View.Play(new AnimationStep[] { new AnimationStep(StringKeys.M(), 1) });
         }
         internal void WriteStressFiles()
         {

@@ -212,7 +212,7 @@ public partial class ToolWindow : ChromeWindow
         {
             carouselTimer?.Stop();
             // Timer and animation stop while the page is hidden.
-            characterView.B();
+            characterView.Stop();
         }
     }
 
@@ -232,7 +232,7 @@ public partial class ToolWindow : ChromeWindow
             if (j is not null)
             {
                 characterView.Pack = j;
-                characterView.A(new AnimationStep(StringKeys.j(), 1), new AnimationStep(StringKeys.Bc(), 1));
+                characterView.Play(new AnimationStep(StringKeys.j(), 1), new AnimationStep(StringKeys.Bc(), 1));
                 break;
             }
         }
