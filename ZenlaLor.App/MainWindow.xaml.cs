@@ -116,7 +116,7 @@ public partial class MainWindow : ChromeWindow
     void UpdateCharacter()
     {
         MainViewModel m = shell.Model;
-        SpriteSheet? browsed = CharacterLookup.A(m.BrowsedCharacter);
+        SpriteSheet? browsed = CharacterLookup.GetSheet(m.BrowsedCharacter);
         
         characterView.Pack = browsed;
         // With no pack for the browsed character only ownedButton shows; statusDot follows

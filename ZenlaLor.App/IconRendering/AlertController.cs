@@ -95,7 +95,7 @@ public sealed partial class AlertController
  private bool EnterStage(TimeSpan timeout,AnimationStep[] steps)
  {
   var entry=shell.Model.ActiveCharacter;if(OnStage&&activeKey==entry.Id){PlaySteps(timeout,steps);return true;}
-  if(steps.Length==0||CharacterWindow.IsUserBusy()||CharacterLookup.A(entry) is not { } pack)return false;
+  if(steps.Length==0||CharacterWindow.IsUserBusy()||CharacterLookup.GetSheet(entry) is not { } pack)return false;
   // A different character on stage is replaced; a dismissal counts until the next stage.
   ResetStage();var players=new SoundPlayer(entry.Id);players.PreloadClips(pack);stage=new CharacterWindow(pack);sounds=players;ApplyVolume();stage.View.CueReached+=cue=>players.PlayScaled(cue.Sound,cue.Volume);stage.Clicked+=HandleClick;stage.Dismissed+=ReturnToIdle;activeKey=entry.Id;OnStage=true;dismissed=false;
   ExtendTrayUpdate();UpdatePlacement();stage.Show();timer.Start();PlaySteps(timeout,[introStep,..steps]);return true;

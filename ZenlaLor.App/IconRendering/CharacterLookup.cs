@@ -14,7 +14,7 @@ public static class CharacterLookup
     /// entry without a pack and for a pack that is missing or does not open. Either result is kept,
     /// so the file is tried once.
     /// </summary>
-    public static SpriteSheet? A(ProductEntry entry)
+    public static SpriteSheet? GetSheet(ProductEntry entry)
     {
         if (entry.Pack is not { } name) return null;
         if (sheets.TryGetValue(name, out SpriteSheet? sheet)) return sheet;

@@ -65,7 +65,7 @@ internal static class WindowTools
             {
                 timing.gaps.Add(key + ": " + timing.BuildAnimationText(key));
             }
-            if (CharacterLookup.A(model.ActiveCharacter) is { } pack)
+            if (CharacterLookup.GetSheet(model.ActiveCharacter) is { } pack)
             {
                 stress.stage = new CharacterWindow(pack);
                 MoveOffScreen(stress.stage);

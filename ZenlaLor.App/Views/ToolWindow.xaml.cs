@@ -228,7 +228,7 @@ public partial class ToolWindow : ChromeWindow
         for (int i = 0; i < zk.Count; i++)
         {
             characterIndex = (characterIndex + 1) % zk.Count;
-            SpriteSheet? j = CharacterLookup.A(zk[characterIndex]);
+            SpriteSheet? j = CharacterLookup.GetSheet(zk[characterIndex]);
             if (j is not null)
             {
                 characterView.Pack = j;
