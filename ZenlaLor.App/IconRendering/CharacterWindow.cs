@@ -18,7 +18,7 @@ public sealed class CharacterWindow:Window
  {
   // Sizes are scaled by the monitor DPI over 96, for example 144 DPI gives 1.5; if the DPI query
   // fails the scale is 1. The 92-pixel margin keeps the center away from the work-area edges.
-  var hwnd=new WindowInteropHelper(this).EnsureHandle();var pt=TrayGeometry.A(icon,click);var monitor=MonitorFromPoint(pt,2);var info=new MonitorInfo{Size=Marshal.SizeOf<MonitorInfo>()};GetMonitorInfo(monitor,ref info);double scale=GetDpiForMonitor(monitor,0,out var x,out _)==0?x/96d:1;int w=(int)Math.Round(pack.Width*scale),h=(int)Math.Round(pack.Height*scale),ground=(int)Math.Round(pack.Ground*scale),safe=(int)Math.Round(92*scale);var area=info.Work;int left=Math.Clamp(pt.X,area.Left+safe,area.Right-safe);
+  var hwnd=new WindowInteropHelper(this).EnsureHandle();var pt=TrayGeometry.GetIconPoint(icon,click);var monitor=MonitorFromPoint(pt,2);var info=new MonitorInfo{Size=Marshal.SizeOf<MonitorInfo>()};GetMonitorInfo(monitor,ref info);double scale=GetDpiForMonitor(monitor,0,out var x,out _)==0?x/96d:1;int w=(int)Math.Round(pack.Width*scale),h=(int)Math.Round(pack.Height*scale),ground=(int)Math.Round(pack.Ground*scale),safe=(int)Math.Round(92*scale);var area=info.Work;int left=Math.Clamp(pt.X,area.Left+safe,area.Right-safe);
   // Windows reaching the bottom band are checked right to left; the character moves to their left
   // if it fits, otherwise to their right within the work area.
   foreach(var rect in avoid.OrderByDescending(r=>r.Left))if(rect.Bottom>=area.Bottom-h&&rect.Top<=area.Bottom&&left+safe>rect.Left&&left-safe<rect.Right)left=rect.Left-safe>=area.Left+safe?rect.Left-safe:Math.Min(area.Right-safe,rect.Right+safe);
