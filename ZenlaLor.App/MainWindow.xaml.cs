@@ -183,7 +183,7 @@ public partial class MainWindow : ChromeWindow
     
     void Shield_Click(object s, RoutedEventArgs _)
     {
-        shell.Characters.D();
+        shell.Characters.ChooseBrowsedCharacter();
     }
     
     void Square_MouseDown(object s, MouseButtonEventArgs _)

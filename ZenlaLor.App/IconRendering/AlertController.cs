@@ -57,11 +57,11 @@ public sealed partial class AlertController
  /// Chooses the character the panel shows, when it can be chosen, and brings it on stage with its
  /// entrance.
  /// </summary>
- public void D(){var model=shell.Model;if(!model.A(model.BrowsedCharacter))return;model.ActiveCharacter=model.BrowsedCharacter;ResetStage();PlayEnterSteps();}
+ public void ChooseBrowsedCharacter(){var model=shell.Model;if(!model.A(model.BrowsedCharacter))return;model.ActiveCharacter=model.BrowsedCharacter;ResetStage();PlayEnterSteps();}
  /// <summary>
  /// The characters are chosen in the panel, which opens beside the tray.
  /// </summary>
- public void OpenSettings()=>shell.ShowPanel(LastTrayClick);
+ public void OpenCharacterPanel()=>shell.ShowPanel(LastTrayClick);
  public void FinishAlert()
  {
   AlertActive=false;if(!OnStage||resting)return;

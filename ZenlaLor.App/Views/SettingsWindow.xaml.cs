@@ -46,7 +46,7 @@ public partial class SettingsWindow : ChromeWindow {
                 System.Windows.Threading.DispatcherPriority.Loaded, new Action(FocusClosingProtection));
         }
     }
-    private void OpenCharacters_Click(object sender, RoutedEventArgs e) => _controller.Characters.OpenSettings();
+    private void OpenCharacters_Click(object sender, RoutedEventArgs e) => _controller.Characters.OpenCharacterPanel();
     private void Home_Click(object sender, RoutedEventArgs e) => _controller.ShowHome();
     private void TestAlarm_Click(object sender, RoutedEventArgs e) => _controller.PlayAlarm(true);
 
