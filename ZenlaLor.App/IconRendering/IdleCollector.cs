@@ -9,7 +9,7 @@ internal static class IdleCollector
     
     // After real work settles, collect and compact the heap once, gated on
     // the caller's own notion of idle.
-    public static void RunWhenIdle(Func<bool> h)
+    public static void RunWhenIdle(Func<bool> isIdle)
     {
         // Only one run is queued at a time: a second call before the flag is cleared does nothing.
         if(Interlocked.Exchange(ref pending, 1) == 1)
@@ -22,7 +22,7 @@ internal static class IdleCollector
             // one ends without collecting.
             Interlocked.Exchange(ref pending, 0);
             
-            if(!h())
+            if(!isIdle())
                 return;
             
             GCSettings.LargeObjectHeapCompactionMode = GCLargeObjectHeapCompactionMode.CompactOnce;
