@@ -39,21 +39,21 @@ internal sealed class StatusIconSet : IDisposable
         using var logo = LoadLogo();
 
         // Each state is drawn in order, so the badge paints over the logo.
-        Safe = Render(g => Fence(g, logo, 1f));
-        Warning = Render(g => { Fence(g, logo, 1f); Badge(g, Amber, bang: true); });
-        Threat = Render(g => { Fence(g, logo, 1f); Badge(g, Red, bang: true); });
+        Safe = Render(g => DrawLogo(g, logo, 1f));
+        Warning = Render(g => { DrawLogo(g, logo, 1f); Badge(g, Amber, bang: true); });
+        Threat = Render(g => { DrawLogo(g, logo, 1f); Badge(g, Red, bang: true); });
 
         // ToArray renders every frame right away, while the logo bitmap is still alive; it is
         // disposed when the constructor returns.
         Scan = Enumerable.Range(0, Frames).Select(i => Render(g =>
         {
-            Fence(g, logo, 0.7f);
+            DrawLogo(g, logo, 0.7f);
             Ring(g, Blue, i);
         })).ToArray();
 
         Update = Enumerable.Range(0, Frames).Select(i => Render(g =>
         {
-            Fence(g, logo, 0.7f);
+            DrawLogo(g, logo, 0.7f);
             Ring(g, Green, i);
             Arrow(g, Green, i);
         })).ToArray();
@@ -129,7 +129,7 @@ internal sealed class StatusIconSet : IDisposable
     private static extern bool DestroyIcon(nint handle);
 
     /// <summary>Draws the logo centered, scaled to the given share of the icon.</summary>
-    private void Fence(Graphics graphics, Bitmap logo, float amount)
+    private void DrawLogo(Graphics graphics, Bitmap logo, float amount)
     {
         // For example, Size 32 and amount 0.7 give side 22.4 and inset 4.8, which centres the
         // logo.
