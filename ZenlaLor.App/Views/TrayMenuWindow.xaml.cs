@@ -10,11 +10,11 @@ public partial class TrayMenuWindow : ChromeWindow
     private readonly ShellController shell;
     private bool isClosing;
 
-    public TrayMenuWindow(ShellController d)
+    public TrayMenuWindow(ShellController shell)
     {
-        shell = d;
+        this.shell = shell;
         InitializeComponent();
-        DataContext = d.Model;
+        DataContext = shell.Model;
         Deactivated += OnDeactivated;
         Closing += OnClosing;
     }
@@ -28,44 +28,44 @@ public partial class TrayMenuWindow : ChromeWindow
         Close();
     }
 
-    private void RunAfterClose(Action d)
+    private void RunAfterClose(Action action)
     {
         // The menu closes before the action runs, so a dialog or window opened by the action is
         // not shown under the menu.
         CloseMenu();
-        d();
+        action();
     }
 
-    private void OnFullScanClick(object d, RoutedEventArgs e) => RunAfterClose(shell.RunFullScan);
-    private void OnSettingsClick(object d, RoutedEventArgs e) => RunAfterClose(OpenSettings);
+    private void OnFullScanClick(object sender, RoutedEventArgs e) => RunAfterClose(shell.RunFullScan);
+    private void OnSettingsClick(object sender, RoutedEventArgs e) => RunAfterClose(OpenSettings);
     private void OpenSettings()
     {
         shell.ShowSettings(StringKeys.Bn());
     }
 
-    private void OnQuarantineClick(object d, RoutedEventArgs e) => RunAfterClose(ShowQuarantine);
-    private void OnUpdatesClick(object d, RoutedEventArgs e) => RunAfterClose(ShowUpdates);
+    private void OnQuarantineClick(object sender, RoutedEventArgs e) => RunAfterClose(ShowQuarantine);
+    private void OnUpdatesClick(object sender, RoutedEventArgs e) => RunAfterClose(ShowUpdates);
     private void ShowQuarantine()
     {
         shell.Navigate(StringKeys.BL());
     }
 
-    private void OnAboutClick(object d, RoutedEventArgs e) => RunAfterClose(shell.ShowAbout);
+    private void OnAboutClick(object sender, RoutedEventArgs e) => RunAfterClose(shell.ShowAbout);
     private void ShowUpdates()
     {
         shell.Navigate(StringKeys.BM());
     }
 
-    private void OnExitClick(object d, RoutedEventArgs e) => RunAfterClose(Exit);
+    private void OnExitClick(object sender, RoutedEventArgs e) => RunAfterClose(Exit);
     private void Exit()
     {
         shell.ConfirmExitAsync();
     }
 
-    private void OnDeactivated(object? d, EventArgs e) => CloseMenu();
+    private void OnDeactivated(object? sender, EventArgs e) => CloseMenu();
     /// <summary>
     /// Marks closes not started by CloseMenu as well, so a later deactivation does not call Close
     /// again.
     /// </summary>
-    private void OnClosing(object? d, CancelEventArgs e) => isClosing = true;
+    private void OnClosing(object? sender, CancelEventArgs e) => isClosing = true;
 };
