@@ -26,27 +26,27 @@ public partial class ToolWindow : ChromeWindow
     private DispatcherTimer? carouselTimer;
     private int characterIndex = -1;
     /// <summary>The characters a Pro licence unlocks, which the character page shows in turn.</summary>
-    private readonly IReadOnlyList<ProductEntry> zk = ProductCatalog.All.Where(entry => entry.RequiresPro).ToList();
+    private readonly IReadOnlyList<ProductEntry> proCharacters = ProductCatalog.All.Where(entry => entry.RequiresPro).ToList();
 
-    public ToolWindow(ShellController i)
+    public ToolWindow(ShellController shell)
     {
-        shell = i;
+        this.shell = shell;
         InitializeComponent();
-        DataContext = i.Model;
+        DataContext = shell.Model;
         CenterWhenShown = true;
         Closing += OnClosing;
-        i.Model.PropertyChanged += (_, j) =>
+        shell.Model.PropertyChanged += (_, e) =>
         {
             // A license change while the character page is showing leaves that page for settings,
             // but not while a dialog owned by this window is still open.
-            if (Page == StringKeys.R() && IsVisible && OwnedWindows.Count == 0 && i.Model.IsProLicensed()) ContinueAsLicensed();
+            if (Page == StringKeys.R() && IsVisible && OwnedWindows.Count == 0 && shell.Model.IsProLicensed()) ContinueAsLicensed();
         };
         // Deferred through the dispatcher so the list has picked up the changed collection before
         // selection is matched against its items.
-        i.Model.Threats.CollectionChanged += (_, _) => Dispatcher.BeginInvoke(SyncThreatSelection);
+        shell.Model.Threats.CollectionChanged += (_, _) => Dispatcher.BeginInvoke(SyncThreatSelection);
         // A change event with a null property name reports that every property may have changed,
         // so selection state is recomputed.
-        i.Model.PropertyChanged += (_, j) => { if (j.PropertyName is null) UpdateThreatSelectionState(); };
+        shell.Model.PropertyChanged += (_, e) => { if (e.PropertyName is null) UpdateThreatSelectionState(); };
         Loaded += (_, _) => SyncThreatSelection();
         // Also run on Loaded, since the list may not hold its items yet while the constructor
         // runs.
@@ -57,63 +57,63 @@ public partial class ToolWindow : ChromeWindow
     {
         // Drops remembered findings that are no longer in the model before re-selecting the rest.
         selectedThreats.IntersectWith(shell.Model.Threats);
-        foreach (Finding j in shell.Model.Threats)
-            if (threatList.Items.Contains(j) && selectedThreats.Add(j)) threatList.SelectedItems.Add(j);
+        foreach (Finding threat in shell.Model.Threats)
+            if (threatList.Items.Contains(threat) && selectedThreats.Add(threat)) threatList.SelectedItems.Add(threat);
         UpdateThreatSelectionState();
     }
 
     private void UpdateThreatSelectionState()
     {
-        int i = threatList.Items.Count;
-        int j = threatList.SelectedItems.Count;
+        int total = threatList.Items.Count;
+        int selected = threatList.SelectedItems.Count;
         // An empty list never shows select-all as checked, even though zero of zero are selected.
-        threatSelectAll.IsChecked = i > 0 && j == i;
-        threatCountText.Text = Strings.TranslateFormat(StringKeys.cW(), j);
-        saveReportButton.IsEnabled = quarantineButton.IsEnabled = j > 0;
-        threatStatusText.Text = Strings[i > 0 && j < i ? StringKeys.Bu() : StringKeys.BV()];
+        threatSelectAll.IsChecked = total > 0 && selected == total;
+        threatCountText.Text = Strings.TranslateFormat(StringKeys.cW(), selected);
+        saveReportButton.IsEnabled = quarantineButton.IsEnabled = selected > 0;
+        threatStatusText.Text = Strings[total > 0 && selected < total ? StringKeys.Bu() : StringKeys.BV()];
     }
 
     private IReadOnlyList<Finding> GetSelectedThreats()
     {
-        List<Finding> i = [];
-        i.AddRange(threatList.SelectedItems.Cast<Finding>());
+        List<Finding> selection = [];
+        selection.AddRange(threatList.SelectedItems.Cast<Finding>());
         // Copied into a new list so later selection changes do not alter what the quarantine call
         // receives.
-        return new System.Collections.ObjectModel.ReadOnlyCollection<Finding>(i);
+        return new System.Collections.ObjectModel.ReadOnlyCollection<Finding>(selection);
     }
 
-    private void OnThreatSelectionChanged(object i, SelectionChangedEventArgs j) => UpdateThreatSelectionState();
-    private void OnThreatSelectAllClick(object i, RoutedEventArgs j)
+    private void OnThreatSelectionChanged(object sender, SelectionChangedEventArgs e) => UpdateThreatSelectionState();
+    private void OnThreatSelectAllClick(object sender, RoutedEventArgs e)
     {
         if (threatSelectAll.IsChecked == true) threatList.SelectAll();
         else threatList.UnselectAll();
     }
 
-    private void OnQuarantineClick(object i, RoutedEventArgs j) => shell.QuarantineFindings(GetSelectedThreats());
+    private void OnQuarantineClick(object sender, RoutedEventArgs e) => shell.QuarantineFindings(GetSelectedThreats());
 
-    public void NavigateTo(string i)
+    public void NavigateTo(string page)
     {
         // A licensed user never reaches the character page; it goes straight to settings instead.
-        if (i == StringKeys.R() && shell.Model.IsProLicensed())
+        if (page == StringKeys.R() && shell.Model.IsProLicensed())
         {
             ContinueAsLicensed();
             return;
         }
-        Page = i;
-        scanPanel.Visibility = i == StringKeys.S() ? Visibility.Visible : Visibility.Collapsed;
-        quarantinePanel.Visibility = i == StringKeys.BL() ? Visibility.Visible : Visibility.Collapsed;
-        historyPanel.Visibility = i == StringKeys.Bl() ? Visibility.Visible : Visibility.Collapsed;
-        reportPanel.Visibility = i == StringKeys.BM() ? Visibility.Visible : Visibility.Collapsed;
-        carouselPanel.Visibility = i == StringKeys.R() ? Visibility.Visible : Visibility.Collapsed;
-        string j = i == StringKeys.BL() ? Strings[StringKeys.BL()]
-                   : i == StringKeys.Bl() ? Strings[StringKeys.FK()]
-                   : i == StringKeys.BM() ? Strings[StringKeys.Fk()]
-                   : i == StringKeys.R() ? StringKeys.FL()
+        Page = page;
+        scanPanel.Visibility = page == StringKeys.S() ? Visibility.Visible : Visibility.Collapsed;
+        quarantinePanel.Visibility = page == StringKeys.BL() ? Visibility.Visible : Visibility.Collapsed;
+        historyPanel.Visibility = page == StringKeys.Bl() ? Visibility.Visible : Visibility.Collapsed;
+        reportPanel.Visibility = page == StringKeys.BM() ? Visibility.Visible : Visibility.Collapsed;
+        carouselPanel.Visibility = page == StringKeys.R() ? Visibility.Visible : Visibility.Collapsed;
+        string title = page == StringKeys.BL() ? Strings[StringKeys.BL()]
+                   : page == StringKeys.Bl() ? Strings[StringKeys.FK()]
+                   : page == StringKeys.BM() ? Strings[StringKeys.Fk()]
+                   : page == StringKeys.R() ? StringKeys.FL()
                    : Strings[StringKeys.ET()];
-        Title = StringKeys.aE() + j;
-        if (i == StringKeys.BL() && shell.Model.RefreshQuarantineCommand.CanExecute(null))
+        Title = StringKeys.aE() + title;
+        if (page == StringKeys.BL() && shell.Model.RefreshQuarantineCommand.CanExecute(null))
             shell.Model.RefreshQuarantineCommand.Execute(null);
-        if (i == StringKeys.Bl())
+        if (page == StringKeys.Bl())
         {
             shell.Model.CloseReport();
             // Keeps an existing history selection and falls back to the first entry only when none
@@ -122,42 +122,42 @@ public partial class ToolWindow : ChromeWindow
         }
     }
 
-    public void ShowSummary(ScanSummary i)
+    public void ShowSummary(ScanSummary summary)
     {
         NavigateTo(StringKeys.Bl());
         // Navigating first closes any open report, so the summary opens on a clean history page.
-        shell.Model.ShowReport(i);
+        shell.Model.ShowReport(summary);
     }
 
-    private void OnOpenLastClick(object i, RoutedEventArgs j) => ShowSummary(shell.Model.LastSummary);
-    private void OnCloseReportClick(object i, RoutedEventArgs j) => shell.Model.CloseReport();
+    private void OnOpenLastClick(object sender, RoutedEventArgs e) => ShowSummary(shell.Model.LastSummary);
+    private void OnCloseReportClick(object sender, RoutedEventArgs e) => shell.Model.CloseReport();
 
-    private void OnHistoryDoubleClick(object i, MouseButtonEventArgs j)
+    private void OnHistoryDoubleClick(object sender, MouseButtonEventArgs e)
     {
-        if (j.OriginalSource is DependencyObject k && ItemsControl.ContainerFromElement(historyList, k) is ListBoxItem) shell.Model.ShowReport(null);
+        if (e.OriginalSource is DependencyObject source && ItemsControl.ContainerFromElement(historyList, source) is ListBoxItem) shell.Model.ShowReport(null);
     }
 
-    private void OnHistoryKeyDown(object i, KeyEventArgs j)
+    private void OnHistoryKeyDown(object sender, KeyEventArgs e)
     {
-        if (j.Key == Key.Enter && historyList.SelectedItem is not null)
+        if (e.Key == Key.Enter && historyList.SelectedItem is not null)
         {
             shell.Model.ShowReport(null);
-            j.Handled = true;
+            e.Handled = true;
         }
     }
 
     public bool ShowsScan => IsVisible && WindowState != WindowState.Minimized && Page == StringKeys.S();
 
-    private void OnClosing(object sender, CancelEventArgs i)
+    private void OnClosing(object sender, CancelEventArgs e)
     {
         if (shell.Exiting) return;
         // Closing only hides the window unless the shell is exiting, so the instance can be shown
         // again later.
-        i.Cancel = true;
+        e.Cancel = true;
         Hide();
     }
 
-    private void OnCloseClick(object i, RoutedEventArgs j) => Hide();
+    private void OnCloseClick(object sender, RoutedEventArgs e) => Hide();
     protected override void CloseWindow()
     {
         // On the history page the close button first backs out of an open report and hides only
@@ -166,11 +166,11 @@ public partial class ToolWindow : ChromeWindow
         else Hide();
     }
 
-    private void OnMinimizeClick(object i, RoutedEventArgs j) => WindowState = WindowState.Minimized;
-    private void OnHistoryClick(object i, RoutedEventArgs j) => NavigateTo(StringKeys.Bl());
-    private void OnCharactersClick(object i, RoutedEventArgs j) => NavigateTo(StringKeys.R());
+    private void OnMinimizeClick(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
+    private void OnHistoryClick(object sender, RoutedEventArgs e) => NavigateTo(StringKeys.Bl());
+    private void OnCharactersClick(object sender, RoutedEventArgs e) => NavigateTo(StringKeys.R());
 
-    private void OnAddKeyClick(object i, RoutedEventArgs j)
+    private void OnAddKeyClick(object sender, RoutedEventArgs e)
     {
         shell.ShowAddKeyDialog(this);
         // The dialog is modal, so the license can be checked as soon as it returns.
@@ -189,11 +189,11 @@ public partial class ToolWindow : ChromeWindow
         shell.ShowSettings(StringKeys.r());
     }
 
-    private void OnHelpClick(object i, RoutedEventArgs j) => ShellController.OpenUrl(StringKeys.Fb());
-    private void OnUpdateClick(object i, RoutedEventArgs j) => shell.UpdateAppAsync(this);
-    private void OnCancelUpdateClick(object i, RoutedEventArgs j) => shell.Model.CancelAppUpdate();
+    private void OnHelpClick(object sender, RoutedEventArgs e) => ShellController.OpenUrl(StringKeys.Fb());
+    private void OnUpdateClick(object sender, RoutedEventArgs e) => shell.UpdateAppAsync(this);
+    private void OnCancelUpdateClick(object sender, RoutedEventArgs e) => shell.Model.CancelAppUpdate();
 
-    private void OnCarouselVisibleChanged(object i, DependencyPropertyChangedEventArgs j)
+    private void OnCarouselVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
         if (carouselPanel.IsVisible)
         {
@@ -205,7 +205,7 @@ public partial class ToolWindow : ChromeWindow
                 carouselTimer = new() { Interval = TimeSpan.FromSeconds(12) };
                 carouselTimer.Tick += OnCarouselTick;
             }
-            characterCountText.Text = Strings.TranslateFormat(StringKeys.Fl(), zk.Count);
+            characterCountText.Text = Strings.TranslateFormat(StringKeys.Fl(), proCharacters.Count);
             ShowNextCharacter();
         }
         else
@@ -216,30 +216,30 @@ public partial class ToolWindow : ChromeWindow
         }
     }
 
-    private void OnCarouselClick(object i, MouseButtonEventArgs j) => ShowNextCharacter();
+    private void OnCarouselClick(object sender, MouseButtonEventArgs e) => ShowNextCharacter();
 
     private void ShowNextCharacter()
     {
         // ShowNextCharacter is called by the timer, a click and animation end; it does nothing
         // when there are no characters or the page is hidden.
-        if (zk.Count == 0 || !carouselPanel.IsVisible) return;
+        if (proCharacters.Count == 0 || !carouselPanel.IsVisible) return;
         // Tries each entry at most once, so entries without a pack are skipped without looping
         // forever; with 3 entries and index 2 the next tried is 0.
-        for (int i = 0; i < zk.Count; i++)
+        for (int i = 0; i < proCharacters.Count; i++)
         {
-            characterIndex = (characterIndex + 1) % zk.Count;
-            SpriteSheet? j = CharacterLookup.GetSheet(zk[characterIndex]);
-            if (j is not null)
+            characterIndex = (characterIndex + 1) % proCharacters.Count;
+            SpriteSheet? sheet = CharacterLookup.GetSheet(proCharacters[characterIndex]);
+            if (sheet is not null)
             {
-                characterView.Pack = j;
+                characterView.Pack = sheet;
                 characterView.Play(new AnimationStep(StringKeys.j(), 1), new AnimationStep(StringKeys.Bc(), 1));
                 break;
             }
         }
         // If no entry has a pack, the name and dots still move to the last entry tried.
-        characterNameText.Text = Strings[zk[characterIndex].NameKey];
+        characterNameText.Text = Strings[proCharacters[characterIndex].NameKey];
         carouselDots.Children.Clear();
-        for (int k = 0; k < zk.Count; k++)
+        for (int k = 0; k < proCharacters.Count; k++)
         {
             carouselDots.Children.Add(new System.Windows.Shapes.Rectangle
             {
@@ -257,24 +257,23 @@ public partial class ToolWindow : ChromeWindow
         carouselTimer?.Start();
     }
 
-    private void OnQuarantineSelectionChanged(object i, SelectionChangedEventArgs j)
+    private void OnQuarantineSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         shell.Model.SetQuarantineSelection(quarantineList.SelectedItems.Cast<QuarantineEntry>());
         // Mirrors the threat list rule: select-all is checked only for a non-empty list with every
         // item selected.
-        bool k = quarantineList.Items.Count > 0 && quarantineList.SelectedItems.Count == quarantineList.Items.Count;
-        quarantineSelectAll.IsChecked = k;
+        quarantineSelectAll.IsChecked = quarantineList.Items.Count > 0 && quarantineList.SelectedItems.Count == quarantineList.Items.Count;
     }
 
-    private void OnQuarantineSelectAllClick(object i, RoutedEventArgs j)
+    private void OnQuarantineSelectAllClick(object sender, RoutedEventArgs e)
     {
         if (quarantineSelectAll.IsChecked == true) quarantineList.SelectAll();
         else quarantineList.UnselectAll();
     }
 
-    private void OnQuarantineAsyncClick(object i, RoutedEventArgs j) => shell.QuarantineFindingsAsync(this, GetSelectedThreats());
-    private void OnMoreClick(object i, RoutedEventArgs j) => menuPopup.IsOpen = true;
-    private void OnPopupCloseClick(object i, RoutedEventArgs j) => menuPopup.IsOpen = false;
+    private void OnQuarantineAsyncClick(object sender, RoutedEventArgs e) => shell.QuarantineFindingsAsync(this, GetSelectedThreats());
+    private void OnMoreClick(object sender, RoutedEventArgs e) => menuPopup.IsOpen = true;
+    private void OnPopupCloseClick(object sender, RoutedEventArgs e) => menuPopup.IsOpen = false;
 
-    private void OnCarouselTick(object? i, EventArgs j) => ShowNextCharacter();
+    private void OnCarouselTick(object? sender, EventArgs e) => ShowNextCharacter();
 };
