@@ -16,9 +16,9 @@ public partial class MainWindow : ChromeWindow
     readonly ShellController shell;
     DispatcherTimer? labelFadeTimer;
     
-    public MainWindow(ShellController s)
+    public MainWindow(ShellController shell)
     {
-        shell = s;
+        this.shell = shell;
         InitializeComponent();
         DataContext = shell.Model;
         
@@ -37,9 +37,9 @@ public partial class MainWindow : ChromeWindow
         
         // A null property name means every property changed, so the character is refreshed then as
         // well as for the one named property.
-        shell.Model.PropertyChanged += new(delegate(object? _, PropertyChangedEventArgs a)
+        shell.Model.PropertyChanged += new(delegate(object? _, PropertyChangedEventArgs e)
         {
-            if(a.PropertyName == null || a.PropertyName == StringKeys.z())
+            if(e.PropertyName == null || e.PropertyName == StringKeys.z())
                 UpdateCharacter();
         });
         
@@ -106,11 +106,11 @@ public partial class MainWindow : ChromeWindow
         if(text != null)
             hintText.Text = text;
         
-        TimeSpan t = TimeSpan.FromMilliseconds(130);
+        TimeSpan duration = TimeSpan.FromMilliseconds(130);
         // The hint and the brand swap places over the same 130 ms, so only one of them is ever
         // shown at rest.
-        hintText.BeginAnimation(OpacityProperty, new DoubleAnimation(text != null ? 1 : 0, t));
-        brandViewbox.BeginAnimation(OpacityProperty, new DoubleAnimation(text == null ? 1 : 0, t));
+        hintText.BeginAnimation(OpacityProperty, new DoubleAnimation(text != null ? 1 : 0, duration));
+        brandViewbox.BeginAnimation(OpacityProperty, new DoubleAnimation(text == null ? 1 : 0, duration));
     }
     
     void UpdateCharacter()
@@ -157,9 +157,9 @@ public partial class MainWindow : ChromeWindow
         Step(1);
     }
     
-    void Step(int d)
+    void Step(int offset)
     {
-        shell.Model.StepBrowsedCharacter(d);
+        shell.Model.StepBrowsedCharacter(offset);
         ShowFeedback(shell.Model.CharacterName);
         
         // One timer is reused; removing the handler before adding it keeps it attached once, and
