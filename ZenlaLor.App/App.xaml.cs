@@ -53,7 +53,7 @@ public partial class App : Application
             else if (smokeFolder == null && page != null && (page == StringKeys.Bm() || page.StartsWith(StringKeys.BN(), StringComparison.Ordinal)))
                 shell.ShowSettings(page.Length > 9 ? page[9..] : StringKeys.Bn());
 
-            if (smokeFolder != null) await WindowTools.StartMainFlow(shell, smokeFolder);
+            if (smokeFolder != null) await WindowTools.RunSmokeFlowAsync(shell, smokeFolder);
         }
 #pragma warning disable CA1031
         catch (Exception ex)

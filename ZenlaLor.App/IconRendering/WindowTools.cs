@@ -25,7 +25,7 @@ internal static class WindowTools
     /// between dispatcher ticks are timed, an engine update runs through a local responder posing as
     /// the proxy, and the log is written beside the captures before the app shuts down.
     /// </summary>
-    internal static async Task StartMainFlow(ShellController shell, string folder)
+    internal static async Task RunSmokeFlowAsync(ShellController shell, string folder)
     {
         MainViewModel model = shell.Model;
         Directory.CreateDirectory(folder);
@@ -204,9 +204,9 @@ internal static class WindowTools
         {
             gaps.Add(clock.Elapsed.TotalMilliseconds.ToString(StringKeys.bw()) + StringKeys.bZ());
         }
-        internal string BuildAnimationText(string text)
+        internal string BuildAnimationText(string key)
         {
-            return string.Join(StringKeys.bz(), AlertController.StepsFor(text, model.AnimationLevel).Select(step => step.Clip));
+            return string.Join(StringKeys.bz(), AlertController.StepsFor(key, model.AnimationLevel).Select(step => step.Clip));
         }
     }
     private sealed class StressTestRunner
