@@ -152,17 +152,17 @@ internal static class WindowTools
     {
         // Queuing an empty action at ContextIdle waits until pending layout and render work has
         // run, so the capture doesn't see a half-built visual tree.
-        await ((DispatcherObject)window).Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ContextIdle);
+        await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ContextIdle);
         if (wait > 0)
         {
             await Task.Delay(wait);
         }
-        ((UIElement)window).UpdateLayout();
+        window.UpdateLayout();
         DpiScale dpi = VisualTreeHelper.GetDpi(window);
         // Pixel size is the DIP size times the DPI scale, rounded up: a 300.5 DIP wide window at
         // 150% gives ceil(450.75) = 451 pixels. The bitmap DPI is scaled to match, so the visual
         // renders at its on-screen resolution.
-        RenderTargetBitmap bmp = new RenderTargetBitmap((int)Math.Ceiling(((FrameworkElement)window).ActualWidth * dpi.DpiScaleX), (int)Math.Ceiling(((FrameworkElement)window).ActualHeight * dpi.DpiScaleY), 96.0 * dpi.DpiScaleX, 96.0 * dpi.DpiScaleY, PixelFormats.Pbgra32);
+        RenderTargetBitmap bmp = new RenderTargetBitmap((int)Math.Ceiling(window.ActualWidth * dpi.DpiScaleX), (int)Math.Ceiling(window.ActualHeight * dpi.DpiScaleY), 96.0 * dpi.DpiScaleX, 96.0 * dpi.DpiScaleY, PixelFormats.Pbgra32);
         bmp.Render(window);
         PngBitmapEncoder encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bmp));
@@ -278,7 +278,7 @@ internal static class WindowTools
                     }
                     finally
                     {
-                        ((IDisposable)client)?.Dispose();
+                        client.Dispose();
                     }
                 }
             }

@@ -141,7 +141,7 @@ public partial class UsbToast : ChromeWindow
         }
 
         DetailText.Text = current;
-        ((FrameworkElement)DetailText).ToolTip = current;
+        DetailText.ToolTip = current;
         // Restarting the running timer gives the new text a full six seconds; a stopped timer is
         // left stopped, so a warning never starts hiding.
         if (IsVisible && _hideTimer.IsEnabled)
