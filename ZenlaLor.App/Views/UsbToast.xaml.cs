@@ -34,7 +34,7 @@ public partial class UsbToast : ChromeWindow
         shell.Model.PropertyChanged += OnModelPropertyChanged;
         // Closing is turned into Hide unless the shell is exiting, so the toast instance survives
         // and can be shown again for the next scan.
-        Closing += (s, e) =>
+        Closing += (_, e) =>
         {
             if (!_shell.Exiting) { e.Cancel = true; Hide(); }
         };
@@ -68,7 +68,7 @@ public partial class UsbToast : ChromeWindow
     /// With reveal false the toast is still primed with scanning state and count, then hidden, so a
     /// later ShowToast shows current content.
     /// </summary>
-    public void ShowScanning(ScanRequest request, string fileName, bool reveal = true)
+    public void ShowScanning(ScanRequest request, string driveName, bool reveal = true)
     {
         _isScanning = true;
         _hidePaused = false;
@@ -76,7 +76,7 @@ public partial class UsbToast : ChromeWindow
         TitleText.Text = Strings.ToastScan;
         TitleText.Foreground = (Brush)FindResource(ThemeManager.DangerText);
         AccentBorder.Background = (Brush)FindResource(ThemeManager.DangerBrush);
-        MessageText.Text = fileName;
+        MessageText.Text = driveName;
         ProgressBar.Visibility = Visibility.Visible;
         ProgressBar.IsIndeterminate = true;
         UpdateCount();
@@ -133,15 +133,15 @@ public partial class UsbToast : ChromeWindow
     /// <summary>
     /// Ignored while scanning so the live file count in DetailText is not overwritten.
     /// </summary>
-    public void UpdateMessage(string current)
+    public void UpdateMessage(string message)
     {
         if (_isScanning)
         {
             return;
         }
 
-        DetailText.Text = current;
-        DetailText.ToolTip = current;
+        DetailText.Text = message;
+        DetailText.ToolTip = message;
         // Restarting the running timer gives the new text a full six seconds; a stopped timer is
         // left stopped, so a warning never starts hiding.
         if (IsVisible && _hideTimer.IsEnabled)
@@ -151,14 +151,14 @@ public partial class UsbToast : ChromeWindow
         }
     }
 
-    private void ShowResult(string title, string tone, string target)
+    private void ShowResult(string title, string tone, string message)
     {
         TitleText.Text = title;
         TitleText.Foreground = (Brush)FindResource(tone);
         // Tone names double as resource keys: the text brush is the tone itself, the accent is
         // tone plus BrushSuffix, so both must exist in the theme.
         AccentBorder.Background = (Brush)FindResource(tone + ThemeManager.BrushSuffix);
-        MessageText.Text = target;
+        MessageText.Text = message;
     }
 
     private void OnModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
