@@ -32,12 +32,12 @@ public partial class SettingsWindow : ChromeWindow {
 
     public void SelectMode(string section) {
         (section switch {
-            SettingsSections.Behavior => ModeOneRadio,
-            SettingsSections.Updates or SettingsSections.ClosingProtection => ModeTwoRadio,
-            SettingsSections.Network => ModeThreeRadio,
-            SettingsSections.About => ModeFourRadio,
-            SettingsSections.Advanced => ModeFiveRadio,
-            _ => FallbackModeRadio
+            SettingsSections.Behavior => BehaviorRadio,
+            SettingsSections.Updates or SettingsSections.ClosingProtection => UpdatesRadio,
+            SettingsSections.Network => NetworkRadio,
+            SettingsSections.About => AboutRadio,
+            SettingsSections.Advanced => AdvancedRadio,
+            _ => ProtectionRadio
         }).IsChecked = true;
         if (section == SettingsSections.ClosingProtection) {
             // Deferred to Loaded priority, so the checkbox is laid out before it is scrolled into
