@@ -20,7 +20,7 @@ public partial class App : Application
     private const string ShowEventName = @"Local\ZENLALOR-2027-Show";
     private const string OpenEventPrefix = "ZENLALOR-2027-Open-";
     private const string SystemUpdateArgument = "--prepare-update";
-    private IDisposable? _channel;
+    private IDisposable? _idleMonitor;
     private readonly Stopwatch _uptime = Stopwatch.StartNew();
     private readonly List<EventWaitHandle> _signals = new(); // Events the signal listeners wait on.
 
@@ -114,7 +114,7 @@ public partial class App : Application
             return;
         }
 
-        _channel = UpdateDownloader.StartIdleMonitor();
+        _idleMonitor = UpdateDownloader.StartIdleMonitor();
         string? smokeFolder = ParseFolderArgument(args);
         ShellController shell = new(new MainViewModel(smokeFolder == null), smokeFolder != null);
         InstallCrashRecovery(shell, args);
@@ -187,7 +187,7 @@ public partial class App : Application
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException) { }
 
-        // Exit code 1 ends the process at once, skipping OnExit, so the pipe channel and mutex are
+        // Exit code 1 ends the process at once, skipping OnExit, so the idle monitor and mutex are
         // not disposed here.
         Environment.Exit(1);
     }
@@ -348,7 +348,7 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
-        _channel?.Dispose();
+        _idleMonitor?.Dispose();
         _instanceMutex?.Dispose();
         base.OnExit(e);
     }
