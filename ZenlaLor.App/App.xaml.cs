@@ -199,7 +199,7 @@ public partial class App : Application
         if (index < 0 || index + 1 >= args.Length) return null;
         string folder = args[index + 1].Trim().Trim('"');
         // A drive root given bare means that drive, not the process's working directory on it.
-        if (folder.Length == 2 && folder[1] == ':') folder = folder.AsSpan().ToString() + Path.DirectorySeparatorChar;
+        if (folder.Length == 2 && folder[1] == ':') folder = folder + Path.DirectorySeparatorChar;
         if (folder.Length == 0) return null;
         try { return Path.GetFullPath(folder); }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException) { return null; }
