@@ -237,7 +237,7 @@ public sealed class ShellController
             }
         if (addKeyDialog.OpenProxy)
             {
-            ShowSettings("Proxy");
+            ShowSettings(SettingsSections.Network);
             }
         }
 
@@ -597,7 +597,7 @@ public sealed class ShellController
                 {
                 if (MessageDialog.Show(owner, _model.Strings[StringKeys.v()], _model.Notice,
                         _model.Strings[StringKeys.bs()], _model.Strings[StringKeys.BY()], StringKeys.By()))
-                    ShowSettings("Proxy");
+                    ShowSettings(SettingsSections.Network);
                 }
             else
                 ShowNoticeDialog(owner);
