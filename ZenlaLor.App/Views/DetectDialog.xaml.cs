@@ -17,19 +17,19 @@ public partial class DetectDialog : ChromeWindow {
     /// Shows one finding of a batch; index is 1-based, so with index 2 of count 5 the "apply for
     /// all" option covers 4 files.
     /// </summary>
-    public DetectDialog(object owner, Finding finding, int index, int count) {
+    public DetectDialog(object model, Finding finding, int index, int count) {
         _finding = finding;
         InitializeComponent();
-        DataContext = owner;
-        var s = Localizer.Current;
+        DataContext = model;
+        var strings = Localizer.Current;
         DriveText.Text = Path.GetPathRoot(finding.Path) ?? "";
         FileButton.Content = Path.GetFileName(finding.Path);
         FileButton.ToolTip = finding.Path;
         DetailText.Text = finding.Detail;
         DetailText.ToolTip = finding.Detail;
         // A single finding gets no progress text.
-        RangeText.Text = count > 1 ? s.TranslateFormat("COMMON:Progress", index, count) : "";
-        ForAllCheck.Content = s.TranslateFormat("UI:ApplyForAll", count - index + 1);
+        RangeText.Text = count > 1 ? strings.TranslateFormat("COMMON:Progress", index, count) : "";
+        ForAllCheck.Content = strings.TranslateFormat("UI:ApplyForAll", count - index + 1);
         // Hidden on the last finding, where nothing remains to apply a choice to.
         ForAllCheck.Visibility = count - index > 0 ? Visibility.Visible : Visibility.Collapsed;
         PositionBottomRight(12);
