@@ -92,21 +92,21 @@ internal static class WindowTools
             // The responder asks every request for a proxy login; the settings are put back after.
             TcpResponder responder = new()
             {
-                asking = new TcpListener(IPAddress.Loopback, 0),
-                askingStop = new CancellationTokenSource(),
+                listener = new TcpListener(IPAddress.Loopback, 0),
+                stop = new CancellationTokenSource(),
                 answer = "HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray(),
             };
-            responder.asking.Start();
+            responder.listener.Start();
             Task serving = responder.RunResponder();
             MainViewModel.SettingsSnapshot saved = model.CaptureSettings();
             model.ProxyHost = IPAddress.Loopback.ToString();
-            model.ProxyPort = ((IPEndPoint)responder.asking.LocalEndpoint).Port.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            model.ProxyPort = ((IPEndPoint)responder.listener.LocalEndpoint).Port.ToString(System.Globalization.CultureInfo.InvariantCulture);
             model.ProxyManual = true;
             bool updated = await model.RunServiceOperationAsync(StringKeys.ab());
             timing.gaps.Add("update through the proxy: " + updated + ", login needed: " + model.ProxyLoginNeeded + ", " + model.Notice);
             model.ApplySettings(saved);
-            responder.askingStop.Cancel();
-            responder.asking.Stop();
+            responder.stop.Cancel();
+            responder.listener.Stop();
             await serving;
         }
         finally
@@ -245,8 +245,8 @@ internal static class WindowTools
     /// </summary>
     private sealed class TcpResponder
     {
-        public TcpListener asking;
-        public CancellationTokenSource askingStop;
+        public TcpListener listener;
+        public CancellationTokenSource stop;
         public byte[] answer;
 
         internal async Task RunResponder()
@@ -257,7 +257,7 @@ internal static class WindowTools
                 // exceptions are swallowed, so the task completes normally.
                 while (true)
                 {
-                    TcpClient client = await asking.AcceptTcpClientAsync(askingStop.Token);
+                    TcpClient client = await listener.AcceptTcpClientAsync(stop.Token);
                     try
                     {
                         NetworkStream stream = client.GetStream();
@@ -266,11 +266,11 @@ internal static class WindowTools
                         byte[] head = new byte[8192];
                         // A zero-byte read means the peer closed without sending anything. No
                         // answer is written, and the finally block still disposes the client.
-                        if (await stream.ReadAsync(head, askingStop.Token) == 0)
+                        if (await stream.ReadAsync(head, stop.Token) == 0)
                         {
                             continue;
                         }
-                        await stream.WriteAsync(answer, askingStop.Token);
+                        await stream.WriteAsync(answer, stop.Token);
                     }
                     catch (IOException)
                     {
